@@ -1294,12 +1294,12 @@ namespace FD.Runtime
                         foreach (string xmlFile in ContentList)
                         {
                             String tempFileName = System.IO.Path.GetFileNameWithoutExtension(xmlFile);
-                            // This expects names of the form "{uid}_Main{index}". The 6 skips
-                            // "_Main" and one more character, so "U1_Main_0_2" gives "0_2". An
-                            // entry without "_Main" makes Substring throw.
-                            int nIndex = tempFileName.LastIndexOf("_Main");
+                            // This expects the names UpdateContentList gives, "{uid}_Pre_{index}".
+                            // The 5 skips "_Pre_", so "U1_Pre_0_2" gives "0_2". An
+                            // entry without "_Pre" makes Substring throw.
+                            int nIndex = tempFileName.LastIndexOf("_Pre");
                             string tempPath = tempFileName.Substring(0, nIndex);
-                            string tempIndex = tempFileName.Substring(nIndex + 6);
+                            string tempIndex = tempFileName.Substring(nIndex + 5);
                             if (tempPath == phUID)
                             {
                                 string tempFilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(xmlFile), string.Format("{0}_Interim_{1}.xml", phUID, tempIndex));
@@ -1809,7 +1809,7 @@ namespace FD.Runtime
                         .Close();
                     bPostProcessedStreamCreated = true;
                     GC.Collect();
-                    RuntimeDiagnotor.OutputStreamToTempFolder(postProcessedStream, "XmlTreeInstance_PostProcess_Output", (Type == TreeType.XML || Type == TreeType.XBRL) ? "xml" : "txt");
+                    RuntimeDiagnotor.OutputStreamToTempFolder(postProcessedStream, "XmlTreeInstance_PostProcess_Output", this.Name, (Type == TreeType.XML || Type == TreeType.XBRL) ? "xml" : "txt");
                 }
             }
             else
