@@ -320,7 +320,7 @@ namespace IXRENOR.SBO.DatevExtension
             string sMessage = "";
             switch (arg1)
             {
-                case ErrorType.Programm:
+                case ErrorType.ProgramFail:
                     sMessage = string.Format("Die DATEV Schnittstelle hat einen Programmfehler ausgelöst: {0}", arg2);
                     break;
                 case ErrorType.Export:

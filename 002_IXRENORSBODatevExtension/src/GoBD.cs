@@ -1,5 +1,6 @@
 using SAP_Datev_AdddOn;
 using SAPbouiCOM;
+using SAPbobsCOM;
 using IXRENOR.SBO.DatevExtension.Properties;
 using System;
 using System.Linq;

@@ -43,6 +43,14 @@ namespace IXRENOR.SBO.DatevExtension
         #endregion
 
         #region Methods
+        /// <summary>
+        /// The DATEV engine for the company, writing into the given folder.
+        /// </summary>
+        internal SAP_Datev_AdddOn.Export InitDll(string path)
+        {
+            return new SAP_Datev_AdddOn.Export(sboRef.SBO_Company, path);
+        }
+
         void MoveDatevAcct()
         {
             try
@@ -173,6 +181,27 @@ namespace IXRENOR.SBO.DatevExtension
         }
 
         //IPlugin
+        /// <summary>
+        /// The plug-in's start: its parts, its three menus, and the migration of the old add-on's
+        /// fields when that add-on was installed.
+        /// </summary>
+        public override void Initialize()
+        {
+            this.subWizardForm = new WizardForm(this);
+            this.subGoBD = new GoBD(this, sboRef.SBO_Company, sboRef.SBO_Application);
+            this.subUDOConnector = new UDOConnector(this);
+            this.subExternalConnector = new ExternalConnector(this);
+
+            this.sboRef.sboUI.AddMenueItem(SBOEntry.MenuUid, this.GetTranslationValue("Datev Lauf ausführen"));
+            this.sboRef.sboUI.AddMenueItem(SBOEntry.MenuUidGoBD, this.GetTranslationValue("GoBD Export"));
+            this.sboRef.sboUI.AddMenueItem(SBOEntry.MenuUidOldData, this.GetTranslationValue("DATEV Export (Altdaten)"));
+
+            if (OldDatevInstalled())
+            {
+                MoveDatevAcct();
+            }
+        }
+
         public override string GetDatadefinition()
         {
             return this.GetTranslationDataDefinition(Resources.DataDefinition);

@@ -114,10 +114,10 @@ namespace IXRENOR.SBO.DatevExtension
                     #region create new datev run
                     // The run type, export flags and finished entry are carried over from the
                     // previous run object before it is replaced, so loading a run keeps the wizard
-                    // in the same mode; with no previous run the type falls back to Journals.
+                    // in the same mode; with no previous run the type falls back to NewRun.
                     DatevRunType type = sboEntry.subWizardForm.CurrentDatevRun != null && sboEntry.subWizardForm.CurrentDatevRun.RunType.HasValue ?
                         sboEntry.subWizardForm.CurrentDatevRun.RunType.Value :
-                        DatevRunType.Journals;
+                        DatevRunType.NewRun;
                     bool bExportDone = sboEntry.subWizardForm.CurrentDatevRun != null ? sboEntry.subWizardForm.CurrentDatevRun.ExportDone : false;
                     int? iFinished = sboEntry.subWizardForm.CurrentDatevRun != null ? sboEntry.subWizardForm.CurrentDatevRun.FinishedDocEntry : null;
                     // A fresh DatevRun is created so that child collections from a previously

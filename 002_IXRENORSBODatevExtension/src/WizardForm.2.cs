@@ -345,10 +345,10 @@ namespace IXRENOR.SBO.DatevExtension
                                         case 1:
                                             GetCurrentRunBasedOnExisting(oForm, oTempEntry);
                                             // The new run keeps a reference to the selected run
-                                            // through FinishedDocEntry. Value "3" maps to Exact
-                                            // and any other value to Check.
+                                            // through FinishedDocEntry. Value "3" maps to ExitingRunComplete
+                                            // and any other value to ExistingRunDelta.
                                             CurrentDatevRun.FinishedDocEntry = oTempEntry.DocEntry;
-                                            CurrentDatevRun.RunType = sNewRun.Equals("3") ? DatevRunType.Exact : DatevRunType.Check;
+                                            CurrentDatevRun.RunType = sNewRun.Equals("3") ? DatevRunType.ExitingRunComplete : DatevRunType.ExistingRunDelta;
                                             Task.Factory.StartNew(() =>
                                             {
                                                 SetDefaultSeries(oForm);
@@ -369,7 +369,7 @@ namespace IXRENOR.SBO.DatevExtension
                                             // a DocEntry.
                                             sboEntry.subUDOConnector.GetExistingDatevRun(oForm, oTempEntry.DocEntry.Value);
                                             FillDefaultDatevSettings(CurrentDatevRun);
-                                            CurrentDatevRun.RunType = sNewRun.Equals("3") ? DatevRunType.Exact : DatevRunType.Check;
+                                            CurrentDatevRun.RunType = sNewRun.Equals("3") ? DatevRunType.ExitingRunComplete : DatevRunType.ExistingRunDelta;
                                             Task.Factory.StartNew(() =>
                                             {
                                                 FillStatusCombo(oForm);

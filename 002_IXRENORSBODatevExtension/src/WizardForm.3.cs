@@ -290,7 +290,7 @@ namespace IXRENOR.SBO.DatevExtension
                                         // overwritten.
                                         sboEntry.subUDOConnector.GetExistingDatevRun(oForm, oSelected.DocEntry.Value);
                                         FillDefaultDatevSettings(CurrentDatevRun);
-                                        CurrentDatevRun.RunType = sType.Equals("3") ? DatevRunType.Simulate : DatevRunType.Run;
+                                        CurrentDatevRun.RunType = sType.Equals("3") ? DatevRunType.ExitingRunComplete : DatevRunType.ExistingRunDelta;
                                         Task.Factory.StartNew(() => {
                                             FillStatusCombo(oForm);
                                         });
@@ -301,7 +301,7 @@ namespace IXRENOR.SBO.DatevExtension
                                         // The new run keeps a link to the selected run through
                                         // FinishedDocEntry.
                                         CurrentDatevRun.FinishedDocEntry = oSelected.DocEntry;
-                                        CurrentDatevRun.RunType = sType.Equals("3") ? DatevRunType.Simulate : DatevRunType.Run;
+                                        CurrentDatevRun.RunType = sType.Equals("3") ? DatevRunType.ExitingRunComplete : DatevRunType.ExistingRunDelta;
                                         Task.Factory.StartNew(() => {
                                             SetDefaultSeries(oForm);
                                         });

@@ -1,6 +1,5 @@
 using SAPbouiCOM;
 using Databaseinterface;
-using IXRENOR.SBO.Core.DATEV;
 using System;
 using System.Threading.Tasks;
 

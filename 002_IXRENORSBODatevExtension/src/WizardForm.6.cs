@@ -527,7 +527,9 @@ namespace IXRENOR.SBO.DatevExtension
                 }
                 else
                 {
-                    bConfirmed = !((dynamic) dt.GetValue("U_CONFIRM", row)).ToString().Equals("Y");
+                    // The client has already ticked or cleared the clicked cell: its new state is
+                    // the one to store.
+                    bConfirmed = ((dynamic) dt.GetValue("U_CONFIRM", row)).ToString().Equals("Y");
                     WriteBackConfirm(dt, bConfirmed, row, true);
                 }
 

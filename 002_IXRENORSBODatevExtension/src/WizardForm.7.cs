@@ -1,5 +1,4 @@
 using SAPbouiCOM;
-using IXRENOR.SBO.DatevExtension.util;
 using SBOLib;
 using System;
 using System.Linq;
@@ -172,12 +171,12 @@ namespace IXRENOR.SBO.DatevExtension
               WHERE [DocEntry] = {1} and [LineId] = {2}", "@SAPDATEVERROR2", CurrentDatevRun.DocEntry, sLineId, bConfirm ? "Y" : "N"));
                         CurrentDatevRun.ErrorAccount.FirstOrDefault(j => j.DataSourceRow.Equals(int.Parse(sLineId))).U_CONFIRM = bConfirm;
                         break;
-                    // Customer and supplier errors share the @SAPDATEVERROR table and the
+                    // Customer and supplier errors share the @SAPDATEVERROR3 table and the
                     // ErrorPartner list, so both cases take the same branch.
                     case "DT_ERRCU":
                     case "DT_ERRSU":
                         sboRef.sboDI.SBOExecuteCommand(String.Format(@"UPDATE dbo.[{0}] SET [U_CONFIRM] = '{3}'
-              WHERE [DocEntry] = {1} and [LineId] = {2}", "@SAPDATEVERROR", CurrentDatevRun.DocEntry, sLineId, bConfirm ? "Y" : "N"));
+              WHERE [DocEntry] = {1} and [LineId] = {2}", "@SAPDATEVERROR3", CurrentDatevRun.DocEntry, sLineId, bConfirm ? "Y" : "N"));
                         CurrentDatevRun.ErrorPartner.FirstOrDefault(j => j.DataSourceRow.Equals(int.Parse(sLineId))).U_CONFIRM = bConfirm;
                         break;
                 }

@@ -9,6 +9,9 @@ namespace IXRENOR.SBO.DatevExtension
     {
         private sealed partial class ag
         {
+            public WizardForm hv;
+            public SAPbouiCOM.Form oForm;
+
             public void hx()
             {
                 this.hv.FillStatusCombo(this.oForm);

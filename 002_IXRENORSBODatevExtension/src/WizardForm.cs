@@ -195,9 +195,9 @@ namespace IXRENOR.SBO.DatevExtension
                         case "3chjournal":
                         case "3radocd":
                         case "3rapost":
-                        case "3chsales":
-                        case "3chpurch":
-                        case "3chmanual":
+                        case "3cbsales":
+                        case "3cbpurch":
+                        case "3cbmanual":
                             if (!pVal.BeforeAction)
                             {
                                 SAPbouiCOM.Form oForm = sboRef.SBO_Application.Forms.Item(FormUID);
@@ -312,14 +312,14 @@ namespace IXRENOR.SBO.DatevExtension
                                 SAPbouiCOM.Form oForm = sboRef.SBO_Application.Forms.Item(FormUID);
                                 // The series is written to the run synchronously, before the
                                 // background task derives the next document number from it.
-                                this.CurrentDatevRun.Series = oForm.DataSources.UserDataSources.Item("3series").ValueEx;
+                                this.CurrentDatevRun.Series = oForm.DataSources.DBDataSources.Item(UDOConnector.TableName).GetValue("Series", 0).Trim();
                                 Task.Factory.StartNew(() => this.SetNextDocNumBySeries(oForm));
                             }
                             break;
                         case "3edcurr":
                         case "3edbooks":
                         case "3eddim":
-                        case "3cdstatus":
+                        case "3cbstatus":
                             if (!pVal.BeforeAction)
                             {
                                 SAPbouiCOM.Form oForm = sboRef.SBO_Application.Forms.Item(FormUID);

@@ -12,21 +12,6 @@ using SAPbouiCOM;
 #region WizardForm
 namespace IXRENOR.SBO.DatevExtension
 {
-  #region Variables
-  internal partial class WizardForm
-  {
-    int iCurrentStep = 0;
-    internal DatevRun CurrentDatevRun;
-    internal int iCurrentPercentRun = 0;
-
-    private ISBORef sboRef { get; }
-
-    private SBOEntry sboEntry;
-    string sSetFocusUid;
-    int iCurrentExportedDataView = 0;
-    int iCurrentErrorDataView = 0;
-  }
-  #endregion
   #region Pane3_CheckValues
   partial class WizardForm
   {

@@ -1,0 +1,190 @@
+// Stand-in for the ERP client's UI API (SAPbouiCOM): builds forms from the client's form XML (the subset below).
+//
+// Supported form XML (element and attribute names as written; names are matched ignoring case;
+// anything else is ignored; numbers are integers; booleans are "1"/"0"):
+//
+// <Application><forms><action type="add">
+//   <form uid="U" FormType="T" title="..." width height
+//         pane="1"                       initial PaneLevel (default 1)
+//         ObjectType="SAPDATEVRUN">      optional: the form is bound to this UDO; its first
+//                                        dbdatasource is the UDO's header table. Such a form opens
+//                                        in add mode, any other in OK mode.
+//     <datasources>
+//       <dbdatasources><action type="add"><datasource tablename="@SAPDATEVRUN"/></action></dbdatasources>
+//                                        the table must exist; its columns come from the database
+//       <userdatasources><action type="add">
+//         <datasource uid="U" type="dt_SHORT_TEXT" size="254"/>
+//                                        value kept as a string; type "dt_DATE" (or 10) marks a
+//                                        date: values typed by the user are kept as yyyyMMdd
+//       </action></userdatasources>
+//       <DataTables>
+//         <DataTable Uid="DT_X"><Columns><Column Uid="C" Type="ft_AlphaNumeric" MaxLength="254"/></Columns></DataTable>
+//                                        Column Type: BoFieldsType number (1 text, 2 integer, 4 date,
+//                                        5 float, 11 sum, ...) or name; the table starts with no row
+//       </DataTables>
+//     </datasources>
+//     <ChooseFromListCollection><action type="add">
+//       <ChooseFromList UniqueID="CFL_24" ObjectType="1"/>   object 1 (OACT by AcctCode) or 2 (OCRD by CardCode)
+//     </action></ChooseFromListCollection>
+//     <items><action type="add">
+//       <item uid="I" type="16" left top width height
+//                                        uid and type required; type: 4 button, 8 static, 16 edit,
+//                                        99 folder, 100 rectangle, 113 combo, 116 linked button,
+//                                        117 picture, 118 extended edit, 121 check box, 122 option
+//                                        button, 128 grid; any other: caption only. Button "1"
+//                                        adds/finds/updates a UDO form's record or closes the form
+//                                        in OK mode, "2" closes it (see FormClass)
+//             visible="1" enabled="1"     (defaults 1)
+//             from_pane="0" to_pane="0"   shown while PaneLevel lies in [from, to]; 0/0: every pane
+//             AffectsFormMode="1">        (default 1; may also stand on specific)
+//         <specific
+//             caption="..."               static 8, button 4, folder 99, rectangle 100, linked
+//                                         button 116, check box 121, option button 122, and any
+//                                         other type (caption only)
+//             val_on="Y" val_off="N"      check box (defaults Y/N); option button and folder
+//                                         (val_on defaults to the item uid): option buttons bound to
+//                                         one data source are one group, clicking one sets the
+//                                         source to its val_on; unbound folders of a form are one group
+//             pane="4" AutoPaneSelection="1"  folder: clicking it sets PaneLevel to pane
+//             picture="path"              picture 117
+//             DataTable="DT_X" CollapseLevel="0" SelectionMode="1"   grid 128 (SelectionMode:
+//                                         BoMatrixSelect number or name, default ms_Single)
+//         >
+//           <ValidValues><action type="add"><ValidValue value="1" description="..."/></action></ValidValues>   combo 113
+//           <databind databound="1" table="" alias="UDS"/>   table empty: the user data source
+//                                         alias; else a field (alias) of that dbdatasource table
+//         </specific>
+//       </item>
+//     </action></items>
+//   </form>
+// </action></forms></Application>
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace SAPbouiCOM
+{
+    internal static class FormXml
+    {
+        internal static List<FormClass> Load(Application app, string xml)
+        {
+            var forms = new List<FormClass>();
+            foreach (XElement f in All(XDocument.Parse(xml).Root, "form"))
+            {
+                var form = new FormClass(app, A(f, "uid"), A(f, "FormType", A(f, "uid")), A(f, "ObjectType", ""))
+                {
+                    Title = A(f, "title", ""), Width = N(f, "width"), Height = N(f, "height"), PaneLevel = N(f, "pane", 1)
+                };
+                foreach (XElement ds in All(f, "dbdatasources").SelectMany(e => All(e, "datasource")))
+                {
+                    form.DbSources.Add(new DBDataSourceClass(form, A(ds, "tablename")));
+                }
+                foreach (XElement ds in All(f, "userdatasources").SelectMany(e => All(e, "datasource")))
+                {
+                    string type = A(ds, "type", "");
+                    form.UserSources.Add(new UserDataSourceClass(form.Sync, A(ds, "uid"), type == "10" || type.Equals("dt_DATE", StringComparison.OrdinalIgnoreCase)));
+                }
+                foreach (XElement dt in All(f, "DataTable"))
+                {
+                    var table = (DataTableClass)form.DataSources.DataTables.Add(A(dt, "Uid"));
+                    foreach (XElement c in All(dt, "Column"))
+                    {
+                        table.Columns.Add(A(c, "Uid"), Enum<BoFieldsType>(A(c, "Type", "1")), N(c, "MaxLength"));
+                    }
+                }
+                foreach (XElement cfl in All(f, "ChooseFromList"))
+                {
+                    form.ChooseFromLists[A(cfl, "UniqueID")] = A(cfl, "ObjectType");
+                }
+                foreach (XElement i in All(f, "item"))
+                {
+                    form.ItemList.Add(Item(form, i));
+                }
+                form.Mode = form.Header != null ? BoFormMode.fm_ADD_MODE : BoFormMode.fm_OK_MODE;
+                forms.Add(form);
+            }
+            return forms;
+        }
+
+        private static ItemClass Item(FormClass form, XElement i)
+        {
+            string uid = A(i, "uid");
+            var type = (BoFormItemTypes)N(i, "type");
+            XElement sp = All(i, "specific").FirstOrDefault() ?? new XElement("specific");
+            var it = new ItemClass(form, uid, type)
+            {
+                Left = N(i, "left"), Top = N(i, "top"), Width = N(i, "width"), Height = N(i, "height"), From = N(i, "from_pane"), To = N(i, "to_pane"),
+                Visible = A(i, "visible", "1") != "0", Enabled = A(i, "enabled", "1") != "0", AffectsFormMode = A(i, "AffectsFormMode", A(sp, "AffectsFormMode", "1")) != "0"
+            };
+            XElement bind = All(sp, "databind").FirstOrDefault();
+            if (bind != null && A(bind, "databound", "0") == "1")
+            {
+                it.BindTable = A(bind, "table", "");
+                it.BindAlias = A(bind, "alias");
+                form.ValueOf(it); // the bound source must exist
+            }
+            switch (type)
+            {
+                case BoFormItemTypes.it_EDIT:
+                case BoFormItemTypes.it_EXTEDIT:
+                    it.Spec = new EditTextClass();
+                    break;
+                case BoFormItemTypes.it_CHECK_BOX:
+                case BoFormItemTypes.it_OPTION_BUTTON:
+                case BoFormItemTypes.it_FOLDER:
+                    bool box = type == BoFormItemTypes.it_CHECK_BOX;
+                    it.Spec = new ChoiceClass { ValOn = A(sp, "val_on", box ? "Y" : uid), ValOff = A(sp, "val_off", box ? "N" : "") };
+                    it.AutoPane = A(sp, "AutoPaneSelection", "0") == "1" ? N(sp, "pane") : 0;
+                    break;
+                case BoFormItemTypes.it_COMBO_BOX:
+                    var values = new ValidValuesClass(form.App, form.Sync);
+                    foreach (XElement v in All(sp, "ValidValue"))
+                    {
+                        values.Add(A(v, "value"), A(v, "description", ""));
+                    }
+                    it.Spec = new ComboBoxClass { Values = values };
+                    break;
+                case BoFormItemTypes.it_PICTURE:
+                    it.Spec = new PictureBoxClass();
+                    break;
+                case BoFormItemTypes.it_GRID:
+                    it.Spec = new GridClass();
+                    break;
+                default:
+                    it.Spec = new CaptionClass();
+                    break;
+            }
+            ((SpecificBase)it.Spec).It = it;
+            switch (it.Spec)
+            {
+                case CaptionClass c:
+                    c.Caption = A(sp, "caption", "");
+                    break;
+                case PictureBoxClass p:
+                    p.Picture = A(sp, "picture", "");
+                    break;
+                case GridClass g:
+                    g.DataTable = A(sp, "DataTable", "") == "" ? null : form.DataSources.DataTables.Item(A(sp, "DataTable"));
+                    g.CollapseLevel = N(sp, "CollapseLevel");
+                    g.SelectionMode = Enum<BoMatrixSelect>(A(sp, "SelectionMode", "1"));
+                    break;
+            }
+            return it;
+        }
+
+        private static IEnumerable<XElement> All(XElement e, string name) =>
+            e.Descendants().Where(d => string.Equals(d.Name.LocalName, name, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>An attribute (name ignoring case); without a fallback a missing one is an error of the form XML.</summary>
+        private static string A(XElement e, string name, string fallback = null)
+        {
+            string value = e.Attributes().FirstOrDefault(a => string.Equals(a.Name.LocalName, name, StringComparison.OrdinalIgnoreCase))?.Value ?? fallback;
+            return value ?? throw new FormatException(string.Format("Form XML: <{0}> lacks the attribute {1}", e.Name.LocalName, name));
+        }
+
+        private static int N(XElement e, string name, int fallback = 0) => int.Parse(A(e, name, fallback.ToString()));
+
+        private static T Enum<T>(string text) where T : struct => (T)System.Enum.Parse(typeof(T), text, true);
+    }
+}
