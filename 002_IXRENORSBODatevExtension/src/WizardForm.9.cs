@@ -149,6 +149,8 @@ namespace IXRENOR.SBO.DatevExtension
                         oRun.FrontEndTableRow = iRow++;
                     }
                 }
+                // The rows are listed anew, so an earlier selection refers to no run.
+                oGrid.Rows.SelectedRows.Clear();
                 oGrid.CollapseLevel = sGroup.Equals("3") ? 0 : 1;
                 oGrid.Columns.Item("GROUP").Visible = !sGroup.Equals("3");
                 oGrid.Columns.Item("GROUP").TitleObject.Caption = sboEntry.GetTranslationValue("Gruppe");

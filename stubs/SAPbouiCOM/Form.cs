@@ -193,12 +193,14 @@ namespace SAPbouiCOM
         /// Host: a readable dump: without uids the form and every item shown on its pane, one line
         /// each; with uids those items, a grid with its columns and rows.
         /// </summary>
+        private string _focus = "";
+
         public string Describe(params string[] itemUids)
         {
             var sb = new StringBuilder();
             if (itemUids == null || itemUids.Length == 0)
             {
-                sb.AppendLine(string.Format("Form {0} \"{1}\" {2} pane {3}", UniqueID, Title, Mode, PaneLevel));
+                sb.AppendLine(string.Format("Form {0} \"{1}\" {2} pane {3} focus {4}", UniqueID, Title, Mode, PaneLevel, _focus));
                 foreach (var it in ItemList.Where(i => i.Shown))
                 {
                     sb.AppendLine("  " + it.Describe(false));
@@ -253,7 +255,8 @@ namespace SAPbouiCOM
                     }
                     break;
                 default:
-                    Act(Event(BoEventTypes.et_CLICK, uid, row, colUid ?? ""));
+                    // A click puts the focus on the item (edit, combo, ...).
+                    Act(Event(BoEventTypes.et_CLICK, uid, row, colUid ?? ""), () => { lock (Sync) _focus = uid; return true; });
                     break;
             }
         }
