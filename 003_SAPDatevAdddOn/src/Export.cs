@@ -376,6 +376,13 @@ FROM dbo.[OCRD] T0 WHERE T0.[DatevAcct] IS NOT NULL AND T0.[DatevFirst] = 'Y'
                 }
             }
 
+            // Semi-manual accounts take the tax from the BU key: a tax code without a DATEV key
+            // leaves the record without tax.
+            foreach (JournalLine JLine in Lines.Where(x => !x.DatevAutoA && !x.VatLine && x.TAX1.Any(y => y.TaxData == null || !y.TaxData.TaxSignDatev.HasValue)))
+            {
+                JEntry.AddStatus(new DatevMainException("Steuerkennzeichen ohne DATEV BU-Schlüssel", new Exception($"Konto {JLine.Account}: {string.Join(", ", JLine.TAX1.Select(x => x.TaxCodeSAP).Distinct())}")), InformationLevel.Warning);
+            }
+
             foreach (DatevLineBuchungsstapel Record in Records)
             {
                 Record.SetInfoFields(ref JEntry);

@@ -107,6 +107,7 @@ INSERT INTO dbo.[NNM1] VALUES (1, 'SAPDATEVRUN', 'Primary', 1, 1, NULL, 'N', 'De
 
 -- Journal entries: 13 A/R invoice, 14 A/R credit memo, 18 A/P invoice, 20 goods receipt, 24 incoming and 46 outgoing payment, 30 manual.
 -- CreatedBy is the source document's DocEntry, BaseRef/Ref1 its DocNum, Ref2 the partner's reference.
+-- Entry 13 is a tax-free A/P invoice (tax code X0, no DATEV key): its export comes with a warning.
 CREATE TABLE dbo.[OJDT] ([TransId] int NOT NULL PRIMARY KEY, [Number] int, [TransType] nvarchar(20), [BaseRef] nvarchar(11), [CreatedBy] int,
   [Ref1] nvarchar(100), [Ref2] nvarchar(100), [Memo] nvarchar(50), [RefDate] datetime, [TaxDate] datetime, [DueDate] datetime,
   [LocTotal] numeric(19,6), [StornoToTr] int);
@@ -122,7 +123,8 @@ INSERT INTO dbo.[OJDT] VALUES
  (9, 9, '18', '2', 2, '2', 'RE-2024-031', N'Eingangsrechnungen - S70000', '20240220', '20240215', '20240321', 499.8, NULL),
  (10, 10, '14', '1', 1, '1', NULL, N'Ausgangsgutschriften - C10001', '20240226', '20240226', '20240226', 119, NULL),
  (11, 11, '24', '2', 2, '2', NULL, N'Eingangszahlung - C10001', '20240301', '20240301', '20240301', 476, NULL),
- (12, 12, '18', '3', 3, '3', 'BV-2024-12', N'Eingangsrechnungen - S70001', '20240308', '20240308', '20240407', 2380, NULL);
+ (12, 12, '18', '3', 3, '3', 'BV-2024-12', N'Eingangsrechnungen - S70001', '20240308', '20240308', '20240407', 2380, NULL),
+ (13, 13, '18', '4', 4, '4', 'BV-2024-15', N'Eingangsrechnungen - S70001', '20240328', '20240328', '20240427', 500, NULL);
 
 -- Lines: DocArr 1/DocLine n tie a line to row n of its source document (TAX1.SrcArrType/SrcLineNum), NULL on partner and tax lines;
 -- InterimTyp 1 marks the interim line; SourceLine and OcrCode2..5 stay NULL.
@@ -167,7 +169,9 @@ INSERT INTO dbo.[JDT1] ([TransId], [Line_ID], [Account], [ShortName], [ContraAct
  (12, 0, '3120', NULL, 'S70001', 2000, 0, 'RC19', 'N', 0, N'Rohbauarbeiten Lagerhalle', NULL, 'BAU24', 1, 0, 0),
  (12, 1, '1577', NULL, 'S70001', 380, 0, 'RC19', 'Y', 2000, N'Vorsteuer § 13b', NULL, 'BAU24', NULL, NULL, 0),
  (12, 2, '1787', NULL, 'S70001', 0, 380, 'RC19', 'Y', 2000, N'Umsatzsteuer § 13b', NULL, 'BAU24', NULL, NULL, 0),
- (12, 3, '1600', 'S70001', '3120', 0, 2000, NULL, 'N', 0, N'BV-2024-12', NULL, 'BAU24', NULL, NULL, 0);
+ (12, 3, '1600', 'S70001', '3120', 0, 2000, NULL, 'N', 0, N'BV-2024-12', NULL, 'BAU24', NULL, NULL, 0),
+ (13, 0, '3120', NULL, 'S70001', 500, 0, 'X0', 'N', 0, N'Gerüstbau (steuerfrei)', NULL, 'BAU24', 1, 0, 0),
+ (13, 1, '1600', 'S70001', '3120', 0, 500, NULL, 'N', 0, N'BV-2024-15', NULL, 'BAU24', NULL, NULL, 0);
 UPDATE dbo.[JDT1] SET [ShortName] = isnull([ShortName], [Account]),
   [RefDate] = (SELECT H.[RefDate] FROM dbo.[OJDT] H WHERE H.[TransId] = JDT1.[TransId]),
   [TaxDate] = (SELECT H.[TaxDate] FROM dbo.[OJDT] H WHERE H.[TransId] = JDT1.[TransId]),
@@ -180,7 +184,7 @@ UPDATE dbo.[JDT1] SET [ShortName] = isnull([ShortName], [Account]),
 -- Tax documents: one per source document with tax; JrnlEntry is its journal entry, BaseAcct the account of the tax base.
 CREATE TABLE dbo.[OTAX] ([AbsEntry] int NOT NULL PRIMARY KEY, [SrcObjType] int, [SrcObjAbs] int, [JrnlEntry] int, [DocDate] datetime);
 INSERT INTO dbo.[OTAX] VALUES (1, 13, 1, 1, '20230315'), (2, 18, 1, 3, '20230505'), (3, 13, 2, 5, '20230620'), (4, 30, 6, 6, '20240131'),
- (5, 13, 3, 8, '20240212'), (6, 18, 2, 9, '20240220'), (7, 14, 1, 10, '20240226'), (8, 18, 3, 12, '20240308');
+ (5, 13, 3, 8, '20240212'), (6, 18, 2, 9, '20240220'), (7, 14, 1, 10, '20240226'), (8, 18, 3, 12, '20240308'), (9, 18, 4, 13, '20240328');
 CREATE TABLE dbo.[TAX1] ([AbsEntry] int NOT NULL, [LineSeq] int NOT NULL, [SrcLineNum] int, [SrcArrType] int, [TaxCode] nvarchar(8), [TaxRate] numeric(19,6),
   [BaseSum] numeric(19,6), [TaxSum] numeric(19,6), [CrditDebit] nvarchar(1), [TaxAcct] nvarchar(15), [BaseAcct] nvarchar(15), PRIMARY KEY ([AbsEntry], [LineSeq]));
 INSERT INTO dbo.[TAX1] VALUES
@@ -192,7 +196,8 @@ INSERT INTO dbo.[TAX1] VALUES
  (5, 0, 0, 1, 'U19', 19, 500, 95, 'C', '1776', '8400'),
  (6, 0, 0, 1, 'V19', 19, 420, 79.8, 'D', '1576', '1590'),
  (7, 0, 0, 1, 'U19', 19, 100, 19, 'D', '1776', '8400'),
- (8, 0, 0, 1, 'RC19', 19, 2000, 380, 'D', '1577', '3120');
+ (8, 0, 0, 1, 'RC19', 19, 2000, 380, 'D', '1577', '3120'),
+ (9, 0, 0, 1, 'X0', 0, 500, 0, 'D', NULL, '3120');
 
 -- Marketing documents (header only): A/R invoices, A/R credit memos, A/P invoices, A/P credit memos.
 CREATE TABLE dbo.[OINV] ([DocEntry] int NOT NULL PRIMARY KEY, [DocNum] int, [ObjType] nvarchar(20), [CardCode] nvarchar(15), [CardName] nvarchar(100),
@@ -215,7 +220,8 @@ INSERT INTO dbo.[ORIN] VALUES (1, 1, '14', 'C10001', N'Müller Einzelhandel e.K.
 INSERT INTO dbo.[OPCH] VALUES
  (1, 1, '18', 'S70000', N'Bürobedarf Weber GmbH', '20230505', '20230428', '20230604', 297.5, 47.5, 'RE-2023-117', 3, 'N'),
  (2, 2, '18', 'S70000', N'Bürobedarf Weber GmbH', '20240220', '20240215', '20240321', 499.8, 79.8, 'RE-2024-031', 9, 'N'),
- (3, 3, '18', 'S70001', N'Hoch- und Tiefbau Nord GmbH', '20240308', '20240308', '20240407', 2000, 0, 'BV-2024-12', 12, 'N');
+ (3, 3, '18', 'S70001', N'Hoch- und Tiefbau Nord GmbH', '20240308', '20240308', '20240407', 2000, 0, 'BV-2024-12', 12, 'N'),
+ (4, 4, '18', 'S70001', N'Hoch- und Tiefbau Nord GmbH', '20240328', '20240328', '20240427', 500, 0, 'BV-2024-15', 13, 'N');
 
 -- Payments and the documents they pay (RCT2/VPM2.DocNum is the payment's DocEntry, DocEntry/InvType the paid document).
 CREATE TABLE dbo.[ORCT] ([DocEntry] int NOT NULL PRIMARY KEY, [DocNum] int, [DocType] nvarchar(1), [CardCode] nvarchar(15), [CardName] nvarchar(100),

@@ -24,7 +24,7 @@ namespace IXRENOR.SBO.DatevExtension.Tests
                 }
                 // The journal entries posted from January to March 2024, after the header row.
                 var entries = File.ReadAllLines(Path.Combine(folder, "Buchungen.csv")).Skip(1).Select(l => l.Split(';')[0]);
-                Assert.Equal(new[] { "6", "7", "8", "9", "10", "11", "12" }, entries);
+                Assert.Equal(new[] { "6", "7", "8", "9", "10", "11", "12", "13" }, entries);
                 // The form closed when the export was started.
                 Assert.Null(client.Host.Application.ActiveForm);
             }

@@ -51,8 +51,8 @@ namespace SAP_Datev_AdddOn.Tests
         public void GetData_ReadsLinesMatchesTaxFixesInterimAndFindsPaidDocuments()
         {
             // a tax line of outgoing payment 4: bank entries match tax lines by account
-            sample.Company.ExecuteSql("INSERT INTO dbo.[OTAX] VALUES (9, 46, 1, 4, '20230520')");
-            sample.Company.ExecuteSql("INSERT INTO dbo.[TAX1] VALUES (9, 0, 0, 1, 'V19', 19, 0, 0, 'D', '1576', '1200')");
+            sample.Company.ExecuteSql("INSERT INTO dbo.[OTAX] VALUES (10, 46, 1, 4, '20230520')");
+            sample.Company.ExecuteSql("INSERT INTO dbo.[TAX1] VALUES (10, 0, 0, 1, 'V19', 19, 0, 0, 'D', '1576', '1200')");
 
             List<Journal> journals = Load(Settings(), 4, 5, 9, 11, 12);
             Journal payment = journals[0], sale = journals[1], interim = journals[2], receipt = journals[3], reverseCharge = journals[4];

@@ -102,10 +102,12 @@ namespace SAP_Datev_AdddOn.Tests
                 Assert.StartsWith($"End {type} True", own.Last());
                 Assert.All(own.Take(own.Count - 2), x => Assert.StartsWith($"Running {type} ", x));
             }
-            Assert.Contains("End Journals True 12 EXTF_Buchungsstapel_20230101_20231231.csv,EXTF_Buchungsstapel_20240101_20241231.csv", events);
+            Assert.Contains("End Journals True 13 EXTF_Buchungsstapel_20230101_20231231.csv,EXTF_Buchungsstapel_20240101_20241231.csv", events);
             Assert.Contains("Running Journals 6 Error Konto ohne gültige DATEV-Kontonummer", events);
             Assert.Contains("Running Journals 5 Error Konto ohne gültige DATEV-Kontonummer", events);
             Assert.Contains("Running Journals 9 Info Journalbuchung exportiert", events);
+            // Written without a BU key: tax code X0 has no DATEV key on a semi-manual account.
+            Assert.Contains("Running Journals 13 Warning Steuerkennzeichen ohne DATEV BU-Schlüssel", events);
             Assert.Contains("End GLAccounts True 13 EXTF_Kontenbeschriftungen.csv", events);
             Assert.Contains("End Customers True 2 EXTF_Debitoren_Kreditoren.csv", events);
 
@@ -135,6 +137,7 @@ namespace SAP_Datev_AdddOn.Tests
                 "499,80|H|EUR|70000|9999||2002|2|210324|9 - RE-2024-031||||||",
                 "2000,00|S|EUR|3120|9999|94|0803|3|070424|12 - Rohbauarbeiten Lagerhalle||||BAU24|4|190",
                 "2000,00|H|EUR|70001|9999||0803|3|070424|12 - BV-2024-12||||BAU24||",
+                "500,00|H|EUR|70001|3120||2803|4|270424|13 - BV-2024-15||||BAU24||",
             }, y2024.Skip(2).Select(x => string.Join("|", Columns(x, checkedColumns))));
 
             byte[] accounts = File.ReadAllBytes(Path.Combine(sample.Folder, "full", "EXTF_Kontenbeschriftungen.csv"));
