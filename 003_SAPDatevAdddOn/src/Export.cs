@@ -62,11 +62,14 @@ namespace SAP_Datev_AdddOn
         private const string SQL_Journals = @"SELECT T0.[TransId], T0.[TransType], isnull(T0.[CreatedBy], 0) AS CreatedBy, isnull(T0.[Ref1], '') AS Ref1,
   T0.[{0}] AS JDate, (SELECT SUM(L.[Debit]) - SUM(L.[Credit]) FROM dbo.[JDT1] L WHERE L.[TransId] = T0.[TransId]) AS Balance
 FROM dbo.[OJDT] T0
-WHERE ({1} = 1 AND T0.[TransId] IN (SELECT F.[U_JOURNALENTRY] FROM dbo.[@SAPDATEVLINES] F WHERE F.[DocEntry] = {2}))
+WHERE ({1} = 1 AND T0.[TransId] IN (SELECT F.[U_JOURNALENTRY] FROM dbo.[@SAPDATEVLINES] F WHERE F.[DocEntry] = {2}
+    UNION SELECT W.[U_JOURNALENTRY] FROM dbo.[@SAPDATEVERROR] W WHERE W.[DocEntry] = {2} AND W.[U_TYPE] = 'W'))
   OR ({1} <> 1 AND T0.[{0}] BETWEEN '{3}' AND '{4}'
     AND ({5} = 1 OR ({6} = 1 AND T0.[TransType] IN ('13', '14')) OR ({7} = 1 AND T0.[TransType] IN ('18', '19')) OR ({8} = 1 AND T0.[TransType] = '30'))
     AND ({1} <> 2 OR T0.[TransId] NOT IN (SELECT F.[U_JOURNALENTRY] FROM dbo.[@SAPDATEVLINES] F
-      INNER JOIN dbo.[@SAPDATEVRUN] R ON R.[DocEntry] = F.[DocEntry] WHERE R.[U_STATUS] = '5' AND R.[Canceled] = 'N')))
+      INNER JOIN dbo.[@SAPDATEVRUN] R ON R.[DocEntry] = F.[DocEntry] WHERE R.[U_STATUS] = '5' AND R.[Canceled] = 'N'
+      UNION SELECT W.[U_JOURNALENTRY] FROM dbo.[@SAPDATEVERROR] W
+      INNER JOIN dbo.[@SAPDATEVRUN] R ON R.[DocEntry] = W.[DocEntry] WHERE R.[U_STATUS] = '5' AND R.[Canceled] = 'N' AND W.[U_TYPE] = 'W')))
 ORDER BY T0.[TransId]";
 
         private const string SQL_Accounts = @"SELECT T0.[AcctCode], T0.[AcctName], cast(T0.[DatevAcct] as nvarchar(max)) AS DatevAcct

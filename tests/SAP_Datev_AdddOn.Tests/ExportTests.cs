@@ -208,10 +208,12 @@ namespace SAP_Datev_AdddOn.Tests
         [Fact]
         public void DeltaRunLeavesOutFinishedRuns_CompleteRunExportsExactlyTheFinishedOne()
         {
-            // run 1 finished with entries 1 and 3, run 2 still open with entry 4
+            // run 1 finished with entries 1 and 3 and entry 2 exported with a warning (entry 5 had an
+            // error, so it was not exported), run 2 still open with entry 4
             sample.Company.ExecuteSql("INSERT INTO dbo.[@SAPDATEVRUN] ([DocEntry], [Canceled], [U_STATUS]) VALUES (1, 'N', '5'), (2, 'N', '1')");
             sample.Company.ExecuteSql("INSERT INTO dbo.[@SAPDATEVLINES] ([DocEntry], [LineId], [U_JOURNALENTRY]) VALUES (1, 1, 1), (1, 2, 3), (2, 1, 4)");
-            foreach (var (runType, ids) in new[] { (RunType.Delta, "2 4 5"), (RunType.Complete, "1 3") })
+            sample.Company.ExecuteSql("INSERT INTO dbo.[@SAPDATEVERROR] ([DocEntry], [LineId], [U_JOURNALENTRY], [U_TYPE]) VALUES (1, 1, 2, 'W'), (1, 2, 5, 'E')");
+            foreach (var (runType, ids) in new[] { (RunType.Delta, "4 5"), (RunType.Complete, "1 2 3") })
             {
                 Export export = ExportTests.NewExport(sample, runType.ToString(), s =>
                 {

@@ -24,6 +24,7 @@ namespace SAP_Datev_AdddOn.Tests
                 + "[U_SUPPLIERS] nvarchar(1), [U_JOURNALS] nvarchar(1), [U_ALLTYPES] nvarchar(1), [U_SALES] nvarchar(1), [U_PURCHASE] nvarchar(1), [U_MANUAL] nvarchar(1), "
                 + "[U_DATETYPE] nvarchar(1), [U_START] datetime, [U_END] datetime, [U_STARTFISCAL] datetime, [U_UPDATER] nvarchar(50))");
             Company.ExecuteSql($"CREATE TABLE dbo.[@SAPDATEVLINES] ({Lines}, [U_JOURNALENTRY] int)");
+            Company.ExecuteSql($"CREATE TABLE dbo.[@SAPDATEVERROR] ({Lines}, [U_JOURNALENTRY] int, [U_TYPE] nvarchar(1))");
             Company.ExecuteSql($"CREATE TABLE dbo.[@SAPDATEVLINES2] ({Lines}, [U_INTACCOUNT] nvarchar(15))");
             Company.ExecuteSql($"CREATE TABLE dbo.[@SAPDATEVLINES3] ({Lines}, [U_CARDCODE] nvarchar(15), [U_CARDNAME] nvarchar(100), [U_CARDTYPE] nvarchar(1))");
         }
