@@ -120,11 +120,13 @@ namespace IXRENOR
             }
         }
 
+        private static readonly object LogLock = new object();
+
         /// <summary>Writes a line to the framework's log file (beside the company database).</summary>
         public void LogOnly(LogType type, string message)
         {
             string file = Path.ChangeExtension(sboRef?.SBO_Company?.CompanyDB ?? Path.Combine(Path.GetTempPath(), "addon"), ".log");
-            lock (typeof(PluginBase))
+            lock (LogLock)
             {
                 File.AppendAllText(file, string.Format("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}{4}", DateTime.Now, PluginCode, type, message, Environment.NewLine));
             }
