@@ -205,8 +205,6 @@ namespace SAPbouiCOM
             _app = app;
         }
 
-        public int Count => _app.FormList().Count;
-
         /// <summary>A form by uid or by index; throws when no such form is open.</summary>
         public Form Item(object Index)
         {

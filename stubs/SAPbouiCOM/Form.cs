@@ -29,6 +29,8 @@ namespace SAPbouiCOM
         private string _title = "";
         private BoFormMode _mode = BoFormMode.fm_OK_MODE;
         private int _pane = 1, _width, _height;
+        /// <summary>The item the last click put the focus on.</summary>
+        private string _focus = "";
 
         internal FormClass(Application app, string uid, string type, string objectType)
         {
@@ -193,8 +195,6 @@ namespace SAPbouiCOM
         /// Host: a readable dump: without uids the form and every item shown on its pane, one line
         /// each; with uids those items, a grid with its columns and rows.
         /// </summary>
-        private string _focus = "";
-
         public string Describe(params string[] itemUids)
         {
             var sb = new StringBuilder();
@@ -509,10 +509,6 @@ namespace SAPbouiCOM
         public UserDataSources UserDataSources => this;
         public DBDataSources DBDataSources => this;
         public DataTables DataTables => this;
-
-        int UserDataSources.Count => _form.UserSources.Count;
-        int DBDataSources.Count => _form.DbSources.Count;
-        int DataTables.Count => _form.Tables.Count;
 
         UserDataSource UserDataSources.Item(object Index) => _form.Pick(_form.UserSources, Index, s => s.UID, "UserDataSource");
         DBDataSource DBDataSources.Item(object Index) => _form.Pick(_form.DbSources, Index, s => s.TableName, "DBDataSource");

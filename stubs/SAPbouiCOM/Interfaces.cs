@@ -9,7 +9,6 @@ namespace SAPbouiCOM
 
     public interface Forms
     {
-        int Count { get; }
         Form Item(object Index);
     }
 
@@ -179,7 +178,6 @@ namespace SAPbouiCOM
 
     public interface UserDataSources
     {
-        int Count { get; }
         UserDataSource Item(object Index);
     }
 
@@ -192,7 +190,6 @@ namespace SAPbouiCOM
 
     public interface DBDataSources
     {
-        int Count { get; }
         DBDataSource Item(object Index);
     }
 
@@ -207,7 +204,6 @@ namespace SAPbouiCOM
 
     public interface DataTables
     {
-        int Count { get; }
         DataTable Item(object Index);
         DataTable Add(string UID);
     }
