@@ -164,7 +164,9 @@ namespace IXRENOR.SBO.DatevExtension
                     // The seven child readers run in parallel and all append to the same
                     // CurrentDatevRun; each writes its own collection, so they do not share a
                     // list, but none of them must replace CurrentDatevRun while they run.
-                    Task.Factory.ContinueWhenAll(new[] {
+                    // The method returns once all of them have finished, so its callers see the
+                    // run's lists complete.
+                    var readers = new[] {
                         Task.Factory.StartNew(() => {
                             ReadAttachments(sboEntry.subWizardForm.CurrentDatevRun.DocEntry);
                         }),
@@ -185,7 +187,9 @@ namespace IXRENOR.SBO.DatevExtension
                         }), 
                         Task.Factory.StartNew(() => {
                             ReadLinePartner(sboEntry.subWizardForm.CurrentDatevRun.DocEntry);
-                        }) }, (tasks) =>
+                        }) };
+                    Task.WaitAll(readers);
+                    Task.Factory.ContinueWhenAll(readers, (tasks) =>
                     {
                          #region defrost
                          // The continuation runs on a pool thread, so Freeze may throw there; it

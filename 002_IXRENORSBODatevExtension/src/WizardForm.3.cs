@@ -132,6 +132,9 @@ namespace IXRENOR.SBO.DatevExtension
                             if (CurrentDatevRun.Status != DatevRunStatus.Finished)
                             {
                                 btnNext.Caption = sboEntry.GetTranslationValue("&Start");
+                                // The counts may have arrived before the caption was set: Start
+                                // is enabled by them now.
+                                SetFinishButton(oForm);
                                 // Starting a run from the last step resets the progress bar to 0
                                 // percent.
                                 iCurrentPercentRun = 0;

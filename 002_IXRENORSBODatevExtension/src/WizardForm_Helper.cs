@@ -226,14 +226,14 @@ namespace IXRENOR.SBO.DatevExtension
         return false;
       }
 
-      // Changed defaults are saved in the background. This does not delay or affect the validation
-      // result.
+      // Changed defaults are saved before the run is saved and loaded back, as the load reads
+      // them. This does not affect the validation result.
       if (CurrentDatevRun.DefaultSettingsChanged)
       {
-        Task.Factory.StartNew(() =>
+        Task.WaitAll(Task.Factory.StartNew(() =>
         {
           SaveDatevSettings(CurrentDatevRun);
-        });
+        }));
       }
 
       return bRunValues;

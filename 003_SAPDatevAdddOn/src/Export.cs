@@ -112,9 +112,10 @@ FROM dbo.[OCRD] T0 WHERE T0.[DatevAcct] IS NOT NULL AND T0.[DatevFirst] = 'Y'
         }
 
         /// <summary>
-        /// Starts the export of every selected type and returns the export folder at once. Per
-        /// type: TaskState Started (on a task of its own, the receiver keeps that call), then
-        /// Running with the ProcessInformation of each record, Finished, and EndOfWork.
+        /// Starts the export of every selected type and returns the export folder at once. The
+        /// types are exported one after another on one worker; per type: TaskState Running with
+        /// the ProcessInformation of each record, then Started (on a task of its own, the receiver
+        /// keeps that call), Finished, and EndOfWork.
         /// </summary>
         public string DoExport()
         {
@@ -143,23 +144,13 @@ FROM dbo.[OCRD] T0 WHERE T0.[DatevAcct] IS NOT NULL AND T0.[DatevFirst] = 'Y'
             }
 
             _Log.Write($"Export nach {_ExportPath}: {string.Join(", ", Types)}", GetType().Name);
-            foreach (ExportType Type in Types)
+            StartWorker(() =>
             {
-                ManualResetEventSlim Started = new ManualResetEventSlim();
-                StartWorker(() =>
+                foreach (ExportType Type in Types)
                 {
-                    Started.Set();
-                    if (!Failed)
-                    {
-                        TaskStateEvent?.Invoke(Type, TaskState.Started, 0, new List<ProcessInformation>());
-                    }
-                });
-                StartWorker(() =>
-                {
-                    Started.Wait();
                     DoWork(Type);
-                });
-            }
+                }
+            });
             return _ExportPath;
         }
 
@@ -216,6 +207,15 @@ FROM dbo.[OCRD] T0 WHERE T0.[DatevAcct] IS NOT NULL AND T0.[DatevFirst] = 'Y'
 
             if (!Failed)
             {
+                // The receiver keeps the Started call until the end of work of the type and takes
+                // the reported records in it, so it comes on a task of its own once all are reported.
+                StartWorker(() =>
+                {
+                    if (!Failed)
+                    {
+                        TaskStateEvent?.Invoke(Type, TaskState.Started, 0, new List<ProcessInformation>());
+                    }
+                });
                 TaskStateEvent?.Invoke(Type, TaskState.Finished, iCount, new List<ProcessInformation>());
                 EndOfWorkEvent?.Invoke(Type, Files, true, iCount);
             }

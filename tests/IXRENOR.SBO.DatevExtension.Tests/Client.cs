@@ -5,6 +5,10 @@ using System.IO;
 using System.Linq;
 using B1Client;
 
+// The test classes run one after another: Mono's runtime can crash when several threads resolve an
+// assembly's references for the first time at once, as test classes starting in parallel do.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IXRENOR.SBO.DatevExtension.Tests
 {
     /// <summary>

@@ -167,7 +167,11 @@ namespace IXRENOR.SBO.DatevExtension.Tests
                 Assert.Equal("6|1|14|0|4|0|4", string.Join("|", new[] { "LINES", "ERROR", "LINES2", "ERROR2", "LINES3", "ERROR3", "ATTACH" }
                     .Select(t => Count($"SELECT COUNT(*) FROM [@SAPDATEV{t}] WHERE [DocEntry] = 1", client))));
 
-                string step4 = client.Show("next", "4chjefile", "5starr1", "6gr1", "7gr");
+                // The summary shows the run's lines as loaded back.
+                string step4 = client.Show("next", "4edjour", "4edglacc", "4edcust", "4chjefile", "5starr1", "6gr1", "7gr");
+                Assert.Contains("4edjour: edit \"6\"", step4);
+                Assert.Contains("4edglacc: edit \"14\"", step4);
+                Assert.Contains("4edcust: edit \"4\"", step4);
                 Assert.Contains("next: button \"&Beenden\" (disabled)", step4);
                 Assert.Contains("4chjefile: checkbox [x]", step4);
                 Assert.Contains("5starr1: static \"Journalbuchungen (6)\"", step4);
@@ -248,6 +252,8 @@ namespace IXRENOR.SBO.DatevExtension.Tests
                 string shown = client.Show("3eddesc", "3cbstatus", "next");
                 Assert.Contains("3eddesc: edit \"Lauf 01.02.2024\" (disabled)", shown);
                 Assert.Contains("3cbstatus: combo \"5\" (Abgeschlossen) ", shown);
+                client.Run("click next");
+                Assert.Contains("4edjour: edit \"6\" (disabled)", client.Show("4edjour"));
 
                 // A delta run over the same period leaves out what the finished run holds.
                 client.Run("close");

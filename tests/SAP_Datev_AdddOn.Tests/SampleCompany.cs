@@ -1,3 +1,7 @@
+// The test classes run one after another: Mono's runtime can crash when several threads resolve an
+// assembly's references for the first time at once, as test classes starting in parallel do.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SAP_Datev_AdddOn.Tests
 {
     using System;
