@@ -27,8 +27,7 @@ namespace SAP_Datev_AdddOn
         {
             _COMP = company;
             _ExportPath = exportPath;
-            // The stand-in's CompanyDB is a file path; the log folder takes its name only.
-            _Log = new LogWriter(Path.GetFileName(company.CompanyDB), ModuleName);
+            _Log = new LogWriter(company.CompanyDB, ModuleName);
         }
 
         #endregion

@@ -55,7 +55,7 @@ namespace B1Client
             this.write = write;
             if (!File.Exists(databaseFile))
                 SAPbobsCOM.Company.CreateDatabase(databaseFile);
-            Company = new SAPbobsCOM.Company { CompanyDB = databaseFile };
+            Company = new SAPbobsCOM.Company { DatabaseFile = databaseFile, CompanyDB = Path.GetFileNameWithoutExtension(databaseFile) };
             Company.Connect();
             Application = new SAPbouiCOM.Application(Company) { MessageBoxAnswer = Answer };
             Loader = new AddOnLoader(Application, Company);

@@ -125,7 +125,7 @@ namespace IXRENOR
         /// <summary>Writes a line to the framework's log file (beside the company database).</summary>
         public void LogOnly(LogType type, string message)
         {
-            string file = Path.ChangeExtension(sboRef?.SBO_Company?.CompanyDB ?? Path.Combine(Path.GetTempPath(), "addon"), ".log");
+            string file = Path.ChangeExtension(sboRef?.SBO_Company?.DatabaseFile ?? Path.Combine(Path.GetTempPath(), "addon"), ".log");
             lock (LogLock)
             {
                 File.AppendAllText(file, string.Format("{0:yyyy-MM-dd HH:mm:ss} {1} [{2}] {3}{4}", DateTime.Now, PluginCode, type, message, Environment.NewLine));

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using HarmonyLib;
@@ -33,10 +34,6 @@ namespace SAPbobsCOM
     public interface ICompany
     {
         string UserName { get; set; }
-        string CompanyDB { get; set; }
-        BoDataServerTypes DbServerType { get; set; }
-        BoDiExportXmlEnum XmlExportType { get; set; }
-        object GetBusinessObject(BoObjectTypes Object);
     }
 
     public class Company : ICompany
@@ -69,17 +66,19 @@ namespace SAPbobsCOM
         private SqliteConnection _connection;
 
         public string UserName { get; set; } = "manager";
-        /// <summary>Path of the company's SQLite file.</summary>
+        /// <summary>The company's database name.</summary>
         public string CompanyDB { get; set; }
+        /// <summary>The stand-in's own: path of the company's SQLite file.</summary>
+        public string DatabaseFile { get; set; }
         public BoDataServerTypes DbServerType { get; set; } = BoDataServerTypes.dst_MSSQL2016;
         public BoDiExportXmlEnum XmlExportType { get; set; } = BoDiExportXmlEnum.edp_SAPHeader;
 
-        /// <summary>Opens the SQLite file named by CompanyDB; returns 0. A missing file throws.</summary>
+        /// <summary>Opens the SQLite file named by DatabaseFile; returns 0. A missing file throws.</summary>
         public int Connect()
         {
-            if (!File.Exists(CompanyDB))
+            if (!File.Exists(DatabaseFile))
             {
-                throw new COMException("Company database not found: " + CompanyDB);
+                throw new COMException("Company database not found: " + DatabaseFile);
             }
             Open();
             return 0;
@@ -145,7 +144,7 @@ namespace SAPbobsCOM
             }
             string attachPath = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(dbFile)), Path.GetFileNameWithoutExtension(dbFile) + "_Attachments") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(attachPath);
-            var company = new Company { CompanyDB = dbFile };
+            var company = new Company { DatabaseFile = dbFile };
             try
             {
                 company.Open();
@@ -164,7 +163,7 @@ namespace SAPbobsCOM
             {
                 if (_connection == null)
                 {
-                    var connection = new SqliteConnection("Data Source=" + CompanyDB + ";Version=3;Default Timeout=30");
+                    var connection = new SqliteConnection("Data Source=" + DatabaseFile + ";Version=3;Default Timeout=30");
                     connection.Open();
                     _connection = connection;
                 }
@@ -175,6 +174,7 @@ namespace SAPbobsCOM
         {
             internal string[] Names;
             internal SqlDialect.Kind[] Kinds;
+            internal int[] Scales;
             internal List<object[]> Rows = new List<object[]>();
         }
 
@@ -205,30 +205,65 @@ namespace SAPbobsCOM
                         {
                             result.Names = new string[reader.FieldCount];
                             result.Kinds = new SqlDialect.Kind[reader.FieldCount];
+                            result.Scales = new int[reader.FieldCount];
                             for (int i = 0; i < reader.FieldCount; i++)
                             {
                                 result.Names[i] = reader.GetName(i);
                                 result.Kinds[i] = SqlDialect.KindOf(reader.GetDataTypeName(i));
+                                result.Scales[i] = SqlDialect.ScaleOf(reader.GetDataTypeName(i));
                             }
                             while (reader.Read())
                             {
                                 var row = new object[reader.FieldCount];
                                 for (int i = 0; i < row.Length; i++)
                                 {
-                                    row[i] = SqlDialect.FromDb(reader.GetValue(i), result.Kinds[i]);
+                                    row[i] = SqlDialect.FromDb(reader.GetValue(i), result.Kinds[i], result.Scales[i]);
                                 }
                                 result.Rows.Add(row);
                             }
                         }
                     }
+                    SqlDialect.InferKinds(result.Kinds, result.Rows, MinMaxOfDates(adapted, result.Kinds));
                 }
                 catch (SqliteException ex)
                 {
                     throw new COMException(ex.Message + " [" + adapted + "]", ex);
                 }
             }
-            SqlDialect.InferKinds(result.Kinds, result.Rows);
             return result;
+        }
+
+        /// <summary>Which result columns without a declared type are MIN or MAX of a date column.</summary>
+        private bool[] MinMaxOfDates(string sql, SqlDialect.Kind[] kinds)
+        {
+            var dates = new bool[kinds.Length];
+            if (!kinds.Contains(SqlDialect.Kind.Other))
+            {
+                return dates;
+            }
+            string[] columns = SqlDialect.MinMaxColumns(sql, out List<string> tables);
+            for (int i = 0; i < dates.Length && i < columns.Length; i++)
+            {
+                dates[i] = kinds[i] == SqlDialect.Kind.Other && columns[i] != null && tables.Any(table =>
+                {
+                    using (var command = _connection.CreateCommand())
+                    {
+                        command.CommandText = "PRAGMA table_info([" + table + "])";
+                        using (var reader = command.ExecuteReader())
+                        {
+                            while (reader.Read())
+                            {
+                                if (string.Equals(reader.GetString(1), columns[i], StringComparison.OrdinalIgnoreCase))
+                                {
+                                    return SqlDialect.KindOf(reader.GetString(2)) == SqlDialect.Kind.Date;
+                                }
+                            }
+                        }
+                    }
+                    return false;
+                });
+            }
+            return dates;
         }
     }
 }

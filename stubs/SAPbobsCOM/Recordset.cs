@@ -7,8 +7,8 @@ namespace SAPbobsCOM
 {
     /// <summary>
     /// Holds the whole result of its last DoQuery; the cursor starts on the first row. Values are
-    /// those of the DI API: string, int, double (amounts), DateTime (date columns), and for NULL
-    /// the type's default ("", 0, 0.0, 1899-12-30).
+    /// string, int, decimal (amounts, exact to their scale), DateTime (date columns), and for NULL
+    /// the type's default ("", 0, 0, 1899-12-30), as the DI API gives them.
     /// </summary>
     public class Recordset
     {
@@ -22,14 +22,10 @@ namespace SAPbobsCOM
         private Company.Result _result = new Company.Result { Names = new string[0], Kinds = new SqlDialect.Kind[0] };
         private int _position;
 
-        public Recordset()
-        {
-            Fields = new Fields(this);
-        }
-
-        internal Recordset(Company company) : this()
+        internal Recordset(Company company)
         {
             _company = company;
+            Fields = new Fields(this);
         }
 
         public Fields Fields { get; }
@@ -40,10 +36,6 @@ namespace SAPbobsCOM
 
         public void DoQuery(string QueryStr)
         {
-            if (_company == null)
-            {
-                throw new COMException("Recordset has no company");
-            }
             _result = _company.Run(QueryStr, null);
             _position = 0;
         }
@@ -63,8 +55,6 @@ namespace SAPbobsCOM
 
         internal int ColumnCount => _result.Names.Length;
 
-        internal string ColumnName(int index) => _result.Names[index];
-
         internal int ColumnIndex(string name) => Array.FindIndex(_result.Names, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
 
         internal object Value(int index)
@@ -83,13 +73,11 @@ namespace SAPbobsCOM
             _recordset = recordset;
         }
 
-        public int Count => _recordset.ColumnCount;
-
         /// <summary>The field by position or by name (case does not matter).</summary>
         public Field Item(object Index)
         {
             int index = Index is string name ? _recordset.ColumnIndex(name) : Convert.ToInt32(Index);
-            if (index < 0 || index >= Count)
+            if (index < 0 || index >= _recordset.ColumnCount)
             {
                 throw new COMException("Field not found: " + Index);
             }
@@ -107,8 +95,6 @@ namespace SAPbobsCOM
             _recordset = recordset;
             _index = index;
         }
-
-        public string Name => _recordset.ColumnName(_index);
 
         /// <summary>The value in the recordset's current row.</summary>
         public object Value => _recordset.Value(_index);

@@ -12,11 +12,18 @@ namespace SAPbobsCOM
     /// <summary>
     /// Dates are stored as text 'yyyyMMdd' (with ' HH:mm:ss' when they have a time), so the
     /// SQL Server literals 'yyyyMMdd' compare with them as SQL Server compares dates. Columns
-    /// declared date/datetime get the type DATETEXT (text affinity) and are read back as DateTime.
+    /// declared datetime get the type DATETEXT (text affinity) and are read back as DateTime.
+    /// Columns declared numeric(p,s) or decimal(p,s) (money: (19,4)) get the type DECREAL(p,s)
+    /// (real affinity) and are read back as decimal, rounded to their scale s, so that amounts and
+    /// what SQLite computes from them (SUM, differences: results without a declared type, of the
+    /// scale 6 of the ERP's amount columns) come back exact, as SQL Server gives them.
     /// </summary>
     internal static class SqlDialect
     {
-        internal enum Kind { Other, Text, Int, Float, Date }
+        internal enum Kind { Other, Text, Int, Decimal, Date }
+
+        /// <summary>The scale of what a query computes from amounts (all of them numeric(19,6)).</summary>
+        internal const int ComputedScale = 6;
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -24,14 +31,7 @@ namespace SAPbobsCOM
             @"(?<s>[Nn]?'(?:[^']|'')*')|(?<b>\[[^\]]*\])|(?<q>""(?:[^""]|"""")*"")|(?<c>--[^\n]*|/\*.*?\*/)" +
             @"|(?<w>[A-Za-z_@#][\w@#$]*)|(?<n>\d+(?:\.\d+)?)|(?<sp>\s+)|(?<o>.)", RegexOptions.Singleline);
 
-        private static readonly Regex IsoDate = new Regex(@"^\d{4}-\d{2}-\d{2}(?:[ T]\d{2}:\d{2}(?::\d{2}(?:\.\d+)?)?)?$");
-
-        private static readonly Regex StoredDate = new Regex(@"^(19|20)\d\d(0[1-9]|1[0-2])(0[1-9]|[12]\d|3[01])( \d\d:\d\d:\d\d)?$");
-
-        private static readonly Dictionary<string, string> Renames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "isnull", "ifnull" }, { "left", "SQLLEFT" }, { "right", "SQLRIGHT" }
-        };
+        private static readonly Regex Scale = new Regex(@"\(\s*\d+\s*,\s*(\d+)\s*\)");
 
         private struct Tok
         {
@@ -41,11 +41,9 @@ namespace SAPbobsCOM
 
         /// <summary>
         /// Adapts SQL Server's dialect: "dbo." is dropped and "col" becomes [col] (SQLite would take
-        /// an unknown "col" for a string); N'..' drops its N; 'yyyy-MM-dd' literals become
-        /// 'yyyyMMdd'; isnull/LEFT/RIGHT become ifnull/SQLLEFT/SQLRIGHT (LEN, GETDATE, CONCAT,
-        /// YEAR, MONTH, DAY are registered functions); LIKE with a [..] class becomes
-        /// GLOB; SELECT [DISTINCT] TOP n becomes LIMIT n; WITH (NOLOCK) is dropped; the types of
-        /// CAST(x AS t) and of CREATE/ALTER TABLE become SQLite's (TEXT, INTEGER, FLOAT, DATETEXT).
+        /// an unknown "col" for a string); N'..' drops its N; isnull becomes ifnull (LEN is a
+        /// registered function); LIKE with a [..] class becomes GLOB; the types of CAST(x AS t)
+        /// and of CREATE/ALTER TABLE become SQLite's (TEXT, DATETEXT, DECREAL(p,s)).
         /// </summary>
         internal static string Adapt(string sql)
         {
@@ -56,8 +54,6 @@ namespace SAPbobsCOM
                 t.Add(new Tok { Kind = kind == '\0' ? (m.Groups["sp"].Success ? ' ' : 'o') : kind, Text = m.Value });
             }
             var sb = new StringBuilder();
-            var limits = new Dictionary<int, string>();
-            int depth = 0;
             bool ddl = false, start = true;
             string prev = "";
             char prevKind = ' ';
@@ -85,20 +81,9 @@ namespace SAPbobsCOM
                     {
                         text = "[" + name.Replace("\"\"", "\"") + "]";
                     }
-                    else if (next == "(" && Renames.ContainsKey(text))
+                    else if (next == "(" && Is(text, "isnull"))
                     {
-                        text = Renames[text];
-                    }
-                    else if (Is(text, "WITH") && next == "(" && Is(After(t, j), "NOLOCK"))
-                    {
-                        i = t.FindIndex(j, x => x.Text == ")");
-                        continue;
-                    }
-                    else if (Is(text, "TOP") && (Is(prev, "SELECT") || Is(prev, "DISTINCT")) && j >= 0 && t[j].Kind == 'n')
-                    {
-                        limits[depth] = next;
-                        i = j;
-                        continue;
+                        text = "ifnull";
                     }
                     else if (Is(text, "LIKE") && j >= 0 && t[j].Kind == 's' && next.Contains("["))
                     {
@@ -112,32 +97,21 @@ namespace SAPbobsCOM
                         int end = next == "(" ? t.FindIndex(j, x => x.Text == ")") : i;
                         if (ddl || (end >= 0 && After(t, end) == ")"))
                         {
-                            sb.Append(type);
+                            // A decimal type keeps its precision and scale.
+                            sb.Append(type == "DECREAL" ? type + string.Concat(t.Skip(i + 1).Take(end - i).Select(x => x.Text)) : type);
                             i = end;
                             prev = type;
                             continue;
                         }
                     }
                 }
-                else if (tok.Kind == 's')
+                else if (tok.Kind == 's' && !text.StartsWith("'"))
                 {
-                    text = DateLiteral(text.StartsWith("'") ? text : text.Substring(1));
+                    text = text.Substring(1);
                 }
-                else if (text == "(")
+                else if (text == ";")
                 {
-                    depth++;
-                }
-                else if (text == ")" || text == ";")
-                {
-                    Flush(sb, limits, depth);
-                    if (text == ")")
-                    {
-                        depth--;
-                    }
-                    else
-                    {
-                        start = true;
-                    }
+                    start = true;
                 }
                 if (tok.Kind != ' ' && tok.Kind != 'c')
                 {
@@ -146,7 +120,6 @@ namespace SAPbobsCOM
                 }
                 sb.Append(text);
             }
-            Flush(sb, limits, depth);
             return sb.ToString();
         }
 
@@ -162,26 +135,17 @@ namespace SAPbobsCOM
 
         private static string After(List<Tok> t, int i) => Next(t, i) < 0 ? "" : t[Next(t, i)].Text;
 
-        private static void Flush(StringBuilder sb, Dictionary<int, string> limits, int depth)
-        {
-            if (limits.TryGetValue(depth, out string limit))
-            {
-                sb.Append(" LIMIT ").Append(limit).Append(' ');
-                limits.Remove(depth);
-            }
-        }
-
         private static string MapType(string type)
         {
             switch (type.ToLowerInvariant())
             {
-                case "nvarchar": case "varchar": case "nchar": case "char": case "ntext": case "text":
+                case "nvarchar":
                     return "TEXT";
-                case "int": case "integer": case "smallint": case "tinyint": case "bigint": case "bit":
-                    return "INTEGER";
-                case "numeric": case "decimal": case "money": case "float": case "real":
-                    return "FLOAT";
-                case "date": case "datetime": case "smalldatetime": case "datetime2":
+                case "numeric": case "decimal":
+                    return "DECREAL";
+                case "money":
+                    return "DECREAL(19,4)";
+                case "datetime":
                     return "DATETEXT";
             }
             return null;
@@ -200,10 +164,31 @@ namespace SAPbobsCOM
             return "'" + sb + "'";
         }
 
-        private static string DateLiteral(string literal)
+        /// <summary>
+        /// For each item of the statement's select list, the column it takes the MIN or MAX of (else
+        /// null); and the tables the statement names after FROM and JOIN.
+        /// </summary>
+        internal static string[] MinMaxColumns(string sql, out List<string> tables)
         {
-            string inner = literal.Substring(1, literal.Length - 2);
-            return IsoDate.IsMatch(inner) && DateTime.TryParse(inner, Inv, DateTimeStyles.None, out DateTime d) ? "'" + FormatDate(d) + "'" : literal;
+            var words = Tokens.Matches(sql).Cast<Match>().Where(m => !m.Groups["sp"].Success && !m.Groups["c"].Success)
+                .Select(m => m.Groups["b"].Success ? m.Value.Substring(1, m.Value.Length - 2) : m.Value).ToList();
+            tables = words.Where((w, k) => k > 0 && (Is(words[k - 1], "FROM") || Is(words[k - 1], "JOIN"))).ToList();
+            var items = new List<List<string>> { new List<string>() };
+            int depth = 0;
+            foreach (string w in words.SkipWhile(x => !Is(x, "SELECT")).Skip(1).TakeWhile(x => depth != 0 || !Is(x, "FROM")))
+            {
+                depth += w == "(" ? 1 : w == ")" ? -1 : 0;
+                if (depth == 0 && w == ",")
+                {
+                    items.Add(new List<string>());
+                }
+                else
+                {
+                    items.Last().Add(w);
+                }
+            }
+            return items.Select(x => x.Count >= 4 && (Is(x[0], "MIN") || Is(x[0], "MAX")) && x[1] == "("
+                && (x.IndexOf(")") == x.Count - 1 || Is(x[x.IndexOf(")") + 1], "AS")) ? x[x.IndexOf(")") - 1] : null).ToArray();
         }
 
         internal static string FormatDate(DateTime d) => d.ToString(d.TimeOfDay == TimeSpan.Zero ? "yyyyMMdd" : "yyyyMMdd HH:mm:ss", Inv);
@@ -224,13 +209,19 @@ namespace SAPbobsCOM
         internal static Kind KindOf(string declaredType)
         {
             string t = (declaredType ?? "").ToUpperInvariant();
-            return t.Contains("DATE") ? Kind.Date : t.Contains("INT") ? Kind.Int
-                : t.Contains("CHAR") || t.Contains("TEXT") || t.Contains("CLOB") ? Kind.Text
-                : t.Contains("FLOA") || t.Contains("REAL") || t.Contains("DOUB") || t.Contains("NUM") || t.Contains("DEC") ? Kind.Float : Kind.Other;
+            return t.Contains("DATE") ? Kind.Date : t.Contains("DECREAL") ? Kind.Decimal : t.Contains("INT") ? Kind.Int
+                : t.Contains("CHAR") || t.Contains("TEXT") ? Kind.Text : Kind.Other;
+        }
+
+        /// <summary>The scale of a declared DECREAL(p,s).</summary>
+        internal static int ScaleOf(string declaredType)
+        {
+            Match m = Scale.Match(declaredType ?? "");
+            return m.Success ? int.Parse(m.Groups[1].Value, Inv) : 0;
         }
 
         /// <summary>The stored value as the DI API gives it; NULL stays null here.</summary>
-        internal static object FromDb(object value, Kind kind)
+        internal static object FromDb(object value, Kind kind, int scale = ComputedScale)
         {
             if (value == null || value is DBNull || (kind == Kind.Date && value is string s && s.Trim().Length == 0))
             {
@@ -240,25 +231,26 @@ namespace SAPbobsCOM
             {
                 case Kind.Date:
                     string text = Convert.ToString(value, Inv).Trim();
-                    return DateTime.TryParseExact(text, new[] { "yyyyMMdd", "yyyyMMdd HH:mm:ss", "yyyyMMddHHmmss" }, Inv, DateTimeStyles.None, out DateTime d)
-                        || DateTime.TryParse(text, Inv, DateTimeStyles.None, out d) ? (object)d : text;
+                    return DateTime.TryParseExact(text, new[] { "yyyyMMdd", "yyyyMMdd HH:mm:ss" }, Inv, DateTimeStyles.None, out DateTime d) ? (object)d : text;
                 case Kind.Text:
                     return Convert.ToString(value, Inv);
-                case Kind.Float:
-                    return Convert.ToDouble(value, Inv);
+                case Kind.Decimal:
+                    // A double converts to the decimal of its 15 significant digits.
+                    return Math.Round(Convert.ToDecimal(value, Inv), scale, MidpointRounding.AwayFromZero);
             }
             if (value is long l && l >= int.MinValue && l <= int.MaxValue)
             {
                 return (int)l;
             }
-            return value is float f ? (double)f : value;
+            return value;
         }
 
         /// <summary>
-        /// Columns without a declared type (expressions) take the type of their values; text that
-        /// is all stored dates (as from MAX of a date column) is read as dates.
+        /// Columns without a declared type (expressions) take the type of their values: with a real
+        /// number among them they are amounts computed by the query; MIN and MAX of date columns
+        /// (dates[i]) are dates.
         /// </summary>
-        internal static void InferKinds(Kind[] kinds, List<object[]> rows)
+        internal static void InferKinds(Kind[] kinds, List<object[]> rows, bool[] dates)
         {
             for (int i = 0; i < kinds.Length; i++)
             {
@@ -266,82 +258,30 @@ namespace SAPbobsCOM
                 {
                     continue;
                 }
-                if (rows.Any(r => r[i] != null) && rows.All(r => r[i] == null || (r[i] is string s && StoredDate.IsMatch(s))))
-                {
-                    kinds[i] = Kind.Date;
-                    rows.ForEach(r => r[i] = FromDb(r[i], Kind.Date));
-                    continue;
-                }
                 var types = rows.Select(r => r[i]).Where(v => v != null).Select(v => v.GetType()).Distinct().ToList();
-                kinds[i] = types.Count != 1 ? Kind.Other : types[0] == typeof(string) ? Kind.Text : types[0] == typeof(int) ? Kind.Int : types[0] == typeof(double) ? Kind.Float : Kind.Other;
+                kinds[i] = dates[i] ? Kind.Date : types.Contains(typeof(double)) ? Kind.Decimal : types.Count != 1 ? Kind.Other
+                    : types[0] == typeof(string) ? Kind.Text : types[0] == typeof(int) ? Kind.Int : Kind.Other;
+                if (kinds[i] == Kind.Date || kinds[i] == Kind.Decimal)
+                {
+                    rows.ForEach(r => r[i] = FromDb(r[i], kinds[i]));
+                }
             }
         }
 
         /// <summary>The DI API's value for NULL, by kind.</summary>
-        internal static object DefaultOf(Kind kind) => new object[] { null, "", 0, 0.0, new DateTime(1899, 12, 30) }[(int)kind];
+        internal static object DefaultOf(Kind kind) => new object[] { null, "", 0, 0m, new DateTime(1899, 12, 30) }[(int)kind];
 
-        internal static Type ClrType(Kind kind) => new[] { typeof(object), typeof(string), typeof(int), typeof(double), typeof(DateTime) }[(int)kind];
+        internal static Type ClrType(Kind kind) => new[] { typeof(object), typeof(string), typeof(int), typeof(decimal), typeof(DateTime) }[(int)kind];
 
         internal static void RegisterFunctions()
         {
-            foreach (var type in typeof(SqlDialect).GetNestedTypes(System.Reflection.BindingFlags.NonPublic).Where(x => x.IsSubclassOf(typeof(SqliteFunction))))
-            {
-                SqliteFunction.RegisterFunction(type);
-            }
+            SqliteFunction.RegisterFunction(typeof(Len));
         }
-
-        private static bool AnyNull(object[] a) => a.Any(x => x == null || x is DBNull);
-
-        private static string Str(object value) => Convert.ToString(value, Inv);
-
-        private static DateTime Date(object value) => (DateTime)FromDb(value, Kind.Date);
 
         [SqliteFunction(Name = "LEN", Arguments = 1, FuncType = FunctionType.Scalar)]
         private class Len : SqliteFunction
         {
-            public override object Invoke(object[] a) => AnyNull(a) ? DBNull.Value : (object)Str(a[0]).TrimEnd(' ').Length;
-        }
-
-        [SqliteFunction(Name = "GETDATE", Arguments = 0, FuncType = FunctionType.Scalar)]
-        private class GetDate : SqliteFunction
-        {
-            public override object Invoke(object[] a) => DateTime.Now.ToString("yyyyMMdd HH:mm:ss", Inv);
-        }
-
-        [SqliteFunction(Name = "CONCAT", Arguments = -1, FuncType = FunctionType.Scalar)]
-        private class Concat : SqliteFunction
-        {
-            public override object Invoke(object[] a) => string.Concat(a.Select(x => x is DBNull ? "" : Str(x)));
-        }
-
-        [SqliteFunction(Name = "SQLLEFT", Arguments = 2, FuncType = FunctionType.Scalar)]
-        private class Left : SqliteFunction
-        {
-            public override object Invoke(object[] a) => AnyNull(a) ? DBNull.Value : (object)new string(Str(a[0]).Take(Convert.ToInt32(a[1])).ToArray());
-        }
-
-        [SqliteFunction(Name = "SQLRIGHT", Arguments = 2, FuncType = FunctionType.Scalar)]
-        private class Right : SqliteFunction
-        {
-            public override object Invoke(object[] a) => AnyNull(a) ? DBNull.Value : (object)Str(a[0]).Substring(Math.Max(0, Str(a[0]).Length - Convert.ToInt32(a[1])));
-        }
-
-        [SqliteFunction(Name = "YEAR", Arguments = 1, FuncType = FunctionType.Scalar)]
-        private class Year : SqliteFunction
-        {
-            public override object Invoke(object[] a) => AnyNull(a) ? DBNull.Value : (object)Date(a[0]).Year;
-        }
-
-        [SqliteFunction(Name = "MONTH", Arguments = 1, FuncType = FunctionType.Scalar)]
-        private class Month : SqliteFunction
-        {
-            public override object Invoke(object[] a) => AnyNull(a) ? DBNull.Value : (object)Date(a[0]).Month;
-        }
-
-        [SqliteFunction(Name = "DAY", Arguments = 1, FuncType = FunctionType.Scalar)]
-        private class Day : SqliteFunction
-        {
-            public override object Invoke(object[] a) => AnyNull(a) ? DBNull.Value : (object)Date(a[0]).Day;
+            public override object Invoke(object[] a) => a[0] == null || a[0] is DBNull ? DBNull.Value : (object)Convert.ToString(a[0], Inv).TrimEnd(' ').Length;
         }
     }
 }

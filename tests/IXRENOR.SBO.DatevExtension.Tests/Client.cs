@@ -30,7 +30,7 @@ namespace IXRENOR.SBO.DatevExtension.Tests
             SAPbobsCOM.Company.CreateDatabase(database);
             if (prepare != null)
             {
-                var company = new SAPbobsCOM.Company { CompanyDB = database };
+                var company = new SAPbobsCOM.Company { DatabaseFile = database };
                 company.Connect();
                 prepare(company);
                 company.Disconnect();

@@ -21,7 +21,7 @@ namespace IXRENOR.SBO.DatevExtension.Tests
                 Assert.Equal(15L, Convert.ToInt64(client.Value("SELECT COUNT(*) FROM [@DATEV_SACHVERHALTE]")));
 
                 // A second start on the same company finds the tables, the UDO and every Sachverhalt.
-                using (var again = new ClientHost(client.Company.CompanyDB, () => "Nein", _ => { }))
+                using (var again = new ClientHost(client.Company.DatabaseFile, () => "Nein", _ => { }))
                 {
                 }
                 Assert.Equal(15L, Convert.ToInt64(client.Value("SELECT COUNT(*) FROM [@DATEV_SACHVERHALTE]")));

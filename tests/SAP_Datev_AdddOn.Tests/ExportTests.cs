@@ -59,7 +59,7 @@ namespace SAP_Datev_AdddOn.Tests
             return Regex.Matches(line + ";", "(\"[^\"]*\"|[^;\"]*);").Cast<Match>().Select(x => x.Groups[1].Value.Trim('"')).ToArray();
         }
 
-        private static string[] Columns(string line, params int[] columns)
+        internal static string[] Columns(string line, params int[] columns)
         {
             return columns.Select(c => Fields(line)[c - 1]).ToArray();
         }
@@ -225,6 +225,22 @@ namespace SAP_Datev_AdddOn.Tests
                 List<string> events = ExportTests.Events(export, x => x.DoExport(), 1);
                 Assert.Equal(ids, string.Join(" ", events.Where(x => x.StartsWith("Running")).Select(x => x.Split(' ')[2])));
             }
+        }
+
+        [Fact]
+        public void DoExport_ExportsAnEntryThatBalancesInCents()
+        {
+            // 100,10 + 19,02 against 119,12: balanced as SQL Server sums amounts, not as binary floating point does;
+            // the reference that looks like a date stays text.
+            sample.Company.ExecuteSql("INSERT INTO dbo.[OJDT] ([TransId], [Number], [TransType], [Ref1], [Memo], [RefDate], [TaxDate], [DueDate], [LocTotal]) VALUES (14, 14, '30', '20240115', N'Kasse', '20240415', '20240415', '20240415', 119.12)");
+            sample.Company.ExecuteSql("INSERT INTO dbo.[JDT1] ([TransId], [Line_ID], [Account], [ShortName], [Debit], [Credit], [VatLine], [LineMemo], [RefDate], [TaxDate], [TransType]) VALUES "
+                + "(14, 0, '1200', '1200', 100.10, 0, 'N', N'Bank', '20240415', '20240415', '30'), (14, 1, '1576', '1576', 19.02, 0, 'N', N'Vorsteuer', '20240415', '20240415', '30'), "
+                + "(14, 2, '1000', '1000', 0, 119.12, 'N', N'Kasse', '20240415', '20240415', '30')");
+            Export export = ExportTests.NewExport(sample, "cents", s => { s.JournalEntries = true; s.Start = new DateTime(2024, 4, 1); s.End = new DateTime(2024, 4, 30); });
+            Assert.Contains("Running Journals 14 Info Journalbuchung exportiert", ExportTests.Events(export, x => x.DoExport(), 1));
+            string[] lines = File.ReadAllLines(Path.Combine(sample.Folder, "cents", "EXTF_Buchungsstapel_20240401_20240430.csv"), Encoding.GetEncoding(1252));
+            Assert.Equal(new[] { "100,10|S|1200|9999|20240115", "19,02|S|1576|9999|20240115", "119,12|H|1000|9999|20240115" },
+                lines.Skip(2).Select(x => string.Join("|", ExportTests.Columns(x, 1, 2, 7, 8, 11))));
         }
 
         [Fact]

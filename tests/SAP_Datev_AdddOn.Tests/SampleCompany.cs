@@ -22,7 +22,7 @@ namespace SAP_Datev_AdddOn.Tests
             Directory.CreateDirectory(Folder);
             string db = Path.Combine(Folder, "company.db");
             Company.CreateDatabase(db);
-            Company = new Company { CompanyDB = db };
+            Company = new Company { DatabaseFile = db };
             Company.Connect();
             Company.ExecuteSql($"CREATE TABLE dbo.[@SAPDATEVRUN] ({Document}, [U_STATUS] nvarchar(1), [U_DESC] nvarchar(100), [U_GLACCOUNTS] nvarchar(1), [U_CUSTOMERS] nvarchar(1), "
                 + "[U_SUPPLIERS] nvarchar(1), [U_JOURNALS] nvarchar(1), [U_ALLTYPES] nvarchar(1), [U_SALES] nvarchar(1), [U_PURCHASE] nvarchar(1), [U_MANUAL] nvarchar(1), "
