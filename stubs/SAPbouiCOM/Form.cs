@@ -487,8 +487,6 @@ namespace SAPbouiCOM
             _form = form;
         }
 
-        public int Count => _form.ItemList.Count;
-
         public Item Item(object Index) => _form.Pick(_form.ItemList, Index, i => i.UniqueID, "Item");
 
         public IEnumerator GetEnumerator()

@@ -27,7 +27,6 @@ namespace SAPbouiCOM
     {
         string UniqueID { get; }
         string TypeEx { get; }
-        string Title { get; set; }
         BoFormMode Mode { get; set; }
         int PaneLevel { get; set; }
         int Width { get; set; }
@@ -41,7 +40,6 @@ namespace SAPbouiCOM
 
     public interface Items : IEnumerable
     {
-        int Count { get; }
         Item Item(object Index);
     }
 
@@ -63,7 +61,6 @@ namespace SAPbouiCOM
     public interface EditText
     {
         string String { get; set; }
-        string Value { get; set; }
     }
 
     public interface StaticText { string Caption { get; set; } }

@@ -110,11 +110,10 @@ namespace SAPbouiCOM
         internal string Val => It.Form.ValueOf(It);
     }
 
-    /// <summary>Edit and extended edit; String and Value both give and take the value (written as by the user, no events).</summary>
+    /// <summary>Edit and extended edit; String gives and takes the value (written as by the user, no events).</summary>
     public class EditTextClass : SpecificBase, EditText
     {
         public string String { get => Val; set => It.Form.WriteByCode(It, value); }
-        public string Value { get => Val; set => It.Form.WriteByCode(It, value); }
     }
 
     /// <summary>Static text, button, rectangle, linked button and any other item type: a caption only.</summary>
