@@ -69,21 +69,12 @@ namespace SAPbouiCOM
 
     public interface Folder
     {
-        string Caption { get; set; }
-        bool Selected { get; }
         void Select();
     }
 
     public interface CheckBox
     {
-        string Caption { get; set; }
         bool Checked { get; set; }
-    }
-
-    public interface OptionBtn
-    {
-        string Caption { get; set; }
-        bool Selected { get; }
     }
 
     public interface PictureBox { string Picture { get; set; } }
@@ -92,9 +83,6 @@ namespace SAPbouiCOM
     {
         ValidValues ValidValues { get; }
         BoExpandType ExpandType { get; set; }
-        ValidValue Selected { get; }
-        string Value { get; }
-        void Select(object Index, BoSearchKey SearchKey = BoSearchKey.psk_ByValue);
     }
 
     public interface ValidValues

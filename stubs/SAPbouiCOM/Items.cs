@@ -88,7 +88,7 @@ namespace SAPbouiCOM
                         c.Checked ? "[x]" : "[ ]", c.Caption);
                     break;
                 case ComboBoxClass c:
-                    text = string.Format("combo \"{0}\" ({1}) values: {2}", value, c.Selected?.Description ?? "", c.Values.Describe());
+                    text = string.Format("combo \"{0}\" ({1}) values: {2}", value, c.Values.Find(value, false)?.Description ?? "", c.Values.Describe());
                     break;
                 case PictureBoxClass p:
                     text = "picture " + p.Picture;
@@ -124,12 +124,11 @@ namespace SAPbouiCOM
     }
 
     /// <summary>Check box, option button and folder: checked / selected while the value is ValOn.</summary>
-    public class ChoiceClass : CaptionClass, CheckBox, OptionBtn, Folder
+    public class ChoiceClass : CaptionClass, CheckBox, Folder
     {
         public string ValOn { get; set; }
         public string ValOff { get; set; }
         public bool Checked { get => Val == ValOn; set => It.Form.WriteByCode(It, value ? ValOn : ValOff); }
-        public bool Selected => Checked;
         public void Select() => It.Form.Choose(It);
     }
 
@@ -146,11 +145,6 @@ namespace SAPbouiCOM
 
         public ValidValues ValidValues => Values;
         public BoExpandType ExpandType { get { lock (It.Form.Sync) return _expand; } set { lock (It.Form.Sync) _expand = value; } }
-        public ValidValue Selected => Values.Find(Val, false);
-        public string Value => Val;
-
-        /// <summary>As the user's pick: et_COMBO_SELECT before, the value set, after.</summary>
-        public void Select(object Index, BoSearchKey SearchKey = BoSearchKey.psk_ByValue) => It.Form.Select(It, Values.Pick(Index, SearchKey));
     }
 
     public class ValidValueClass : ValidValue
