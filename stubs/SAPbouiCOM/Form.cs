@@ -541,7 +541,6 @@ namespace SAPbouiCOM
 
         public string UID { get; }
         internal bool IsDate { get; }
-        public string Value => ValueEx;
         /// <summary>Dates as yyyyMMdd, numbers invariant; nothing is raised when it is written.</summary>
         public string ValueEx { get { lock (_sync) return _value; } set { lock (_sync) _value = value ?? ""; } }
     }

@@ -31,7 +31,6 @@ namespace SAPbouiCOM
         internal object Sync => It.Form.Sync;
         public GridColumns Columns { get; }
         public GridRows Rows { get; }
-        public Item Item => It;
 
         public DataTable DataTable
         {

@@ -102,12 +102,9 @@ namespace SAPbouiCOM
 
     public interface Grid
     {
-        DataTable DataTable { get; set; }
         GridColumns Columns { get; }
         GridRows Rows { get; }
         int CollapseLevel { get; set; }
-        BoMatrixSelect SelectionMode { get; set; }
-        Item Item { get; }
         int GetDataTableRowIndex(int rowIndex);
         void AutoResizeColumns();
     }
@@ -168,8 +165,6 @@ namespace SAPbouiCOM
 
     public interface UserDataSource
     {
-        string UID { get; }
-        string Value { get; }
         string ValueEx { get; set; }
     }
 
@@ -180,9 +175,7 @@ namespace SAPbouiCOM
 
     public interface DBDataSource
     {
-        string TableName { get; }
         int Offset { get; set; }
-        int Size { get; }
         string GetValue(object Index, int RecordNumber);
         void SetValue(object Index, int RecordNumber, string NewVal);
     }
