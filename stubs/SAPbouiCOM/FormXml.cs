@@ -18,7 +18,7 @@
 //                                        date: values typed by the user are kept as yyyyMMdd
 //       </action></userdatasources>
 //       <DataTables>
-//         <DataTable Uid="DT_X"><Columns><Column Uid="C" Type="ft_AlphaNumeric" MaxLength="254"/></Columns></DataTable>
+//         <DataTable Uid="DT_X"><Columns><Column Uid="C" Type="ft_AlphaNumeric"/></Columns></DataTable>
 //                                        Column Type: BoFieldsType number (1 text, 2 integer, 4 date,
 //                                        5 float, 11 sum, ...) or name; the table starts with no row
 //       </DataTables>
@@ -87,10 +87,10 @@ namespace SAPbouiCOM
                 }
                 foreach (XElement dt in All(f, "DataTable"))
                 {
-                    var table = (DataTableClass)form.DataSources.DataTables.Add(A(dt, "Uid"));
+                    var table = (DataTableClass)((DataSourcesClass)form.DataSources).Add(A(dt, "Uid"));
                     foreach (XElement c in All(dt, "Column"))
                     {
-                        table.Columns.Add(A(c, "Uid"), Enum<BoFieldsType>(A(c, "Type", "1")), N(c, "MaxLength"));
+                        ((DataColumnsClass)table.Columns).Add(A(c, "Uid"), Enum<BoFieldsType>(A(c, "Type", "1")));
                     }
                 }
                 foreach (XElement cfl in All(f, "ChooseFromList"))

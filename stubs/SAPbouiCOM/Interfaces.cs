@@ -183,7 +183,6 @@ namespace SAPbouiCOM
     public interface DataTables
     {
         DataTable Item(object Index);
-        DataTable Add(string UID);
     }
 
     public interface DataTable
@@ -199,15 +198,6 @@ namespace SAPbouiCOM
     public interface DataColumns
     {
         int Count { get; }
-        DataColumn Item(object Index);
-        DataColumn Add(string UID, BoFieldsType ColFieldType, int MaxLength = 0);
-    }
-
-    public interface DataColumn
-    {
-        string Name { get; }
-        BoFieldsType Type { get; }
-        int MaxLength { get; }
     }
 
     public interface DataRows
