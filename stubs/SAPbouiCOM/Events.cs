@@ -12,7 +12,6 @@ namespace SAPbouiCOM
         public BoEventTypes EventType { get; internal set; }
         public bool BeforeAction { get; internal set; }
         public bool ActionSuccess { get; internal set; }
-        public bool ItemChanged { get; internal set; }
         public string ChooseFromListUID { get; internal set; } = "";
         public DataTable SelectedObjects { get; internal set; }
 
@@ -35,7 +34,6 @@ namespace SAPbouiCOM
     {
         public string FormUID { get; internal set; }
         public string FormTypeEx { get; internal set; }
-        public string Type { get; internal set; }
         public BoEventTypes EventType { get; internal set; }
         public bool BeforeAction { get; internal set; }
         public bool ActionSuccess { get; internal set; }

@@ -344,7 +344,6 @@ namespace SAPbouiCOM
         {
             FormUID = UniqueID,
             FormTypeEx = TypeEx,
-            Type = BusinessObjectType,
             EventType = type,
             BeforeAction = before,
             ActionSuccess = success,
@@ -377,7 +376,6 @@ namespace SAPbouiCOM
         private void Validate(ItemClass it, bool changed, Action undo)
         {
             var e = Event(BoEventTypes.et_VALIDATE, it.UniqueID);
-            e.ItemChanged = changed;
             if (!App.RaiseItem(e))
             {
                 undo?.Invoke();

@@ -235,7 +235,6 @@ namespace SAPbouiCOM
     {
         string FormUID { get; }
         string FormTypeEx { get; }
-        string Type { get; }
         BoEventTypes EventType { get; }
         bool BeforeAction { get; }
         bool ActionSuccess { get; }
