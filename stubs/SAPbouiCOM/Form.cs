@@ -464,13 +464,13 @@ namespace SAPbouiCOM
 
         internal DBDataSourceClass DbSource(string table) => (DBDataSourceClass)DataSources.DBDataSources.Item(table);
 
-        /// <summary>An element by index (int) or by name, under the form's lock; a missing one throws.</summary>
+        /// <summary>An element by index (int) or by its exact name, under the form's lock; a missing one throws.</summary>
         internal T Pick<T>(List<T> list, object index, Func<T, string> name, string what) where T : class
         {
             lock (Sync)
             {
                 var found = index is int i ? list.ElementAtOrDefault(i)
-                    : list.FirstOrDefault(x => name(x) == Convert.ToString(index)) ?? list.FirstOrDefault(x => string.Equals(name(x), Convert.ToString(index), StringComparison.OrdinalIgnoreCase));
+                    : list.FirstOrDefault(x => name(x) == Convert.ToString(index));
                 return found ?? throw Application.Error(what + " - Not found: " + index + " (form " + UniqueID + ")");
             }
         }
