@@ -158,7 +158,7 @@ namespace SAPbouiCOM
 
         /// <summary>
         /// Host: picks the record of key value in a choose-from-list of the form (object 1: OACT by
-        /// AcctCode, 2: OCRD by CardCode): et_CHOOSE_FROM_LIST before, then after with
+        /// AcctCode): et_CHOOSE_FROM_LIST before, then after with
         /// SelectedObjects (null when no record has that key); an edit then gets et_VALIDATE.
         /// </summary>
         public void UserChooseFromList(string itemUid, string cflUid, string value)

@@ -24,7 +24,7 @@
 //       </DataTables>
 //     </datasources>
 //     <ChooseFromListCollection><action type="add">
-//       <ChooseFromList UniqueID="CFL_24" ObjectType="1"/>   object 1 (OACT by AcctCode) or 2 (OCRD by CardCode)
+//       <ChooseFromList UniqueID="CFL_24" ObjectType="1"/>   object 1 (OACT by AcctCode)
 //     </action></ChooseFromListCollection>
 //     <items><action type="add">
 //       <item uid="I" type="16" left top width height
