@@ -158,7 +158,7 @@ namespace SAPbouiCOM
 
         /// <summary>
         /// Host: picks the record of key value in a choose-from-list of the form (object 1: OACT by
-        /// AcctCode, 2: OCRD by CardCode): et_CHOOSE_FROM_LIST before, then after with
+        /// AcctCode): et_CHOOSE_FROM_LIST before, then after with
         /// SelectedObjects (null when no record has that key); an edit then gets et_VALIDATE.
         /// </summary>
         public void UserChooseFromList(string itemUid, string cflUid, string value)
@@ -344,7 +344,6 @@ namespace SAPbouiCOM
         {
             FormUID = UniqueID,
             FormTypeEx = TypeEx,
-            Type = BusinessObjectType,
             EventType = type,
             BeforeAction = before,
             ActionSuccess = success,
@@ -377,7 +376,6 @@ namespace SAPbouiCOM
         private void Validate(ItemClass it, bool changed, Action undo)
         {
             var e = Event(BoEventTypes.et_VALIDATE, it.UniqueID);
-            e.ItemChanged = changed;
             if (!App.RaiseItem(e))
             {
                 undo?.Invoke();
@@ -466,13 +464,13 @@ namespace SAPbouiCOM
 
         internal DBDataSourceClass DbSource(string table) => (DBDataSourceClass)DataSources.DBDataSources.Item(table);
 
-        /// <summary>An element by index (int) or by name, under the form's lock; a missing one throws.</summary>
+        /// <summary>An element by index (int) or by its exact name, under the form's lock; a missing one throws.</summary>
         internal T Pick<T>(List<T> list, object index, Func<T, string> name, string what) where T : class
         {
             lock (Sync)
             {
                 var found = index is int i ? list.ElementAtOrDefault(i)
-                    : list.FirstOrDefault(x => name(x) == Convert.ToString(index)) ?? list.FirstOrDefault(x => string.Equals(name(x), Convert.ToString(index), StringComparison.OrdinalIgnoreCase));
+                    : list.FirstOrDefault(x => name(x) == Convert.ToString(index));
                 return found ?? throw Application.Error(what + " - Not found: " + index + " (form " + UniqueID + ")");
             }
         }
@@ -486,8 +484,6 @@ namespace SAPbouiCOM
         {
             _form = form;
         }
-
-        public int Count => _form.ItemList.Count;
 
         public Item Item(object Index) => _form.Pick(_form.ItemList, Index, i => i.UniqueID, "Item");
 
@@ -543,7 +539,6 @@ namespace SAPbouiCOM
 
         public string UID { get; }
         internal bool IsDate { get; }
-        public string Value => ValueEx;
         /// <summary>Dates as yyyyMMdd, numbers invariant; nothing is raised when it is written.</summary>
         public string ValueEx { get { lock (_sync) return _value; } set { lock (_sync) _value = value ?? ""; } }
     }

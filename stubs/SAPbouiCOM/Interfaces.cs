@@ -27,7 +27,6 @@ namespace SAPbouiCOM
     {
         string UniqueID { get; }
         string TypeEx { get; }
-        string Title { get; set; }
         BoFormMode Mode { get; set; }
         int PaneLevel { get; set; }
         int Width { get; set; }
@@ -41,7 +40,6 @@ namespace SAPbouiCOM
 
     public interface Items : IEnumerable
     {
-        int Count { get; }
         Item Item(object Index);
     }
 
@@ -63,7 +61,6 @@ namespace SAPbouiCOM
     public interface EditText
     {
         string String { get; set; }
-        string Value { get; set; }
     }
 
     public interface StaticText { string Caption { get; set; } }
@@ -72,21 +69,12 @@ namespace SAPbouiCOM
 
     public interface Folder
     {
-        string Caption { get; set; }
-        bool Selected { get; }
         void Select();
     }
 
     public interface CheckBox
     {
-        string Caption { get; set; }
         bool Checked { get; set; }
-    }
-
-    public interface OptionBtn
-    {
-        string Caption { get; set; }
-        bool Selected { get; }
     }
 
     public interface PictureBox { string Picture { get; set; } }
@@ -95,9 +83,6 @@ namespace SAPbouiCOM
     {
         ValidValues ValidValues { get; }
         BoExpandType ExpandType { get; set; }
-        ValidValue Selected { get; }
-        string Value { get; }
-        void Select(object Index, BoSearchKey SearchKey = BoSearchKey.psk_ByValue);
     }
 
     public interface ValidValues
@@ -117,12 +102,9 @@ namespace SAPbouiCOM
 
     public interface Grid
     {
-        DataTable DataTable { get; set; }
         GridColumns Columns { get; }
         GridRows Rows { get; }
         int CollapseLevel { get; set; }
-        BoMatrixSelect SelectionMode { get; set; }
-        Item Item { get; }
         int GetDataTableRowIndex(int rowIndex);
         void AutoResizeColumns();
     }
@@ -183,8 +165,6 @@ namespace SAPbouiCOM
 
     public interface UserDataSource
     {
-        string UID { get; }
-        string Value { get; }
         string ValueEx { get; set; }
     }
 
@@ -195,9 +175,7 @@ namespace SAPbouiCOM
 
     public interface DBDataSource
     {
-        string TableName { get; }
         int Offset { get; set; }
-        int Size { get; }
         string GetValue(object Index, int RecordNumber);
         void SetValue(object Index, int RecordNumber, string NewVal);
     }
@@ -205,7 +183,6 @@ namespace SAPbouiCOM
     public interface DataTables
     {
         DataTable Item(object Index);
-        DataTable Add(string UID);
     }
 
     public interface DataTable
@@ -221,15 +198,6 @@ namespace SAPbouiCOM
     public interface DataColumns
     {
         int Count { get; }
-        DataColumn Item(object Index);
-        DataColumn Add(string UID, BoFieldsType ColFieldType, int MaxLength = 0);
-    }
-
-    public interface DataColumn
-    {
-        string Name { get; }
-        BoFieldsType Type { get; }
-        int MaxLength { get; }
     }
 
     public interface DataRows
@@ -267,7 +235,6 @@ namespace SAPbouiCOM
     {
         string FormUID { get; }
         string FormTypeEx { get; }
-        string Type { get; }
         BoEventTypes EventType { get; }
         bool BeforeAction { get; }
         bool ActionSuccess { get; }
