@@ -106,25 +106,25 @@ namespace SAP_Datev_AdddOn
         /// </summary>
         /// <param name="JLine"></param>
         /// <param name="GrossAmount"></param>
-        internal void AddAmount(JournalLine JLine, bool GrossAmount = false)
+        internal void AddAmount(JLineBase JLine, bool GrossAmount = false)
         {
             try
             {
                 // Only 'C' counts as credit, and any other DebCred value adds to the debit side.
-                // With GrossAmount the gross value is used instead of the Credit or Debit field.
+                // With GrossAmount the multi-account line's GrossSum is used instead of Credit or Debit.
                 if (JLine.DebCred == 'C') //S 
                 {
                     if (!GrossAmount)
                         _AmountCreditor += JLine.Credit;
                     else
-                        _AmountCreditor += JLine.GrossAmount;
+                        _AmountCreditor += ((JournalLinesMultiAccount)JLine).GrossSum;
                 }
                 else
                 {
                     if (!GrossAmount)
                         _AmountDebitor += JLine.Debit;
                     else
-                        _AmountDebitor += JLine.GrossAmount;
+                        _AmountDebitor += ((JournalLinesMultiAccount)JLine).GrossSum;
                 }
             }
             catch (Exception e)

@@ -358,18 +358,21 @@ FROM dbo.[OCRD] T0 WHERE T0.[DatevAcct] IS NOT NULL AND T0.[DatevFirst] = 'Y'
                 // VAT that cancels itself out (reverse charge) stays out of the gross amounts.
                 DatevLineBuchungsstapel Check = NewRecord(Lines[0], JEntry);
                 Lines.ForEach(x => Check.AddVat(x));
-                bool bGross = !Check.CheckVat();
                 foreach (JournalLine JLine in Lines.Where(x => bVatLines || !x.VatLine))
                 {
-                    bool bLineGross = bGross && !JLine.GoTo9999 && !JLine.VatLine;
+                    // Gross: the line's amount plus the tax of its tax lines (tax on the other side subtracted).
+                    JournalLinesMultiAccount MLine = new JournalLinesMultiAccount() { Account = JLine.Account, ProfitCode = JLine.ProfitCode, Project = JLine.Project,
+                        SetNewAccount = JLine.SetNewAccount, NewAccount = JLine.NewAccount, NewContraAccount = JLine.NewContraAccount, DebCred = JLine.DebCred, Debit = JLine.Debit,
+                        Credit = JLine.Credit, GrossSum = JLine.Amount + JLine.TAX1.Sum(x => x.CrditDebit == JLine.DebCred ? x.TaxSum : -x.TaxSum), VatCredDebEquals = Check.CheckVat() };
+                    bool bLineGross = !MLine.VatCredDebEquals && !JLine.GoTo9999 && !JLine.VatLine;
                     DatevLineBuchungsstapel Record = NewRecord(JLine, JEntry);
-                    Record.SetContraValues(JLine, !JLine.SetNewAccount);
-                    Record.SetLineAmount(JLine.DebCred, bLineGross ? JLine.GrossAmount : JLine.Amount);
+                    Record.SetContraValues(MLine, !MLine.SetNewAccount);
+                    Record.SetLineAmount(MLine.DebCred, bLineGross ? MLine.GrossSum : MLine.Amount);
                     Record.SetBU_SachV_FunkE(JLine.DatevAutoA, JLine.TAX1.Select(x => x.TaxData).FirstOrDefault(x => x != null), !JLine.GoTo9999);
                     // Lines moved to another account (FIX-LINE) do not touch the interim account.
-                    if (!JLine.SetNewAccount)
+                    if (!MLine.SetNewAccount)
                     {
-                        Check.AddAmount(JLine, bLineGross);
+                        Check.AddAmount(MLine, bLineGross);
                     }
                     Records.Add(Record);
                 }

@@ -69,6 +69,15 @@ namespace SAP_Datev_AdddOn
         public string ProfitCode { get; set; } = string.Empty;
         /// <summary>Project (KOST2).</summary>
         public string Project { get; set; } = string.Empty;
+        /// <summary>'D' or 'C'.</summary>
+        public char DebCred { get; set; }
+        public decimal Debit { get; set; }
+        public decimal Credit { get; set; }
+
+        public decimal Amount
+        {
+            get { return DebCred == 'C' ? Credit : Debit; }
+        }
     }
 
     /// <summary>
@@ -81,10 +90,6 @@ namespace SAP_Datev_AdddOn
         /// <summary>G/L account or business partner code of the line.</summary>
         internal string ShortName { get; set; }
         internal bool IsPartner { get; set; }
-        internal decimal Debit { get; set; }
-        internal decimal Credit { get; set; }
-        /// <summary>'D' or 'C'.</summary>
-        internal char DebCred { get; set; }
         internal bool VatLine { get; set; }
         internal string LineMemo { get; set; }
         internal int? SourceLine { get; set; }
@@ -150,19 +155,6 @@ namespace SAP_Datev_AdddOn
                 return $"DATEV-Kontonummer {DatevAccount} von {Code} passt nicht zur Sachkontennummernlänge {Sachkontennummernlaenge}";
             }
             return null;
-        }
-
-        internal decimal Amount
-        {
-            get { return DebCred == 'C' ? Credit : Debit; }
-        }
-
-        /// <summary>
-        /// Amount plus the tax of the line's tax lines (tax on the other side is subtracted).
-        /// </summary>
-        internal decimal GrossAmount
-        {
-            get { return Amount + TAX1.Sum(x => x.CrditDebit == DebCred ? x.TaxSum : -x.TaxSum); }
         }
     }
 

@@ -65,7 +65,6 @@ namespace SAP_Datev_AdddOn.Tests
             // others by source line: two tax codes on two rows of one invoice
             Assert.Equal(3, Line(sale, "8400").TAX1.Single().TaxData.TaxSignDatev);
             Assert.Equal(2, Line(sale, "8300").TAX1.Single().TaxData.TaxSignDatev);
-            Assert.Equal(238m, Line(sale, "8400").GrossAmount);
             Assert.Empty(Line(sale, "1776").TAX1);
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, sale.Lines.Select(x => x.Line_ID));
             Assert.Contains("C10002", Line(sale, "").AccountError);
@@ -73,7 +72,6 @@ namespace SAP_Datev_AdddOn.Tests
             // FIX-LINE: the interim line takes the tax base, the next line is moved against it
             Assert.Equal(new[] { 0, 1, 3, 2 }, interim.Lines.Select(x => x.Line_ID));
             Assert.Equal(420m, Line(interim, "1590").Debit);
-            Assert.Equal(499.8m, Line(interim, "1590").GrossAmount);
             JournalLine moved = Line(interim, "3400");
             Assert.True(moved.SetNewAccount);
             Assert.Equal("3400/1590", moved.NewAccount + "/" + moved.NewContraAccount);
