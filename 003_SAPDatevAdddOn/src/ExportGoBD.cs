@@ -88,7 +88,7 @@ FROM dbo.[JDT1] T1 INNER JOIN dbo.[OJDT] T0 ON T0.[TransId] = T1.[TransId] WHERE
                     }
 
                     XmlWriterSettings XmlSettings = new XmlWriterSettings() { Indent = true, NewLineHandling = NewLineHandling.Entitize, Encoding = new UTF8Encoding(false) };
-                    WriteGoBDFile("index.xml", Result, x => { using (XmlWriter Writer = XmlWriter.Create(x, XmlSettings)) { GoBDIndex(withHeader, dtFrom, dtTo).Save(Writer); } });
+                    WriteGoBDFile("index.xml", Result, x => { using (XmlWriter Writer = XmlWriter.Create(x, XmlSettings)) { GoBDIndex(Data, withHeader, dtFrom, dtTo).Save(Writer); } });
                     SendEndOfWork?.Invoke(Result);
                 }
                 catch (Exception ex)
@@ -144,17 +144,19 @@ FROM dbo.[JDT1] T1 INNER JOIN dbo.[OJDT] T0 ON T0.[TransId] = T1.[TransId] WHERE
         /// <summary>
         /// index.xml after the GDPdU description standard (gdpdu-01-08-2002.dtd).
         /// </summary>
-        private XDocument GoBDIndex(bool withHeader, DateTime dtFrom, DateTime dtTo)
+        private XDocument GoBDIndex(GetData Data, bool withHeader, DateTime dtFrom, DateTime dtTo)
         {
-            SAPbobsCOM.Recordset rs = new Functions().GetRecordset(ref _COMP, "SELECT T0.[CompnyName], T0.[CompnyAddr] FROM dbo.[OADM] T0");
+            SAPbobsCOM.Recordset rs = Data.LoadSQLData("SELECT T0.[CompnyName], T0.[CompnyAddr] FROM dbo.[OADM] T0");
+            object Name = rs.Fields.Item("CompnyName").Value, Location = rs.Fields.Item("CompnyAddr").Value;
+            new Functions().ReleaseCOM(ref rs);
             Func<DateTime, string> Date = x => x.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture);
             return new XDocument(
                 new XDocumentType("DataSet", null, "gdpdu-01-08-2002.dtd", null),
                 new XElement("DataSet",
                     new XElement("Version", "1.0"),
                     new XElement("DataSupplier",
-                        new XElement("Name", rs.Fields.Item("CompnyName").Value),
-                        new XElement("Location", rs.Fields.Item("CompnyAddr").Value),
+                        new XElement("Name", Name),
+                        new XElement("Location", Location),
                         new XElement("Comment", $"GoBD-Datenexport {Date(dtFrom)} - {Date(dtTo)}")),
                     new XElement("Media",
                         new XElement("Name", "GoBD-Datenexport"),

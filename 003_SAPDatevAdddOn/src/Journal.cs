@@ -40,10 +40,6 @@ namespace SAP_Datev_AdddOn
             Balance = Convert.ToDecimal(Fields.Item("Balance").Value);
         }
 
-        internal Journal()
-        {
-        }
-
         /// <summary>
         /// Lines in the order of the entry, the VAT lines after the others.
         /// </summary>
@@ -130,10 +126,6 @@ namespace SAP_Datev_AdddOn
             AccountError = CheckDatevAccount(Account, ShortName, IsPartner, Sachkontennummernlaenge);
         }
 
-        internal JournalLine()
-        {
-        }
-
         internal static int? NullIfNegative(object Value)
         {
             int iValue = Convert.ToInt32(Value);
@@ -207,10 +199,6 @@ namespace SAP_Datev_AdddOn
             SachverhaltLL = Convert.ToString(Fields.Item("SachverhaltLL").Value);
             double rate = Convert.ToDouble(Fields.Item("TaxRate").Value);
             TaxRate = rate < 0 ? (double?)null : rate;
-        }
-
-        internal TaxCode()
-        {
         }
     }
 }

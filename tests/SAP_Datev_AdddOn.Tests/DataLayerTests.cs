@@ -35,8 +35,13 @@ namespace SAP_Datev_AdddOn.Tests
             GetData data = new GetData(ref company, ref log, settings);
             List<string> errors = new List<string>();
             data.ErrorOccurred += (t, m) => errors.Add(m);
-            List<Journal> journals = transIds.Select(id => company.ExecuteSql("SELECT [TransType], [CreatedBy], [Ref1] FROM dbo.[OJDT] WHERE [TransId] = @p0", id).Rows[0])
-                .Select((row, i) => new Journal { TransId = transIds[i], TransType = (string)row[0], CreatedBy = (int)row[1], Ref1 = row[2] as string ?? "" }).ToList();
+            List<Journal> journals = new List<Journal>();
+            Recordset rs = data.LoadSQLData("SELECT [TransId], [TransType], isnull([CreatedBy], 0) AS CreatedBy, isnull([Ref1], '') AS Ref1, [RefDate] AS JDate, 0 AS Balance "
+                + "FROM dbo.[OJDT] WHERE [TransId] IN ({0}) ORDER BY [TransId]", new object[] { string.Join(",", transIds) });
+            for (rs.MoveFirst(); !rs.EoF; rs.MoveNext())
+            {
+                journals.Add(new Journal(rs.Fields));
+            }
             data.GetJournalLines(journals, string.Join(",", transIds));
             Assert.Empty(errors);
             return journals;
