@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using SAP_Datev_AdddOn;
 using SAPbobsCOM;
@@ -30,9 +31,10 @@ namespace IXRENOR.SBO.DatevExtension
             try
             {
                 var oRun = new DatevRun { JournalEntries = true, AllJournalEntries = true, RunType = DatevRunType.NewRun, Description = "DATEV Export (Altdaten)" };
-                var oSettings = Query("SELECT * FROM dbo.[@SAPDATEVCONF] WHERE [Code] = '1'");
+                var oSettings = Query("SELECT * FROM \"@SAPDATEVCONF\" WHERE \"Code\" = '1'");
                 if (oSettings.RecordCount == 0)
                 {
+                    Marshal.ReleaseComObject(oSettings);
                     oApplication.MessageBox("DATEV Export (Altdaten): Es sind keine DATEV Einstellungen gespeichert. Bitte legen Sie zuerst einen DATEV Lauf an.");
                     return;
                 }
@@ -42,17 +44,21 @@ namespace IXRENOR.SBO.DatevExtension
                 oRun.GLAccountLength = Convert.ToInt32(oSettings.Fields.Item("U_GLLENGTH").Value);
                 oRun.InterimAccount = Convert.ToString(oSettings.Fields.Item("U_INTACC").Value);
                 oRun.CostAccountDimension = Convert.ToString(oSettings.Fields.Item("U_COSTDIMENSION").Value);
+                Marshal.ReleaseComObject(oSettings);
 
                 // The posting periods span the fiscal years; the engine writes a file per year.
-                var oPeriods = Query("SELECT MIN([F_RefDate]) AS [FromDate], MAX([T_RefDate]) AS [ToDate] FROM dbo.[OACP]");
+                var oPeriods = Query("SELECT MIN(\"F_RefDate\") AS \"FromDate\", MAX(\"T_RefDate\") AS \"ToDate\" FROM \"OACP\"");
                 oRun.Start = oRun.FiscalStart = Convert.ToDateTime(oPeriods.Fields.Item("FromDate").Value);
                 oRun.End = Convert.ToDateTime(oPeriods.Fields.Item("ToDate").Value);
+                Marshal.ReleaseComObject(oPeriods);
 
-                string sPath = Convert.ToString(Query("SELECT [AttachPath] FROM dbo.[OADP]").Fields.Item(0).Value);
+                var oPath = Query("SELECT \"AttachPath\" FROM \"OADP\"");
+                string sPath = Convert.ToString(oPath.Fields.Item(0).Value);
+                Marshal.ReleaseComObject(oPath);
                 var oExport = new Export(oCompany, sPath);
                 oExport.Settings = ExternalConnector.GetSettings(oRun, oCompany.UserName);
                 oExport.EndOfWorkEvent += EndOfWork;
-                oExport.ErrorOccurred += (eType, sMessage) => oApplication.MessageBox(string.Format("DATEV Export (Altdaten) fehlgeschlagen ({0}): {1}", eType, sMessage));
+                oExport.ErrorOccurred += (eType, sMessage) => oApplication.MessageBox("DATEV Export (Altdaten) fehlgeschlagen: " + sMessage);
                 oExport.DoExport();
             }
             catch (Exception ex)
@@ -63,11 +69,6 @@ namespace IXRENOR.SBO.DatevExtension
 
         private void EndOfWork(ExportType eType, List<string> sFiles, bool bSuccess, int iCount)
         {
-            if (!bSuccess)
-            {
-                oApplication.MessageBox("DATEV Export (Altdaten): Der Export ist fehlgeschlagen.");
-                return;
-            }
             oApplication.MessageBox(string.Format("DATEV Export (Altdaten) abgeschlossen: {0} Journalbuchungen.\nFolgende Dateien wurden erstellt:\n{1}", iCount, string.Join("\n", sFiles)));
         }
 
