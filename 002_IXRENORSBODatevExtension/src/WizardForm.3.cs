@@ -248,7 +248,7 @@ namespace IXRENOR.SBO.DatevExtension
         /// <summary>
         /// Builds CurrentDatevRun from the run type while on pane 2 and GetRun is true, then fills
         /// and enables the settings fields. Types: "1" new, "2" based on an existing run, "3"
-        /// simulation, "4" run.
+        /// ExitingRunComplete, "4" ExistingRunDelta.
         /// </summary>
         private void FillSettingsPanel(Form oForm, bool GetRun = true)
         {
