@@ -32,7 +32,6 @@ namespace IXRENOR.SBO.DatevExtension
         /// </summary>
         internal static B1Values GetSettings(DatevRun oRun, string sUserName)
         {
-            int iDimension;
             return new B1Values
             {
                 ConsultantId = oRun.ConsultantId ?? 0,
@@ -40,8 +39,8 @@ namespace IXRENOR.SBO.DatevExtension
                 DFVCode = oRun.DFVCode ?? "",
                 Sachkontennummernlaenge = Convert.ToString(oRun.GLAccountLength),
                 DatevIterim = oRun.InterimAccount ?? "",
-                // The cost dimension is stored as its number, 1 to 5; none means the first.
-                ExportDimension = int.TryParse(oRun.CostAccountDimension, out iDimension) && iDimension >= 1 && iDimension <= 5 ? (Dimensions)(iDimension - 1) : Dimensions.Dimension1,
+                // The cost dimension is the 3eddim combo's value, 1 to 5; empty means the first.
+                ExportDimension = string.IsNullOrEmpty(oRun.CostAccountDimension) ? Dimensions.Dimension1 : (Dimensions)(int.Parse(oRun.CostAccountDimension) - 1),
                 ExportDatumstyp = oRun.ByDocumentDate ? ExportDateType.Belegdatum : ExportDateType.Buchungsdatum,
                 Start = oRun.Start ?? DateTime.MinValue,
                 End = oRun.End ?? DateTime.MinValue,
