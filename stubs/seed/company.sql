@@ -11,12 +11,14 @@ INSERT INTO dbo.[OADP] VALUES (N'Attachments\');
 
 -- G/L accounts: DatevAcct/DatevFirst/DatevAutoA of the add-on, U_BD_* of the old add-on.
 -- 4930 has only the old number (the migration fills it), 4980 only a non-numeric old one (no DATEV number).
+-- 1360 Geldtransit is booked by no entry: the DATEV interim account of the runs.
 CREATE TABLE dbo.[OACT] ([AcctCode] nvarchar(15) NOT NULL PRIMARY KEY, [AcctName] nvarchar(100), [FormatCode] nvarchar(210),
   [ActType] nvarchar(1), [GroupMask] int, [Postable] nvarchar(1), [LocManTran] nvarchar(1), [Finanse] nvarchar(1),
   [DatevAcct] int, [DatevFirst] nvarchar(1), [DatevAutoA] nvarchar(1), [U_BD_Datev] nvarchar(20), [U_BD_Erst] nvarchar(1), [U_BD_IsAut] nvarchar(1));
 INSERT INTO dbo.[OACT] VALUES
  ('1000', N'Kasse', '1000', 'N', 1, 'Y', 'N', 'Y', 1000, 'N', 'N', '1000', 'N', 'N'),
  ('1200', N'Bank', '1200', 'N', 1, 'Y', 'N', 'Y', 1200, 'Y', 'N', '1200', 'Y', 'N'),
+ ('1360', N'Geldtransit', '1360', 'N', 1, 'Y', 'N', 'N', 1360, 'Y', 'N', '1360', 'Y', 'N'),
  ('1400', N'Forderungen aus Lieferungen und Leistungen', '1400', 'N', 1, 'Y', 'Y', 'N', 1400, 'Y', 'N', '1400', 'Y', 'N'),
  ('1576', N'Abziehbare Vorsteuer 19 %', '1576', 'N', 1, 'Y', 'N', 'N', 1576, 'Y', 'N', '1576', 'Y', 'N'),
  ('1577', N'Abziehbare Vorsteuer nach § 13b UStG 19 %', '1577', 'N', 1, 'Y', 'N', 'N', 1577, 'Y', 'N', '1577', 'Y', 'N'),

@@ -18,7 +18,7 @@ namespace IXRENOR.SBO.DatevExtension.Tests
             if (Convert.ToInt64(client.Value("SELECT COUNT(*) FROM [@SAPDATEVCONF]")) == 0)
             {
                 // The missing consultant opens the settings for editing.
-                client.Run("click next", "set 3edcid 1001", "set 3edcname Steuerberater Muster", "set 3edclid 2002", "set 3eddfv SB", "set 3edgllen 4", "cfl 3edintacc CFL_24 1590");
+                client.Run("click next", "set 3edcid 1001", "set 3edcname Steuerberater Muster", "set 3edclid 2002", "set 3eddfv SB", "set 3edgllen 4", "cfl 3edintacc CFL_24 1360");
             }
             client.Answer("Ja");
             return client.Run("click next");
@@ -77,24 +77,24 @@ namespace IXRENOR.SBO.DatevExtension.Tests
                 {
                     ("3edcid", "1001", "Beraternummer"), ("3edcname", "Steuerberater Muster", "Beraternamen"),
                     ("3edclid", "2002", "Mandantennummern"), ("3eddfv", "SB", "DFV Code"), ("3edgllen", "4", "Länge der Kontennummern"),
-                    ("3edintacc", "1590", "Interimskonto")
+                    ("3edintacc", "1360", "Interimskonto")
                 })
                 {
                     Assert.Contains(message, client.Run("click next"));
-                    client.Run(item == "3edintacc" ? "cfl 3edintacc CFL_24 1590" : $"set {item} {value}");
+                    client.Run(item == "3edintacc" ? "cfl 3edintacc CFL_24 1360" : $"set {item} {value}");
                 }
 
                 client.Answer("Ja");
                 string saved = client.Run("click next");
                 Assert.Contains("Ihre Eingaben werden als neuer Lauf gespeichert.", saved);
                 Assert.Equal("1|1|2|Lauf Q1", string.Join("|", client.Company.ExecuteSql("SELECT [DocEntry], [DocNum], [U_STATUS], [U_DESC] FROM [@SAPDATEVRUN]").Rows[0].ItemArray));
-                Assert.Equal("1001|Steuerberater Muster|2002|SB|4|1590", string.Join("|", client.Company.ExecuteSql("SELECT [U_CONSID], [U_CONSNAME], [U_CLIENTID], [U_DFVCODE], [U_GLLENGTH], [U_INTACC] FROM [@SAPDATEVCONF] WHERE [Code] = '1'").Rows[0].ItemArray));
+                Assert.Equal("1001|Steuerberater Muster|2002|SB|4|1360", string.Join("|", client.Company.ExecuteSql("SELECT [U_CONSID], [U_CONSNAME], [U_CLIENTID], [U_DFVCODE], [U_GLLENGTH], [U_INTACC] FROM [@SAPDATEVCONF] WHERE [Code] = '1'").Rows[0].ItemArray));
                 // Loaded back: the form shows the stored run in OK mode at step 4 with the expected counts.
                 string step4 = client.Show("docentry", "4edjour", "4edglacc", "4edcust", "next");
                 Assert.Contains("fm_OK_MODE pane 4", client.Show());
                 Assert.Contains("docentry: edit \"1\"", step4);
                 Assert.Contains("4edjour: edit \"7\"", step4);
-                Assert.Contains("4edglacc: edit \"13\"", step4);
+                Assert.Contains("4edglacc: edit \"14\"", step4);
                 Assert.Contains("4edcust: edit \"2\"", step4);
                 Assert.Contains("next: button \"&Start\"", step4);
                 Assert.DoesNotContain("next: button \"&Start\" (disabled)", step4);
@@ -163,14 +163,14 @@ namespace IXRENOR.SBO.DatevExtension.Tests
                 string[] files = { "EXTF_Buchungsstapel_20240201_20240331.csv", "EXTF_Debitoren_Kreditoren.csv", "EXTF_Kontenbeschriftungen.csv", "Log.txt" };
                 Assert.Equal(files, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(f => f, StringComparer.Ordinal));
                 Assert.Contains("Journalbuchung: 13 - Steuerkennzeichen ohne DATEV BU-Schlüssel", File.ReadAllText(Path.Combine(folder, "Log.txt")));
-                // One row per message: 6 journal entries written, one with a warning, 14 accounts, 4 partners.
-                Assert.Equal("6|1|14|0|4|0|4", string.Join("|", new[] { "LINES", "ERROR", "LINES2", "ERROR2", "LINES3", "ERROR3", "ATTACH" }
+                // One row per message: 6 journal entries written, one with a warning, 15 accounts, 4 partners.
+                Assert.Equal("6|1|15|0|4|0|4", string.Join("|", new[] { "LINES", "ERROR", "LINES2", "ERROR2", "LINES3", "ERROR3", "ATTACH" }
                     .Select(t => Count($"SELECT COUNT(*) FROM [@SAPDATEV{t}] WHERE [DocEntry] = 1", client))));
 
                 // The summary shows the run's lines as loaded back.
                 string step4 = client.Show("next", "4edjour", "4edglacc", "4edcust", "4chjefile", "5starr1", "6gr1", "7gr");
                 Assert.Contains("4edjour: edit \"6\"", step4);
-                Assert.Contains("4edglacc: edit \"14\"", step4);
+                Assert.Contains("4edglacc: edit \"15\"", step4);
                 Assert.Contains("4edcust: edit \"4\"", step4);
                 Assert.Contains("next: button \"&Beenden\" (disabled)", step4);
                 Assert.Contains("4chjefile: checkbox [x]", step4);

@@ -82,7 +82,7 @@ namespace SAP_Datev_AdddOn.Tests
                 s.JournalManual = manual;
                 s.ExportDatumstyp = dateType;
             });
-            Assert.Equal(new[] { $"Counter Journals {journals}", "Counter GLAccounts 13", "Counter Customers 1" }, Events(export, x => x.GetCounters(), 3));
+            Assert.Equal(new[] { $"Counter Journals {journals}", "Counter GLAccounts 14", "Counter Customers 1" }, Events(export, x => x.GetCounters(), 3));
         }
 
         [Fact]
@@ -108,7 +108,7 @@ namespace SAP_Datev_AdddOn.Tests
             Assert.Contains("Running Journals 9 Info Journalbuchung exportiert", events);
             // Written without a BU key: tax code X0 has no DATEV key on a semi-manual account.
             Assert.Contains("Running Journals 13 Warning Steuerkennzeichen ohne DATEV BU-Schlüssel", events);
-            Assert.Contains("End GLAccounts True 13 EXTF_Kontenbeschriftungen.csv", events);
+            Assert.Contains("End GLAccounts True 14 EXTF_Kontenbeschriftungen.csv", events);
             Assert.Contains("End Customers True 2 EXTF_Debitoren_Kreditoren.csv", events);
 
             Encoding ansi = Encoding.GetEncoding(1252);
@@ -176,7 +176,7 @@ namespace SAP_Datev_AdddOn.Tests
             Assert.Equal("1;1;\"13\";15.03.2023;15.03.2023;14.04.2023;\"1\";\"B-4711\";\"Ausgangsrechnungen - C10000\";1190,00", journals[1]);
             Assert.Equal("5;5;\"13\";20.06.2023;20.06.2023;20.07.2023;\"2\";\"\";\"Ausgangsrechnungen - C10002\";345,00", journals[5]);
             Assert.Equal(16, File.ReadAllLines(result.FilesCreated[1]).Length);
-            Assert.Equal(17, File.ReadAllLines(result.FilesCreated[2]).Length);
+            Assert.Equal(18, File.ReadAllLines(result.FilesCreated[2]).Length);
 
             string indexText = File.ReadAllText(result.FilesCreated[4]);
             XDocument index = XDocument.Parse(indexText, LoadOptions.PreserveWhitespace);
