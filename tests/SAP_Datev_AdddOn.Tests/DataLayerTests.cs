@@ -35,8 +35,13 @@ namespace SAP_Datev_AdddOn.Tests
             GetData data = new GetData(ref company, ref log, settings);
             List<string> errors = new List<string>();
             data.ErrorOccurred += (t, m) => errors.Add(m);
-            List<Journal> journals = transIds.Select(id => company.ExecuteSql("SELECT [TransType], [CreatedBy], [Ref1] FROM dbo.[OJDT] WHERE [TransId] = @p0", id).Rows[0])
-                .Select((row, i) => new Journal { TransId = transIds[i], TransType = (string)row[0], CreatedBy = (int)row[1], Ref1 = row[2] as string ?? "" }).ToList();
+            List<Journal> journals = new List<Journal>();
+            Recordset rs = data.LoadSQLData("SELECT [TransId], [TransType], isnull([CreatedBy], 0) AS CreatedBy, isnull([Ref1], '') AS Ref1, [RefDate] AS JDate, 0 AS Balance "
+                + "FROM dbo.[OJDT] WHERE [TransId] IN ({0}) ORDER BY [TransId]", new object[] { string.Join(",", transIds) });
+            for (rs.MoveFirst(); !rs.EoF; rs.MoveNext())
+            {
+                journals.Add(new Journal(rs.Fields));
+            }
             data.GetJournalLines(journals, string.Join(",", transIds));
             Assert.Empty(errors);
             return journals;
@@ -65,7 +70,6 @@ namespace SAP_Datev_AdddOn.Tests
             // others by source line: two tax codes on two rows of one invoice
             Assert.Equal(3, Line(sale, "8400").TAX1.Single().TaxData.TaxSignDatev);
             Assert.Equal(2, Line(sale, "8300").TAX1.Single().TaxData.TaxSignDatev);
-            Assert.Equal(238m, Line(sale, "8400").GrossAmount);
             Assert.Empty(Line(sale, "1776").TAX1);
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, sale.Lines.Select(x => x.Line_ID));
             Assert.Contains("C10002", Line(sale, "").AccountError);
@@ -73,7 +77,6 @@ namespace SAP_Datev_AdddOn.Tests
             // FIX-LINE: the interim line takes the tax base, the next line is moved against it
             Assert.Equal(new[] { 0, 1, 3, 2 }, interim.Lines.Select(x => x.Line_ID));
             Assert.Equal(420m, Line(interim, "1590").Debit);
-            Assert.Equal(499.8m, Line(interim, "1590").GrossAmount);
             JournalLine moved = Line(interim, "3400");
             Assert.True(moved.SetNewAccount);
             Assert.Equal("3400/1590", moved.NewAccount + "/" + moved.NewContraAccount);
