@@ -190,6 +190,9 @@ namespace IXRENOR.SBO.DatevExtension
         internal void SetFinishButton(Form oForm)
         {
             Button oButton = (Button)oForm.Items.Item("next").Specific;
+            // The caption is read and the button set as one step (the whole if below): the counts,
+            // the overview and the step change call this from their own tasks.
+            lock (oButton)
             if (oButton.Caption.Equals(sboEntry.GetTranslationValue("&Beenden")))
             {
                 // Finishing is allowed only when every account, journal and partner error is
