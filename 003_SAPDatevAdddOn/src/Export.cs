@@ -357,12 +357,13 @@ FROM dbo.[OCRD] T0 WHERE T0.[DatevAcct] IS NOT NULL AND T0.[DatevFirst] = 'Y'
                 // VAT that cancels itself out (reverse charge) stays out of the gross amounts.
                 DatevLineBuchungsstapel Check = NewRecord(Lines[0], JEntry);
                 Lines.ForEach(x => Check.AddVat(x));
+                bool bVatCredDebEquals = Check.CheckVat();
                 foreach (JournalLine JLine in Lines.Where(x => bVatLines || !x.VatLine))
                 {
                     // Gross: the line's amount plus the tax of its tax lines (tax on the other side subtracted).
                     JournalLinesMultiAccount MLine = new JournalLinesMultiAccount() { Account = JLine.Account, ProfitCode = JLine.ProfitCode, Project = JLine.Project,
                         SetNewAccount = JLine.SetNewAccount, NewAccount = JLine.NewAccount, NewContraAccount = JLine.NewContraAccount, DebCred = JLine.DebCred, Debit = JLine.Debit,
-                        Credit = JLine.Credit, GrossSum = JLine.Amount + JLine.TAX1.Sum(x => x.CrditDebit == JLine.DebCred ? x.TaxSum : -x.TaxSum), VatCredDebEquals = Check.CheckVat() };
+                        Credit = JLine.Credit, GrossSum = JLine.Amount + JLine.TAX1.Sum(x => x.CrditDebit == JLine.DebCred ? x.TaxSum : -x.TaxSum), VatCredDebEquals = bVatCredDebEquals };
                     bool bLineGross = !MLine.VatCredDebEquals && !JLine.GoTo9999 && !JLine.VatLine;
                     DatevLineBuchungsstapel Record = NewRecord(JLine, JEntry);
                     Record.SetContraValues(MLine, !MLine.SetNewAccount);
