@@ -416,7 +416,7 @@ namespace FD.Runtime
                         txmlDoc.LoadXml(p.InnerText);                        
                         XmlNamespaceManager nsmgr = new XmlNamespaceManager(txmlDoc.NameTable);
                         nsmgr.AddNamespace("pl", "urn:SAPBusinessOne:schemas:formatdefinition");
-                        XmlNodeList nodeList = txmlDoc.SelectNodes(string.Format("/pl:{0}", "PlaceHolderList.Mapping"), nsmgr);
+                        XmlNodeList nodeList = txmlDoc.SelectNodes(string.Format("//pl:{0}", "PlaceHolderList.Mapping"), nsmgr);
                         foreach (XmlNode node in nodeList)
                         {
                             var mappingPath = string.Format("{0}\\{1}", this.Name, node.Attributes["NodePath"].InnerText);
@@ -826,8 +826,7 @@ namespace FD.Runtime
         public bool IsHeavyData
         {
             get { return bHeavyData; }
-            // Setting this property always turns heavy data on. The assigned value is ignored.
-            set { this.bHeavyData = true; }
+            set { this.bHeavyData = value; }
         }
 
         public List<string> ContentList
@@ -1116,9 +1115,10 @@ namespace FD.Runtime
                         {
                         }
                     }
-                    // The status becomes Valid whenever the read finishes without an exception,
-                    // even if the handler recorded schema errors.
-                    _status = TreeInstanceState.Valid;
+                    // The status becomes Valid only when the handler recorded no schema errors.
+                    bPassed = schemaMsgs.Count == 0;
+                    if (bPassed)
+                        _status = TreeInstanceState.Valid;
                 }
                 catch (Exception exp)
                 {
@@ -1329,13 +1329,14 @@ namespace FD.Runtime
             try
             {
                 // File.Exists returns false for a null path, so Clean is also fine when no RPT
-                // temp file was ever made. Exceptions from deleting or closing are discarded.
+                // temp file was ever made. Exceptions from deleting or closing are discarded; the
+                // streams are released first, so a failed delete leaves none of them open.
+                ReleaseStreams();
                 if (File.Exists(rptTempFilePath))
                 {
                     File.Delete(rptTempFilePath);
                 }
                 rptTempFilePath = null;
-                ReleaseStreams();
             }
             catch
             {

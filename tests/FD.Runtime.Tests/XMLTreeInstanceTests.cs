@@ -63,6 +63,7 @@ namespace FD.Runtime.Tests
             XMLTreeInstance invalid = new XMLTreeInstance(mapping.FlowInstance.formatDefinition.input[0], mapping);
             ValidateMessage[] messages = invalid.SetContent(File.ReadAllBytes(Sample("invoice-invalid.xml")));
             Assert.Equal(2, messages.Length);
+            Assert.Equal(TreeInstanceState.WellFormed, invalid.Status);
             Assert.Equal("@5", messages[0].Message);
             Assert.Equal("Line", messages[0].XmlLocalName);
             Assert.Contains("'Customer'", messages[0].Detail);
