@@ -206,7 +206,8 @@ namespace IXRENOR.SBO.DatevExtension
             switch (arg1)
             {
                 case ExportType.Journals:
-                    oProcessJournals.AddRange(arg4);
+                    lock (oProcessJournals)
+                        oProcessJournals.AddRange(arg4);
                     //DoJournalEntries schließt immer mit dem Status Started ab (also muss beendet werden!!!)
                     if (arg2 == TaskState.Started)
                     {
@@ -214,7 +215,8 @@ namespace IXRENOR.SBO.DatevExtension
                     }
                     break;
                 case ExportType.Customers:/*Partner*/
-                    oProcessPartners.AddRange(arg4);
+                    lock (oProcessPartners)
+                        oProcessPartners.AddRange(arg4);
                     //DoPartners schließt immer mit dem Status Started ab (also muss beendet werden!!!)
                     if (arg2 == TaskState.Started)
                     {
@@ -222,7 +224,8 @@ namespace IXRENOR.SBO.DatevExtension
                     }
                     break;
                 case ExportType.GLAccounts:/*Konten*/
-                    oProcessAccounts.AddRange(arg4);
+                    lock (oProcessAccounts)
+                        oProcessAccounts.AddRange(arg4);
                     //DoGLAccounts schließt immer mit dem Status Started ab (also muss beendet werden!!!)
                     if (arg2 == TaskState.Started)
                     {
@@ -441,7 +444,9 @@ namespace IXRENOR.SBO.DatevExtension
                 }
                 // The head item is removed in the finally block, so a failed insert is logged and
                 // skipped rather than retried forever.
-                ProcessInformation item = oProcessAccounts.First();
+                ProcessInformation item;
+                lock (oProcessAccounts)
+                    item = oProcessAccounts.First();
                 try
                 {
                     string sQuery = "";
@@ -523,7 +528,8 @@ namespace IXRENOR.SBO.DatevExtension
                     // expected total even when database writes fail.
                     iActualAccounts++;
                     oLogAccounts.Add(item);
-                    oProcessAccounts.Remove(item);
+                    lock (oProcessAccounts)
+                        oProcessAccounts.Remove(item);
                     CalculateProgressBar();
                 }
             }
@@ -544,7 +550,9 @@ namespace IXRENOR.SBO.DatevExtension
                     Thread.Sleep(200);
                     continue;
                 }
-                ProcessInformation item = oProcessJournals.First();
+                ProcessInformation item;
+                lock (oProcessJournals)
+                    item = oProcessJournals.First();
                 try
                 {
                     string sQuery = "";
@@ -621,7 +629,8 @@ namespace IXRENOR.SBO.DatevExtension
                 {
                     iActualJournals++;
                     oLogJournals.Add(item);
-                    oProcessJournals.Remove(item);
+                    lock (oProcessJournals)
+                        oProcessJournals.Remove(item);
                     CalculateProgressBar();
                 }
             }
@@ -642,7 +651,9 @@ namespace IXRENOR.SBO.DatevExtension
                     Thread.Sleep(200);
                     continue;
                 }
-                ProcessInformation item = oProcessPartners.First();
+                ProcessInformation item;
+                lock (oProcessPartners)
+                    item = oProcessPartners.First();
                 try
                 {
                     string sQuery = "";
@@ -726,7 +737,8 @@ namespace IXRENOR.SBO.DatevExtension
                 {
                     iActualPartners++;
                     oLogPartners.Add(item);
-                    oProcessPartners.Remove(item);
+                    lock (oProcessPartners)
+                        oProcessPartners.Remove(item);
                     CalculateProgressBar();
                 }
             }

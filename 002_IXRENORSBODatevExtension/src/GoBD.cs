@@ -1,4 +1,5 @@
 using SAP_Datev_AdddOn;
+using SAP_Datev_AdddOn.Configuration;
 using SAPbouiCOM;
 using SAPbobsCOM;
 using IXRENOR.SBO.DatevExtension.Properties;
@@ -153,13 +154,15 @@ namespace IXRENOR.SBO.DatevExtension
                 return;
             }
 
-            // Read but not passed to the export; the call below takes only the dates.
+            // The date type (D posting date, T document date) chooses the date the range filters.
             var sType = oForm.DataSources.UserDataSources.Item("type").ValueEx;
+            Export oExport = sboEntry.InitDll(sPath);
+            oExport.Settings.ExportDatumstyp = sType == "T" ? ExportDateType.Belegdatum : ExportDateType.Buchungsdatum;
 
             // Runs on a worker task so the UI thread is not blocked; results come back only
             // through the two callbacks. The header flag is true only when the company's XML
             // export type is edp_SAPHeader.
-            Task.Factory.StartNew(() => sboEntry.InitDll(sPath).DoExportGoBD(_COMP.XmlExportType == BoDiExportXmlEnum.edp_SAPHeader, DoExecute: true, UseThread: true, dtFrom: dtFrom, dtTo: dtTo, SendEndOfWork: new GoBD_EventHandler(GoBD_SendEndOfWork), ErrorOccured: new GoBD_ErrorOccurred(GoBD_ErrorOccurred)));
+            Task.Factory.StartNew(() => oExport.DoExportGoBD(_COMP.XmlExportType == BoDiExportXmlEnum.edp_SAPHeader, DoExecute: true, UseThread: true, dtFrom: dtFrom, dtTo: dtTo, SendEndOfWork: new GoBD_EventHandler(GoBD_SendEndOfWork), ErrorOccured: new GoBD_ErrorOccurred(GoBD_ErrorOccurred)));
 
             // The form closes right after the export is queued, so the callbacks must not touch
             // this form; they report through the status bar and a message box.

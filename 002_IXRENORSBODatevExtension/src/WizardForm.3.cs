@@ -211,13 +211,12 @@ namespace IXRENOR.SBO.DatevExtension
                     {
                         if (j.FrontEndTableRow.Equals(iTableRow))
                         {
-                            // Start and End are read through .Value, so a run matched here needs
-                            // both dates set.
+                            // A run without a start or end date matches on its other fields.
                             return (((j.Status + "").ToLower().Contains(sFilter) ||
                             j.RunId.ToLower().Contains(sFilter) ||
                             j.Description.ToLower().Contains(sFilter) ||
-                            ((j.Start.Value.ToShortDateString()).ToLower().Contains(sFilter)) ||
-                            ((j.End.Value.ToShortDateString()).ToLower().Contains(sFilter))));
+                            ((j.Start?.ToShortDateString() + "").ToLower().Contains(sFilter)) ||
+                            ((j.End?.ToShortDateString() + "").ToLower().Contains(sFilter))));
                         }
                         return false;
                     });

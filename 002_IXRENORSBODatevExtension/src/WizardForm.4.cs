@@ -26,36 +26,38 @@ namespace IXRENOR.SBO.DatevExtension
 				CurrentDatevRun.ExportForced = true;
 				CurrentDatevRun.Status = DatevRunStatus.InPreparation;
 				// Each property is set before its data-source write starts, so the task sees the
-				// new value. None of these tasks are awaited, so the method can return and
-				// unfreeze the form before they finish.
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_STATUS"));
+				// new value. The writes are waited on before the defaults are read and the form is
+				// unfrozen.
+				var oWrites = new System.Collections.Generic.List<Task>();
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_STATUS")));
 				CurrentDatevRun.Description = oSelectedRun.Description;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_DESC"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_DESC")));
 				CurrentDatevRun.GLAccounts = oSelectedRun.GLAccounts;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_GLACCOUNTS"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_GLACCOUNTS")));
 				CurrentDatevRun.Customers = oSelectedRun.Customers;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_CUSTOMERS"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_CUSTOMERS")));
 				CurrentDatevRun.Suppliers = oSelectedRun.Suppliers;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_SUPPLIERS"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_SUPPLIERS")));
 				CurrentDatevRun.JournalEntries = oSelectedRun.JournalEntries;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_JOURNALS"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_JOURNALS")));
 				CurrentDatevRun.AllJournalEntries = oSelectedRun.AllJournalEntries;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_ALLTYPES"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_ALLTYPES")));
 				CurrentDatevRun.ByDocumentDate = oSelectedRun.ByDocumentDate;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_DATETYPE"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_DATETYPE")));
 				CurrentDatevRun.Start = oSelectedRun.Start;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_START"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_START")));
 				CurrentDatevRun.End = oSelectedRun.End;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_END"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_END")));
 				CurrentDatevRun.FiscalStart = oSelectedRun.FiscalStart;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_STARTFISCAL"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_STARTFISCAL")));
 				CurrentDatevRun.JournalSales = oSelectedRun.JournalSales;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_SALES"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_SALES")));
 				CurrentDatevRun.JournalPurchase = oSelectedRun.JournalPurchase;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_PURCHASE"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_PURCHASE")));
 				CurrentDatevRun.JournalManual = oSelectedRun.JournalManual;
-				Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_MANUAL"));
+				oWrites.Add(Task.Factory.StartNew(() => sboEntry.subUDOConnector.WriteDataSourceValue(oForm, "U_MANUAL")));
 				CurrentDatevRun.RunType = DatevRunType.NewRunBasedOnExisting;
+				Task.WaitAll(oWrites.ToArray());
 
 				FillDefaultDatevSettings(CurrentDatevRun);
 			}
@@ -113,21 +115,24 @@ namespace IXRENOR.SBO.DatevExtension
 
 		private void EnableSettingsPanel(Form oForm)
 		{
-			Task.Factory.StartNew(() => EnableSettingsPanelSettingsItems(oForm));
-			Task.Factory.StartNew(() => SetSettingsPanelJournalTypesVisible(oForm));
 			// A finished run has every pane-3 item disabled.
 			bool bEnableAll = CurrentDatevRun.Status != DatevRunStatus.Finished;
 
-			// Focus moves to "dummy" first, so no item being enabled or disabled holds the focus.
+			// Focus moves to "dummy" first, so no item being enabled or disabled holds the focus;
+			// the settings items take a pending focus only after that.
 			oForm.Items.Item("dummy").Click();
+			var oTasks = new System.Collections.Generic.List<Task>();
+			oTasks.Add(Task.Factory.StartNew(() => EnableSettingsPanelSettingsItems(oForm)));
+			oTasks.Add(Task.Factory.StartNew(() => SetSettingsPanelJournalTypesVisible(oForm)));
 			foreach (string ItemUid in oPane3Items.Keys)
 			{
 				if (ItemUid.Equals("3cbseries")) continue;
-				Task.Factory.StartNew(() => oForm.Items.Item(ItemUid).Enabled = bEnableAll);
+				oTasks.Add(Task.Factory.StartNew(() => oForm.Items.Item(ItemUid).Enabled = bEnableAll));
 			}
 			// The series combo can only be changed while the run has no DocEntry, that is, before
 			// it is stored.
 			oForm.Items.Item("3cbseries").Enabled = CurrentDatevRun.DocEntry is null;
+			Task.WaitAll(oTasks.ToArray());
 		}
 
 		private void EnableSettingsPanelSettingsItems(Form oForm)

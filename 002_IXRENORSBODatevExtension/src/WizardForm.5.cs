@@ -316,10 +316,9 @@ namespace IXRENOR.SBO.DatevExtension
                 oGrid.Columns.Item("U_TEXT").Editable = false;
                 oGrid.Columns.Item("U_DETAIL").TitleObject.Caption = sboEntry.GetTranslationValue("Details");
                 oGrid.Columns.Item("U_DETAIL").Editable = false;
-                // The error type column is set up on its own task that is not awaited. Its place
-                // in the order differs between the error methods, and it may still be running when
-                // AutoResizeColumns is called.
-                Task.Factory.StartNew(() => SetErrorTypeColumn(oForm, oGrid));
+                // The error type column is set up on its own task. Its place in the order differs
+                // between the error methods; every column task ends before AutoResizeColumns.
+                tasks.Add(Task.Factory.StartNew(() => SetErrorTypeColumn(oForm, oGrid)));
                 oGrid.Columns.Item("U_CONFIRM").TitleObject.Caption = sboEntry.GetTranslationValue("Bestätigt");
                 // The confirm value is shown as a check box.
                 oGrid.Columns.Item("U_CONFIRM").Type = SAPbouiCOM.BoGridColumnType.gct_CheckBox;
@@ -328,6 +327,7 @@ namespace IXRENOR.SBO.DatevExtension
                 oGrid.Columns.Item("U_CONFIRM").Editable = CurrentDatevRun.Status != DatevRunStatus.Finished;
                 // LineId stays in the data table but is hidden in the grid.
                 oGrid.Columns.Item("LineId").Visible = false;
+                Task.WaitAll(tasks.ToArray());
                 oGrid.AutoResizeColumns();
                 var oStaticText = (SAPbouiCOM.StaticText)oForm.Items.Item("6starr1").Specific;
                 // The count in brackets includes every error line of the run, confirmed or not.
@@ -390,7 +390,8 @@ namespace IXRENOR.SBO.DatevExtension
                 // Finished.
                 oGrid.Columns.Item("U_CONFIRM").Editable = CurrentDatevRun.Status != DatevRunStatus.Finished;
                 oGrid.Columns.Item("LineId").Visible = false;
-                Task.Factory.StartNew(() => SetErrorTypeColumn(oForm, oGrid));
+                tasks.Add(Task.Factory.StartNew(() => SetErrorTypeColumn(oForm, oGrid)));
+                Task.WaitAll(tasks.ToArray());
                 oGrid.AutoResizeColumns();
                 var oStaticText = (SAPbouiCOM.StaticText)oForm.Items.Item("6starr2").Specific;
                 oStaticText.Caption = string.Format("{0} ({1})", sboEntry.GetTranslationForm("{Konten}"), oDataTable.Rows.Count);
@@ -452,8 +453,9 @@ namespace IXRENOR.SBO.DatevExtension
                 oGrid.Columns.Item("U_CONFIRM").Type = SAPbouiCOM.BoGridColumnType.gct_CheckBox;
                 // Confirming customer errors is locked once the run status is Finished.
                 oGrid.Columns.Item("U_CONFIRM").Editable = CurrentDatevRun.Status != DatevRunStatus.Finished;
-                Task.Factory.StartNew(() => SetErrorTypeColumn(oForm, oGrid));
+                tasks.Add(Task.Factory.StartNew(() => SetErrorTypeColumn(oForm, oGrid)));
                 oGrid.Columns.Item("LineId").Visible = false;
+                Task.WaitAll(tasks.ToArray());
                 oGrid.AutoResizeColumns();
                 var oStaticText = (SAPbouiCOM.StaticText)oForm.Items.Item("6starr3").Specific;
                 oStaticText.Caption = string.Format("{0} ({1})", sboEntry.GetTranslationForm("{Kunden}"), oDataTable.Rows.Count);

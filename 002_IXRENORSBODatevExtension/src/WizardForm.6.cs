@@ -56,13 +56,13 @@ namespace IXRENOR.SBO.DatevExtension
                 oGrid = oForm.Items.Item("6gr4").Specific;
 
                 // set sortable for all columns
-                Task.Factory.StartNew(() =>
+                var tasks = new List<Task>() { Task.Factory.StartNew(() =>
                 {
                     for (int i = 0; i < oGrid.Columns.Count; i++)
                     {
                         oGrid.Columns.Item(i).TitleObject.Sortable = true;
                     }
-                });
+                })};
 
                 // Get/Set column properties
 
@@ -94,15 +94,16 @@ namespace IXRENOR.SBO.DatevExtension
                 oGrid.Columns.Item("U_CONFIRM").Editable = CurrentDatevRun.Status != DatevRunStatus.Finished;
 
                 // error type -> async
-                Task.Factory.StartNew(() =>
+                tasks.Add(Task.Factory.StartNew(() =>
                 {
                     SetErrorTypeColumn(oForm, oGrid);
-                });
+                }));
 
                 // hide line id
                 oGrid.Columns.Item("LineId").Visible = false;
 
-                // resize columns
+                // resize columns once every column task has ended
+                Task.WaitAll(tasks.ToArray());
                 oGrid.AutoResizeColumns();
 
                 StaticText folder = oForm.Items.Item("6starr4").Specific;

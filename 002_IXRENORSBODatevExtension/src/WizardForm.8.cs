@@ -52,11 +52,11 @@ namespace IXRENOR.SBO.DatevExtension
             {
                 System.Threading.Tasks.Task.Factory.StartNew(new System.Action(() =>
                 {
-                    // These data-source writes run on a background task, so they may finish after
-                    // the form has been unfrozen.
+                    // These data-source writes run on a background task that is waited on, so
+                    // they are done before the form is unfrozen.
                     this.oForm.DataSources.UserDataSources.Item("newrun").ValueEx = "1";
                     this.oForm.DataSources.UserDataSources.Item("1group").ValueEx = "1";
-                }));
+                })).Wait();
                 this.oForm.Freeze(false);
             }
         }

@@ -307,8 +307,8 @@ namespace IXRENOR.SBO.DatevExtension
 
     /// <summary>
     /// Fills the fiscal-year start from OACP when only the run start is known, then rejects a
-    /// start/end pair that spans two fiscal years. Uses the F_/T_ RefDate columns when
-    /// ByDocumentDate is set, otherwise the TaxDate columns.
+    /// start/end pair that spans two fiscal years. Uses the F_/T_ TaxDate (document date)
+    /// columns when ByDocumentDate is set, otherwise the RefDate (posting date) columns.
     /// </summary>
     private bool CheckFiscalValues(SAPbouiCOM.Form oForm)
     {
@@ -319,7 +319,7 @@ namespace IXRENOR.SBO.DatevExtension
       {
         object oResult = sboRef.sboDI.SBOExecuteCommandSingleValue(string.Format(
         @"select [FinancYear] from dbo.[OACP]
-            where [F_{0}] <= '{1}' and [T_{0}] >= '{1}'", CurrentDatevRun.ByDocumentDate ? "RefDate" : "TaxDate", sboRef.sboHelp.GetSBODataSourceDate(CurrentDatevRun.Start.Value)));
+            where [F_{0}] <= '{1}' and [T_{0}] >= '{1}'", CurrentDatevRun.ByDocumentDate ? "TaxDate" : "RefDate", sboRef.sboHelp.GetSBODataSourceDate(CurrentDatevRun.Start.Value)));
 
         if (oResult != null && !string.IsNullOrEmpty(oResult.ToString()))
         {
@@ -337,7 +337,7 @@ namespace IXRENOR.SBO.DatevExtension
         // start in March and end in the next February returns the rows of both years.
         System.Data.DataTable dtValues = sboRef.sboDI.SBOExecuteCommandDataTable(string.Format(
         @"select [FinancYear] from dbo.[OACP]
-            where [F_{0}] <= '{2}' and [T_{0}] >= '{1}'", CurrentDatevRun.ByDocumentDate ? "RefDate" : "TaxDate", sboRef.sboHelp.GetSBODataSourceDate(CurrentDatevRun.Start.Value), sboRef.sboHelp.GetSBODataSourceDate(CurrentDatevRun.End.Value)));
+            where [F_{0}] <= '{2}' and [T_{0}] >= '{1}'", CurrentDatevRun.ByDocumentDate ? "TaxDate" : "RefDate", sboRef.sboHelp.GetSBODataSourceDate(CurrentDatevRun.Start.Value), sboRef.sboHelp.GetSBODataSourceDate(CurrentDatevRun.End.Value)));
 
         if(dtValues.Rows.Count > 0)
         {

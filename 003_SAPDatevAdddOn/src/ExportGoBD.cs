@@ -1,3 +1,4 @@
+using SAP_Datev_AdddOn.Configuration;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -24,17 +25,17 @@ namespace SAP_Datev_AdddOn
             internal string[] Columns;
         }
 
-        // {0}/{1} date range (posting date)
+        // {0}/{1} date range, {2} its date column (RefDate posting date, TaxDate document date)
         private static readonly GoBDTable[] GoBDTables = new[]
         {
             new GoBDTable() { File = "Buchungen.csv", Name = "Buchungen", Description = "Journalbuchungen", Keys = 1, Dated = true,
                 Columns = new[] { "TransId:N0", "Number:N0", "TransType:A", "RefDate:D", "TaxDate:D", "DueDate:D", "Ref1:A", "Ref2:A", "Memo:A", "LocTotal:N2" },
                 Query = @"SELECT T0.[TransId], T0.[Number], T0.[TransType], T0.[RefDate], T0.[TaxDate], T0.[DueDate], T0.[Ref1], T0.[Ref2], T0.[Memo], T0.[LocTotal]
-FROM dbo.[OJDT] T0 WHERE T0.[RefDate] BETWEEN '{0}' AND '{1}' ORDER BY T0.[TransId]" },
+FROM dbo.[OJDT] T0 WHERE T0.[{2}] BETWEEN '{0}' AND '{1}' ORDER BY T0.[TransId]" },
             new GoBDTable() { File = "Buchungszeilen.csv", Name = "Buchungszeilen", Description = "Zeilen der Journalbuchungen", Keys = 2, Dated = true, References = "Buchungen",
                 Columns = new[] { "TransId:N0", "Line_ID:N0", "Account:A", "ShortName:A", "ContraAct:A", "Debit:N2", "Credit:N2", "VatGroup:A", "LineMemo:A", "ProfitCode:A", "Project:A" },
                 Query = @"SELECT T1.[TransId], T1.[Line_ID], T1.[Account], T1.[ShortName], T1.[ContraAct], T1.[Debit], T1.[Credit], T1.[VatGroup], T1.[LineMemo], T1.[ProfitCode], T1.[Project]
-FROM dbo.[JDT1] T1 INNER JOIN dbo.[OJDT] T0 ON T0.[TransId] = T1.[TransId] WHERE T0.[RefDate] BETWEEN '{0}' AND '{1}' ORDER BY T1.[TransId], T1.[Line_ID]" },
+FROM dbo.[JDT1] T1 INNER JOIN dbo.[OJDT] T0 ON T0.[TransId] = T1.[TransId] WHERE T0.[{2}] BETWEEN '{0}' AND '{1}' ORDER BY T1.[TransId], T1.[Line_ID]" },
             new GoBDTable() { File = "Sachkonten.csv", Name = "Sachkonten", Description = "Sachkonten", Keys = 1,
                 Columns = new[] { "AcctCode:A", "AcctName:A", "ActType:A", "DatevAcct:A" },
                 Query = @"SELECT T0.[AcctCode], T0.[AcctName], T0.[ActType], isnull(cast(T0.[DatevAcct] as nvarchar(max)), '') AS DatevAcct FROM dbo.[OACT] T0 ORDER BY T0.[AcctCode]" },
@@ -65,7 +66,8 @@ FROM dbo.[JDT1] T1 INNER JOIN dbo.[OJDT] T0 ON T0.[TransId] = T1.[TransId] WHERE
                     SAPbobsCOM.Company COMP = _COMP;
                     GetData Data = new GetData(ref COMP, ref _Log, Settings);
                     Data.ErrorOccurred += (Type, Message) => { bFailed = true; ErrorOccured?.Invoke(Type, Message); };
-                    object[] Range = new object[] { dtFrom.ToString("yyyyMMdd", CultureInfo.InvariantCulture), dtTo.ToString("yyyyMMdd", CultureInfo.InvariantCulture) };
+                    object[] Range = new object[] { dtFrom.ToString("yyyyMMdd", CultureInfo.InvariantCulture), dtTo.ToString("yyyyMMdd", CultureInfo.InvariantCulture),
+                        Settings.ExportDatumstyp == ExportDateType.Belegdatum ? "TaxDate" : "RefDate" };
 
                     foreach (GoBDTable Table in GoBDTables)
                     {

@@ -27,6 +27,13 @@ namespace IXRENOR.SBO.DatevExtension.Tests
                 Assert.Equal(new[] { "6", "7", "8", "9", "10", "11", "12", "13" }, entries);
                 // The form closed when the export was started.
                 Assert.Null(client.Host.Application.ActiveForm);
+
+                // By document date, entry 6 (posted in January, dated December 2023) is left out.
+                folder = Directory.CreateDirectory(Path.Combine(client.Folder, "gobd-taxdate")).FullName;
+                client.Answer(folder, "OK");
+                client.Run("menu B1DATGOBD", "select 4 T", "set 6 01.01.2024", "set 7 31.03.2024", "click 10", "click run");
+                entries = File.ReadAllLines(Path.Combine(folder, "Buchungen.csv")).Skip(1).Select(l => l.Split(';')[0]);
+                Assert.Equal(new[] { "7", "8", "9", "10", "11", "12", "13" }, entries);
             }
         }
 

@@ -138,6 +138,21 @@ namespace IXRENOR.SBO.DatevExtension.Tests
         }
 
         [Fact]
+        public void FilterPassesOverARunSavedWithoutDates()
+        {
+            using (var client = new Client())
+            {
+                // Without journal entries a run needs no period; once saved it is listed at once.
+                NewRun(client, "", "", "click 3chjournal");
+                client.Run("click prev", "click prev", "click prev", "click next", "click 1rbsaved", "set 1edfilter Lauf", "key 1edfilter");
+                Assert.Contains("selected [1]", client.Show("1table"));
+                // A filter that no field matches clears the selection.
+                client.Run("set 1edfilter 2099", "key 1edfilter");
+                Assert.Contains("selected []", client.Show("1table"));
+            }
+        }
+
+        [Fact]
         public void StartIsEnabledOnlyWhenSomethingIsExpected()
         {
             using (var client = new Client())
