@@ -210,8 +210,8 @@ namespace SAP_Datev_AdddOn
                         SetValue("S", 2);
                     }
                 }
-                // This total is the signed sum of all calls for both sides.
-                _AmountComplete_WthOutModification += Amount;
+                // This total is debit minus credit of all calls.
+                _AmountComplete_WthOutModification = _AmountDebitor_WhtOutModification - _AmountCreditor_WhtOutModification;
             }
             catch (Exception e)
             {
@@ -224,7 +224,7 @@ namespace SAP_Datev_AdddOn
         {
             get
             {
-                return ThisLine[7];
+                return ThisLine[8];
             }
         }
 

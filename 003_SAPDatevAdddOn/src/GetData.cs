@@ -193,6 +193,7 @@ namespace SAP_Datev_AdddOn
                         rs_Tax.MoveNext();
                     }
                 }
+                new Functions().ReleaseCOM(ref rs_Tax);
 
                 #endregion
 
@@ -232,6 +233,7 @@ namespace SAP_Datev_AdddOn
                         rs.MoveNext();
                     }
                 }
+                new Functions().ReleaseCOM(ref rs);
                 #endregion
 
                 #region MATCH TAX TO LINES
@@ -338,13 +340,13 @@ namespace SAP_Datev_AdddOn
                                 {
                                     if (TempLines[i].DebCred == 'C')
                                     {
-                                        // The amount is set from the first tax line's BaseSum
-                                        // only, even when TAX1 holds several entries.
-                                        TempLines[i].Credit = TempLines[i].TAX1[0].BaseSum;
+                                        // The amount is set to the summed BaseSum of all its
+                                        // tax lines.
+                                        TempLines[i].Credit = TempLines[i].TAX1.Sum(x => x.BaseSum);
                                     }
                                     else
                                     {
-                                        TempLines[i].Debit = TempLines[i].TAX1[0].BaseSum;
+                                        TempLines[i].Debit = TempLines[i].TAX1.Sum(x => x.BaseSum);
                                     }
                                     // The next line keeps its own account and gets this interim
                                     // account as its contra account. SetNewAccount marks it for
@@ -368,8 +370,7 @@ namespace SAP_Datev_AdddOn
                         // Only the SQL resource is used here, whatever the database server type
                         // is.
                         EntriesQuery = Properties.Resources.SQL_BS_Entries_DocEntries_ZL_BL;
-                        // This recordset is replaced by the result of LoadSQLData. The one created
-                        // here is never released.
+                        // This recordset is released when the result of LoadSQLData replaces it.
                         SAPbobsCOM.Recordset rs2 = (SAPbobsCOM.Recordset)_COMP.GetBusinessObject(BoObjectTypes.BoRecordset);
 
                         switch (Header.TransType)
@@ -378,9 +379,11 @@ namespace SAP_Datev_AdddOn
                                 // Incoming payments (24) look up "RCT" documents and outgoing
                                 // payments (46) look up "VPM" documents, keyed on the header's
                                 // CreatedBy.
+                                new Functions().ReleaseCOM(ref rs2);
                                 rs2 = LoadSQLData(EntriesQuery, new object[] { "RCT", Header.CreatedBy });
                                 break;
                             case "46":
+                                new Functions().ReleaseCOM(ref rs2);
                                 rs2 = LoadSQLData(EntriesQuery, new object[] { "VPM", Header.CreatedBy });
                                 break;
                         }

@@ -58,6 +58,8 @@ namespace SAP_Datev_AdddOn.Tests
             // a tax line of outgoing payment 4: bank entries match tax lines by account
             sample.Company.ExecuteSql("INSERT INTO dbo.[OTAX] VALUES (10, 46, 1, 4, '20230520')");
             sample.Company.ExecuteSql("INSERT INTO dbo.[TAX1] VALUES (10, 0, 0, 1, 'V19', 19, 0, 0, 'D', '1576', '1200')");
+            // a second tax line of the interim line of invoice 9
+            sample.Company.ExecuteSql("INSERT INTO dbo.[TAX1] VALUES (6, 1, 0, 1, 'V19', 19, 30, 5.7, 'D', '1576', '1590')");
 
             List<Journal> journals = Load(Settings(), 4, 5, 9, 11, 12);
             Journal payment = journals[0], sale = journals[1], interim = journals[2], receipt = journals[3], reverseCharge = journals[4];
@@ -74,9 +76,9 @@ namespace SAP_Datev_AdddOn.Tests
             Assert.Equal(new[] { 0, 1, 2, 3, 4 }, sale.Lines.Select(x => x.Line_ID));
             Assert.Contains("C10002", Line(sale, "").AccountError);
 
-            // FIX-LINE: the interim line takes the tax base, the next line is moved against it
+            // FIX-LINE: the interim line takes the summed tax base, the next line is moved against it
             Assert.Equal(new[] { 0, 1, 3, 2 }, interim.Lines.Select(x => x.Line_ID));
-            Assert.Equal(420m, Line(interim, "1590").Debit);
+            Assert.Equal(450m, Line(interim, "1590").Debit);
             JournalLine moved = Line(interim, "3400");
             Assert.True(moved.SetNewAccount);
             Assert.Equal("3400/1590", moved.NewAccount + "/" + moved.NewContraAccount);
@@ -119,6 +121,8 @@ namespace SAP_Datev_AdddOn.Tests
             DatevLineBuchungsstapel negative = record();
             negative.SetLineAmount('C', -50m);
             Assert.Equal("50,00|\"S\"", negative.ThisLine[1] + "|" + negative.ThisLine[2]);
+            // the complete amount is debit minus credit
+            Assert.Equal(50m, negative._AmountComplete_WthOutModification);
         }
 
         [Fact]
