@@ -23,7 +23,7 @@ namespace IXRENOR.SBO.DatevExtension
         /// </summary>
         private void InitPaneFirst(Form oForm)
         {
-            new ag { hv = this, oForm = oForm }.id();
+            new PaneInitTasks { oWizard = this, oForm = oForm }.SetStep();
         }
 
         /// <summary>
@@ -32,9 +32,9 @@ namespace IXRENOR.SBO.DatevExtension
         /// </summary>
         private void InitPaneSecond(Form oForm)
         {
-            var oInit = new ag { hv = this, oForm = oForm };
+            var oInit = new PaneInitTasks { oWizard = this, oForm = oForm };
             oForm.Freeze(true);
-            Task.Factory.ContinueWhenAll(new[] { Task.Factory.StartNew(oInit.ia) }, oInit.ie);
+            Task.Factory.ContinueWhenAll(new[] { Task.Factory.StartNew(oInit.ResizeRunsGrid) }, oInit.PresetNewRunAndUnfreeze);
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace IXRENOR.SBO.DatevExtension
         /// </summary>
         private void InitPanelGrid(Form oForm)
         {
-            new ag { hv = this, oForm = oForm }.ib();
+            new PaneInitTasks { oWizard = this, oForm = oForm }.LoadSavedTable();
         }
 
         /// <summary>
@@ -50,8 +50,8 @@ namespace IXRENOR.SBO.DatevExtension
         /// </summary>
         private void InitPanelSettings(Form oForm)
         {
-            var oInit = new ag { hv = this, oForm = oForm };
-            Task.WaitAll(Task.Factory.StartNew(oInit.hx), Task.Factory.StartNew(oInit.hz));
+            var oInit = new PaneInitTasks { oWizard = this, oForm = oForm };
+            Task.WaitAll(Task.Factory.StartNew(oInit.FillStatusCombo), Task.Factory.StartNew(oInit.FillSeriesCombo));
         }
 
         /// <summary>
@@ -95,9 +95,9 @@ namespace IXRENOR.SBO.DatevExtension
         {
             string sExecutingFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             int iTop = oForm.Items.Item("rect1").Top + sboRef.sboUI.GetDynamicTopPosition(5);
-            var oLayout = new cj
+            var oLayout = new PaneViewsLayout
             {
-                qp = this,
+                oWizard = this,
                 oForm = oForm,
                 sPane = sPane,
                 iCurrentView = iView,
@@ -109,7 +109,7 @@ namespace IXRENOR.SBO.DatevExtension
                 // The open grid takes the frame's height less the four view titles.
                 iMatrixHeight = oForm.Items.Item("rect2").Top - iTop - sboRef.sboUI.GetDynamicTopPosition(4 * 15 + 15)
             };
-            Task.WaitAll(Task.Factory.StartNew(oLayout.qq), Task.Factory.StartNew(oLayout.qr));
+            Task.WaitAll(Task.Factory.StartNew(oLayout.SetArrows), Task.Factory.StartNew(oLayout.PlaceViews));
         }
 
         /// <summary>
@@ -159,7 +159,7 @@ namespace IXRENOR.SBO.DatevExtension
                 oGrid.Columns.Item("DESC").TitleObject.Caption = sboEntry.GetTranslationValue("Beschreibung");
                 oGrid.Columns.Item("START").TitleObject.Caption = sboEntry.GetTranslationValue("Von");
                 oGrid.Columns.Item("END").TitleObject.Caption = sboEntry.GetTranslationValue("Bis");
-                new ao { oGrid = oGrid }.kf();
+                new SortableGrid { oGrid = oGrid }.MakeColumnsSortable();
                 oGrid.AutoResizeColumns();
             }
             finally

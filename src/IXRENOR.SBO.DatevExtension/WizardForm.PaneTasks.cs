@@ -7,19 +7,19 @@ namespace IXRENOR.SBO.DatevExtension
 {
     partial class WizardForm
     {
-        private sealed partial class ag
+        private sealed class PaneInitTasks
         {
-            public WizardForm hv;
+            public WizardForm oWizard;
             public SAPbouiCOM.Form oForm;
 
-            public void hx()
+            public void FillStatusCombo()
             {
-                this.hv.FillStatusCombo(this.oForm);
+                this.oWizard.FillStatusCombo(this.oForm);
                 SAPbouiCOM.ComboBox oCombo = (SAPbouiCOM.ComboBox)this.oForm.Items.Item("3cbstatus").Specific;
                 oCombo.ExpandType = SAPbouiCOM.BoExpandType.et_DescriptionOnly;
             }
 
-            public void hz()
+            public void FillSeriesCombo()
             {
                 SAPbouiCOM.ComboBox oCombo = (SAPbouiCOM.ComboBox)this.oForm.Items.Item("3cbseries").Specific;
                 // The combo lists the number series of the "SAPDATEVRUN" object in view mode.
@@ -27,60 +27,54 @@ namespace IXRENOR.SBO.DatevExtension
                 oCombo.ExpandType = BoExpandType.et_DescriptionOnly;
             }
 
-            public void ia()
+            public void ResizeRunsGrid()
             {
                 SAPbouiCOM.Grid oGrid = (SAPbouiCOM.Grid)this.oForm.Items.Item("1table").Specific;
                 oGrid.AutoResizeColumns();
             }
 
-            public void ib()
+            public void LoadSavedTable()
             {
-                this.hv.LoadSavedTable(this.oForm);
+                this.oWizard.LoadSavedTable(this.oForm);
             }
 
-            public void ic()
+            public void ResizeForm()
             {
-                this.hv.ResizeForm(this.oForm);
+                this.oWizard.ResizeForm(this.oForm);
             }
 
-            public void id()
+            public void SetStep()
             {
-                this.hv.SetStep(this.oForm);
+                this.oWizard.SetStep(this.oForm);
             }
 
-            public void ie(System.Threading.Tasks.Task[] tasks)
+            public void PresetNewRunAndUnfreeze(Task[] tasks)
             {
-                System.Threading.Tasks.Task.Factory.StartNew(new System.Action(() =>
+                Task.Factory.StartNew(() =>
                 {
                     // These data-source writes run on a background task that is waited on, so
                     // they are done before the form is unfrozen.
                     this.oForm.DataSources.UserDataSources.Item("newrun").ValueEx = "1";
                     this.oForm.DataSources.UserDataSources.Item("1group").ValueEx = "1";
-                })).Wait();
+                }).Wait();
                 this.oForm.Freeze(false);
             }
         }
 
-        private sealed class ao
+        private sealed class SortableGrid
         {
             public SAPbouiCOM.Grid oGrid;
 
-            public ao()
-            {
-            }
-
-            public void kf()
+            public void MakeColumnsSortable()
             {
                 for (int i = 0; i < this.oGrid.Columns.Count; i++)
                 {
-                    // Column indexes are passed boxed as objects to look the column up by position
-                    // rather than by unique ID.
-                    this.oGrid.Columns.Item((object)i).TitleObject.Sortable = true;
+                    this.oGrid.Columns.Item(i).TitleObject.Sortable = true;
                 }
             }
         }
 
-        private sealed class cj
+        private sealed class PaneViewsLayout
         {
             public string sPathArrowRight;
             public string sPathArrowBottom;
@@ -89,14 +83,11 @@ namespace IXRENOR.SBO.DatevExtension
             public int iTop;
             public int iMatrixLeft;
             public int iMatrixHeight;
-            public WizardForm qp;
+            public WizardForm oWizard;
             public SAPbouiCOM.Form oForm;
             public string sPane;
-            public cj()
-            {
-            }
 
-            public void qq()
+            public void SetArrows()
             {
                 SAPbouiCOM.PictureBox oArrow = null;
                 // The open view's arrow points down and the other three point right, so only one
@@ -108,7 +99,7 @@ namespace IXRENOR.SBO.DatevExtension
                 }
             }
 
-            public void qr()
+            public void PlaceViews()
             {
                 try
                 {
@@ -127,17 +118,17 @@ namespace IXRENOR.SBO.DatevExtension
                         oStaticArrow = this.oForm.Items.Item(string.Format("{0}starr{1}", this.sPane, iView));
                         oLine = this.oForm.Items.Item(string.Format("{0}line{1}", this.sPane, iView));
                         oGrid = this.oForm.Items.Item(string.Format("{0}gr{1}", this.sPane, iView));
-                        oArrow.Top = this.iTop + this.qp.sboRef.sboUI.GetDynamicTopPosition(2);
+                        oArrow.Top = this.iTop + this.oWizard.sboRef.sboUI.GetDynamicTopPosition(2);
                         oStaticArrow.Top = this.iTop;
-                        oLine.Top = this.iTop + this.qp.sboRef.sboUI.GetDynamicTopPosition(6);
+                        oLine.Top = this.iTop + this.oWizard.sboRef.sboUI.GetDynamicTopPosition(6);
                         oLine.Height = 2;
                         // Each header row uses a fixed scaled step, so the four headers stack
                         // evenly whatever view is open.
-                        this.iTop += this.qp.sboRef.sboUI.GetDynamicTopPosition(15);
+                        this.iTop += this.oWizard.sboRef.sboUI.GetDynamicTopPosition(15);
                         oGrid.Left = this.iMatrixLeft;
                         // Width runs from the grid's left edge to the form's right limit, less a
                         // small scaled margin so the grid does not touch the border.
-                        oGrid.Width = this.iMaxRight - this.iMatrixLeft - this.qp.sboRef.sboUI.GetDynamicLeftPosition(5);
+                        oGrid.Width = this.iMaxRight - this.iMatrixLeft - this.oWizard.sboRef.sboUI.GetDynamicLeftPosition(5);
                         // Only the grid of the open view sits below its header; the others move to
                         // a negative top of at least their own height, so they are entirely above
                         // the visible area and take no room.
@@ -147,7 +138,7 @@ namespace IXRENOR.SBO.DatevExtension
                         {
                             // The open view's grid pushes every later header down by its height
                             // plus a gap, so headers after it follow below the grid.
-                            this.iTop += oGrid.Height + this.qp.sboRef.sboUI.GetDynamicHeight(15);
+                            this.iTop += oGrid.Height + this.oWizard.sboRef.sboUI.GetDynamicHeight(15);
                         }
                     }
                 }
