@@ -53,7 +53,7 @@ namespace IXRENOR.SBO.DatevExtension
         List<ProcessInformation> oLogAccounts = new List<ProcessInformation>();
         List<ProcessInformation> oLogPartners = new List<ProcessInformation>();
         List<ProcessInformation> oLogJournals = new List<ProcessInformation>();
-        List<Attachment> sAttachments = new List<Attachment>();
+        List<Attachment> oAttachments = new List<Attachment>();
 
         int iLineIdAccounts = 0;
         int iLineIdPartners = 0;
@@ -142,7 +142,7 @@ namespace IXRENOR.SBO.DatevExtension
             oLogAccounts = new List<ProcessInformation>();
             oLogJournals = new List<ProcessInformation>();
             oLogPartners = new List<ProcessInformation>();
-            sAttachments = new List<Attachment>();
+            oAttachments = new List<Attachment>();
             iLineIdAccounts = 0;
             iLineIdPartners = 0;
             iLineIdJournals = 0;
@@ -190,44 +190,42 @@ namespace IXRENOR.SBO.DatevExtension
         /// </summary>
         internal bool FinishRun(SAPbouiCOM.Form oForm, DatevRun currentDatevRun)
         {
-            bool sRetVal = true;
             this.CurrentDatevRun = currentDatevRun;
             this.oForm = oForm;
             // Marks the records as exported through the export object; a FinishRun call needs
             // InitializeConnector to have run earlier in the count or export call.
-            sRetVal = oExport.SetExportFlag();
-            return sRetVal;
+            return oExport.SetExportFlag();
         }
         #region Callbacks vom Export
-        private void ExportTaskState(ExportType arg1, TaskState arg2, int arg3, System.Collections.Generic.List<ProcessInformation> arg4)
+        private void ExportTaskState(ExportType eType, TaskState eState, int iCount, System.Collections.Generic.List<ProcessInformation> oInformation)
         {
             if (bExceptionThrown)
                 return;
-            switch (arg1)
+            switch (eType)
             {
                 case ExportType.Journals:
                     lock (oProcessJournals)
-                        oProcessJournals.AddRange(arg4);
+                        oProcessJournals.AddRange(oInformation);
                     //DoJournalEntries schließt immer mit dem Status Started ab (also muss beendet werden!!!)
-                    if (arg2 == TaskState.Started)
+                    if (eState == TaskState.Started)
                     {
                         SaveJournals();
                     }
                     break;
                 case ExportType.Customers:/*Partner*/
                     lock (oProcessPartners)
-                        oProcessPartners.AddRange(arg4);
+                        oProcessPartners.AddRange(oInformation);
                     //DoPartners schließt immer mit dem Status Started ab (also muss beendet werden!!!)
-                    if (arg2 == TaskState.Started)
+                    if (eState == TaskState.Started)
                     {
                         SavePartners();
                     }
                     break;
                 case ExportType.GLAccounts:/*Konten*/
                     lock (oProcessAccounts)
-                        oProcessAccounts.AddRange(arg4);
+                        oProcessAccounts.AddRange(oInformation);
                     //DoGLAccounts schließt immer mit dem Status Started ab (also muss beendet werden!!!)
-                    if (arg2 == TaskState.Started)
+                    if (eState == TaskState.Started)
                     {
                         SaveAccounts();
                     }
@@ -237,30 +235,30 @@ namespace IXRENOR.SBO.DatevExtension
             }
         }
         /// <summary>
-        /// Called once per export type when it is done. Files are collected only when arg3 is true;
+        /// Called once per export type when it is done. Files are collected only when bSuccess is true;
         /// the run is finished only after the last selected type reports.
         /// </summary>
-        private void ExportEndOfWork(ExportType arg1, System.Collections.Generic.List<string> arg2, bool arg3, int arg4)
+        private void ExportEndOfWork(ExportType eType, System.Collections.Generic.List<string> sFiles, bool bSuccess, int iCount)
         {
-            switch (arg1)
+            switch (eType)
             {
                 case ExportType.GLAccounts:
                     bExportAccountsStarted = false;
-                    if (arg3)
-                        foreach (string sK in arg2)
-                            sAttachments.Add(new Attachment { Path = sK, Type = DatevAttachmentType.GLAccountsFile });
+                    if (bSuccess)
+                        foreach (string sFile in sFiles)
+                            oAttachments.Add(new Attachment { Path = sFile, Type = DatevAttachmentType.GLAccountsFile });
                     break;
                 case ExportType.Journals:
                     bExportJournalsStarted = false;
-                    if (arg3)
-                        foreach (string sK in arg2)
-                            sAttachments.Add(new Attachment { Path = sK, Type = DatevAttachmentType.JournalEntriesFile });
+                    if (bSuccess)
+                        foreach (string sFile in sFiles)
+                            oAttachments.Add(new Attachment { Path = sFile, Type = DatevAttachmentType.JournalEntriesFile });
                     break;
                 case ExportType.Customers:
                     bExportPartnersStarted = false;
-                    if (arg3)
-                        foreach (string sK in arg2)
-                            sAttachments.Add(new Attachment { Path = sK, Type = DatevAttachmentType.CustomersFile});
+                    if (bSuccess)
+                        foreach (string sFile in sFiles)
+                            oAttachments.Add(new Attachment { Path = sFile, Type = DatevAttachmentType.CustomersFile});
                     break;
                 default:
                     break;
@@ -318,22 +316,22 @@ namespace IXRENOR.SBO.DatevExtension
         /// Any error stops the whole run: the flag makes every callback and Save loop return,
         /// unlocks the buttons and shows the message once in a box.
         /// </summary>
-        private void ExportErrorOccurred(ErrorType arg1, string arg2)
+        private void ExportErrorOccurred(ErrorType eType, string sError)
         {
             string sMessage = "";
-            switch (arg1)
+            switch (eType)
             {
                 case ErrorType.ProgramFail:
-                    sMessage = string.Format("Die DATEV Schnittstelle hat einen Programmfehler ausgelöst: {0}", arg2);
+                    sMessage = string.Format("Die DATEV Schnittstelle hat einen Programmfehler ausgelöst: {0}", sError);
                     break;
                 case ErrorType.Export:
-                    sMessage = string.Format("Die DATEV Schnittstelle hat einen Verzeichnisfehler ausgelöst: {0}", arg2);
+                    sMessage = string.Format("Die DATEV Schnittstelle hat einen Verzeichnisfehler ausgelöst: {0}", sError);
                     break;
                 case ErrorType.noEntries:
-                    sMessage = string.Format("Die DATEV Schnittstelle hat einen Leerlauffehler ausgelöst: {0}", arg2);
+                    sMessage = string.Format("Die DATEV Schnittstelle hat einen Leerlauffehler ausgelöst: {0}", sError);
                     break;
                 case ErrorType.Directory:
-                    sMessage = string.Format("Die DATEV Schnittstelle hat einen Verzeichnisfehler ausgelöst: {0}", arg2);
+                    sMessage = string.Format("Die DATEV Schnittstelle hat einen Verzeichnisfehler ausgelöst: {0}", sError);
                     break;
                 default:
                     break;
@@ -346,24 +344,24 @@ namespace IXRENOR.SBO.DatevExtension
             sboRef.SBO_Application.MessageBox(sMessage, 1, "", "", "");
         }
 
-        private void ExportCountersEvent(ExportType arg1, int arg2)
+        private void ExportCountersEvent(ExportType eType, int iCount)
         {
             // After an error, counter results are ignored, so the wait loops end through
             // bExceptionThrown instead of these flags.
             if (bExceptionThrown)
                 return;
-            switch (arg1)
+            switch (eType)
             {
                 case ExportType.Customers:
-                    iExpectedPartners = arg2;
+                    iExpectedPartners = iCount;
                     bCounterFinishedPartners = true;
                     break;
                 case ExportType.Journals:
-                    iExpectedJournals = arg2;
+                    iExpectedJournals = iCount;
                     bCounterFinishedJournals = true;
                     break;
                 case ExportType.GLAccounts:
-                    iExpectedAccounts = arg2;
+                    iExpectedAccounts = iCount;
                     bCounterFinishedAccounts = true;
                     break;
                 default:
@@ -373,16 +371,16 @@ namespace IXRENOR.SBO.DatevExtension
             // not during an export.
             if (!bExportStarted && bSetCountersToForm)
             {
-                switch (arg1)
+                switch (eType)
                 {
                     case ExportType.Customers:
-                        oForm.DataSources.UserDataSources.Item("4cust").ValueEx = arg2.ToString();
+                        oForm.DataSources.UserDataSources.Item("4cust").ValueEx = iCount.ToString();
                         break;
                     case ExportType.Journals:
-                        oForm.DataSources.UserDataSources.Item("4jour").ValueEx = arg2.ToString();
+                        oForm.DataSources.UserDataSources.Item("4jour").ValueEx = iCount.ToString();
                         break;
                     case ExportType.GLAccounts:
-                        oForm.DataSources.UserDataSources.Item("4glacc").ValueEx = arg2.ToString();
+                        oForm.DataSources.UserDataSources.Item("4glacc").ValueEx = iCount.ToString();
                         break;
                     default:
                         break;
@@ -938,13 +936,13 @@ namespace IXRENOR.SBO.DatevExtension
                 // and Combine gives a relative "Log.txt".
                 if (!string.IsNullOrEmpty(sCurrentExportPath))
                     sPath = sCurrentExportPath;
-                else if (sAttachments.Count > 0)
-                    sPath = Path.GetDirectoryName(sAttachments.FirstOrDefault().Path);
+                else if (oAttachments.Count > 0)
+                    sPath = Path.GetDirectoryName(oAttachments.FirstOrDefault().Path);
                 try
                 {
                     var sPathOfFile = Path.Combine(sPath, "Log.txt");
                     File.WriteAllText(sPathOfFile, sbLogFile.ToString(), Encoding.UTF8);
-                    sAttachments.Add(new Attachment { Type = DatevAttachmentType.LogFile, Path = sPathOfFile });
+                    oAttachments.Add(new Attachment { Type = DatevAttachmentType.LogFile, Path = sPathOfFile });
                 }
                 catch (Exception ex)
                 {
@@ -954,9 +952,9 @@ namespace IXRENOR.SBO.DatevExtension
 
             #region Files
             int iPosition = 0;
-            foreach (var sAttachment in sAttachments)
+            foreach (var oAttachment in oAttachments)
             {
-                string sPath = sAttachment.Path;
+                string sPath = oAttachment.Path;
                 FileInfo f = new FileInfo(sPath);
                 string sQuery = "";
                 sQuery = string.Format(@"INSERT INTO dbo.[{0}]
@@ -988,8 +986,8 @@ namespace IXRENOR.SBO.DatevExtension
                  , '{10}'
                  , '{9}')", "@SAPDATEVATTACH",
                     CurrentDatevRun.DocEntry.Value, iPosition + 1, iPosition, sboRef.sboHelp.GetSBODataSourceDate(DateTime.Today),
-                    EscapeQuotes(((SAPbobsCOM.ICompany)sboRef.SBO_Company).UserName), ReplaceSigns(System.IO.Path.GetFileName(sPath)), ReplaceSigns(sPath),
-                    f.Length / 1024, EscapeQuotes(System.Environment.GetEnvironmentVariable("CLIENTNAME")), sAttachment.Type.ToString());
+                    EscapeQuotes(sboRef.SBO_Company.UserName), ReplaceSigns(System.IO.Path.GetFileName(sPath)), ReplaceSigns(sPath),
+                    f.Length / 1024, EscapeQuotes(System.Environment.GetEnvironmentVariable("CLIENTNAME")), oAttachment.Type.ToString());
                 iPosition++;
                 sboRef.sboDI.SBOExecuteCommand(sQuery);
             }

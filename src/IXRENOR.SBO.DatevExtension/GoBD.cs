@@ -172,16 +172,16 @@ namespace IXRENOR.SBO.DatevExtension
         /// <summary>
         /// The error type and text are not shown; every failure gives the same generic message.
         /// </summary>
-        void GoBD_ErrorOccurred(ErrorType arg1, string arg2)
+        void GoBD_ErrorOccurred(ErrorType eType, string sError)
         {
             sboRef.SBO_Application.StatusBar.SetText(sboEntry.GetTranslationMessage("Fehler beim exportieren."), BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Error);
         }
 
-        void GoBD_SendEndOfWork(GoBD_ReturnObject arg1)
+        void GoBD_SendEndOfWork(GoBD_ReturnObject oResult)
         {
             // Any file not created yields only the warning and returns early, so the list of
             // created files is shown only when every file succeeded.
-            if (arg1.FilesNotCreated.Count > 0)
+            if (oResult.FilesNotCreated.Count > 0)
             {
                 sboRef.SBO_Application.StatusBar.SetText(sboEntry.GetTranslationMessage("Es konnten nicht alle Dateien erstellt werden."), BoMessageTime.bmt_Short, BoStatusBarMessageType.smt_Warning);
                 return;
@@ -193,7 +193,7 @@ namespace IXRENOR.SBO.DatevExtension
 
 
             string sMsg = "GoBD Export abgeschlossen!\nFolgende Dateien wurden erstellt:\n";
-            sMsg += string.Join("\n", arg1.FilesCreated);
+            sMsg += string.Join("\n", oResult.FilesCreated);
 
             sboRef.SBO_Application.MessageBox(sMsg);
         }

@@ -31,12 +31,7 @@ namespace SAPbobsCOM
         edp_SAPHeader
     }
 
-    public interface ICompany
-    {
-        string UserName { get; set; }
-    }
-
-    public class Company : ICompany
+    public class Company
     {
         /// <summary>
         /// The given code releases every DI object with Marshal.ReleaseComObject, which throws for
