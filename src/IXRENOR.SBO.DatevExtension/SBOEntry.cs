@@ -238,17 +238,17 @@ namespace IXRENOR.SBO.DatevExtension
                 // This query uses bracketed identifiers and the dbo schema, so it is written for
                 // SQL Server syntax, unlike the HANA-aware migration statements.
                 System.Data.DataTable oDatev_SACHVERHALTE = this.sboRef.sboDI.SBOExecuteCommandDataTable(string.Format("Select [Code], [Name] from dbo.[@DATEV_SACHVERHALTE]"));
-                bool bSon = false;
+                bool bFilled = false;
                 if (oDatev_SACHVERHALTE.Rows.Count > 0)
                 {
-                    bSon = true;
+                    bFilled = true;
                 }
                 foreach (string key in oValues.Keys)
                 {
                     // A code is inserted only if the table is empty or that code is not yet
                     // present, so reruns add missing entries without duplicating existing ones;
                     // names of existing codes are not updated.
-                    if (!bSon || oDatev_SACHVERHALTE.Select(string.Format("Code = '{0}'", key)).Length <= 0)
+                    if (!bFilled || oDatev_SACHVERHALTE.Select(string.Format("Code = '{0}'", key)).Length <= 0)
                     {
                         // Single quotes are doubled because the name is placed into the SQL
                         // literal by string formatting.
@@ -362,14 +362,14 @@ namespace IXRENOR.SBO.DatevExtension
                 case SBOEntry.MenuUidOldData:
                     if (!pVal.BeforeAction)
                     {
-                        int j = this.sboRef.SBO_Application.MessageBox("Die Daten werden im neuen Format gespeichert. Dies kann einige Zeit in Anspruch nehmen. " +
+                        int iRet = this.sboRef.SBO_Application.MessageBox("Die Daten werden im neuen Format gespeichert. Dies kann einige Zeit in Anspruch nehmen. " +
                             "Nach Abschluss des Exports werden Sie benachrichtigt.\n\n" +
                             "Export durchführen?", 1, "Ja", "Nein");
-                        if (j == 1)
+                        if (iRet == 1)
                         {
                             // The export is started by constructing the object; no reference is
                             // kept afterwards.
-                            OldDataExport oOldDataExport = new OldDataExport(this.sboRef.SBO_Application, this.sboRef.SBO_Company);
+                            new OldDataExport(this.sboRef.SBO_Application, this.sboRef.SBO_Company);
                         }
                     }
                     break;

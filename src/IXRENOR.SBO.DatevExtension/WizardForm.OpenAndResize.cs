@@ -23,7 +23,7 @@ namespace IXRENOR.SBO.DatevExtension
         {
             Form oForm;
             string sXML;
-            string sBR1;
+            string sExecutingFolder;
             try
             {
                 // Forms.Item throws when no form of this type is open, so an open wizard is only
@@ -52,35 +52,34 @@ namespace IXRENOR.SBO.DatevExtension
                 sXML = sboEntry.GetTranslationFormByName(FormType);
                 // Image paths are absolute, built from the folder of the running assembly, so the
                 // jpg files must be deployed next to the add-in DLL.
-                sBR1 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                sExecutingFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 // The skin name picks the left and top background images. Only Signature has its
                 // own top image; Fiori and every other skin share BackGroundTop.jpg.
                 switch (sboRef.SBO_Application.SkinStyle.ToString())
                 {
                     case "ss_Signature":
-                        sXML = sXML.Replace("[BackGroundMainLeft]", string.Format("{0}\\BackgroundMainLeft_Signature.jpg", sBR1));
-                        sXML = sXML.Replace("[BackGroundTop]", string.Format("{0}\\BackGroundTop_Signature.jpg", sBR1));
+                        sXML = sXML.Replace("[BackGroundMainLeft]", string.Format("{0}\\BackgroundMainLeft_Signature.jpg", sExecutingFolder));
+                        sXML = sXML.Replace("[BackGroundTop]", string.Format("{0}\\BackGroundTop_Signature.jpg", sExecutingFolder));
                         break;
                     case "ss_Fiori":
-                        sXML = sXML.Replace("[BackGroundMainLeft]", string.Format("{0}\\BackgroundMainLeft_Fiori.jpg", sBR1));
-                        sXML = sXML.Replace("[BackGroundTop]", string.Format("{0}\\BackGroundTop.jpg", sBR1));
+                        sXML = sXML.Replace("[BackGroundMainLeft]", string.Format("{0}\\BackgroundMainLeft_Fiori.jpg", sExecutingFolder));
+                        sXML = sXML.Replace("[BackGroundTop]", string.Format("{0}\\BackGroundTop.jpg", sExecutingFolder));
                         break;
                     default:
-                        sXML = sXML.Replace("[BackGroundMainLeft]", string.Format("{0}\\BackgroundMainLeft.jpg", sBR1));
-                        sXML = sXML.Replace("[BackGroundTop]", string.Format("{0}\\BackGroundTop.jpg", sBR1));
+                        sXML = sXML.Replace("[BackGroundMainLeft]", string.Format("{0}\\BackgroundMainLeft.jpg", sExecutingFolder));
+                        sXML = sXML.Replace("[BackGroundTop]", string.Format("{0}\\BackGroundTop.jpg", sExecutingFolder));
                         break;
                 }
                 // The main and small backgrounds do not depend on the skin and are replaced for
                 // every style.
-                sXML = sXML.Replace("[BackGroundMain]", string.Format("{0}\\BackGroundMain.jpg", sBR1));
-                sXML = sXML.Replace("[BackgroundMainSmall]", string.Format("{0}\\BackgroundMainSmall.jpg", sBR1));
+                sXML = sXML.Replace("[BackGroundMain]", string.Format("{0}\\BackGroundMain.jpg", sExecutingFolder));
+                sXML = sXML.Replace("[BackgroundMainSmall]", string.Format("{0}\\BackgroundMainSmall.jpg", sExecutingFolder));
                 oForm = sboRef.sboUI.CreateFormDynamic(sXML, FormType, true, true, true, false);
 
                 // The wizard always starts at step 1 with no run working, and both data views
                 // start at page 1.
                 iCurrentStep = 1;
-                iCurrentPercentRun = 0;
                 iCurrentPercentRun = 0;
                 bCurrentRunIsWorking = false;
                 iCurrentExportedDataView = 1;

@@ -106,10 +106,10 @@ namespace IXRENOR.SBO.DatevExtension
                 Task.WaitAll(tasks.ToArray());
                 oGrid.AutoResizeColumns();
 
-                StaticText folder = oForm.Items.Item("6starr4").Specific;
+                StaticText oStaticText = oForm.Items.Item("6starr4").Specific;
                 // The caption count is read after the trailing row is removed, so it matches the
                 // rows the grid shows.
-                folder.Caption = string.Format("{0} ({1})", sboEntry.GetTranslationForm("{Lieferanten}"), dt.Rows.Count.ToString());
+                oStaticText.Caption = string.Format("{0} ({1})", sboEntry.GetTranslationForm("{Lieferanten}"), dt.Rows.Count.ToString());
             }
             finally
             {
@@ -120,7 +120,7 @@ namespace IXRENOR.SBO.DatevExtension
         #endregion
 
         /// <summary>
-        /// The whole fill runs on a background task, so the method returns before DT_ERRSU and grid
+        /// The whole fill runs on a background task, so the method returns before DT_ATTACH and grid
         /// 7gr are filled, and any exception stays inside the task.
         /// </summary>
         internal void FillAttachmentTables(Form oForm)
@@ -147,7 +147,7 @@ namespace IXRENOR.SBO.DatevExtension
                     // Same trailing-row cleanup as for the supplier errors: a last row with an
                     // empty or "0" file name is removed.
                     object value = dTable.GetValue("U_FILENAME", dTable.Rows.Count - 1);
-                    if (value is null == false)
+                    if (value != null)
                     {
                         if (string.IsNullOrEmpty(value.ToString()) || value.ToString().Equals("0"))
                         {
@@ -519,7 +519,7 @@ namespace IXRENOR.SBO.DatevExtension
                         {
                             // When the table is empty, the loop does not run, nothing changes and
                             // bConfirmed stays false.
-                            bConfirmed = !((dynamic)dt.GetValue("U_CONFIRM", iRow)).ToString().Equals("Y");
+                            bConfirmed = !dt.GetValue("U_CONFIRM", iRow).ToString().Equals("Y");
                             bFirst = false;
                         }
 
@@ -530,7 +530,7 @@ namespace IXRENOR.SBO.DatevExtension
                 {
                     // The client has already ticked or cleared the clicked cell: its new state is
                     // the one to store.
-                    bConfirmed = ((dynamic) dt.GetValue("U_CONFIRM", row)).ToString().Equals("Y");
+                    bConfirmed = dt.GetValue("U_CONFIRM", row).ToString().Equals("Y");
                     WriteBackConfirm(dt, bConfirmed, row, true);
                 }
 

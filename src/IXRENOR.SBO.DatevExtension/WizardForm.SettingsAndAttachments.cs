@@ -209,8 +209,8 @@ namespace IXRENOR.SBO.DatevExtension
             {
                 // Start is enabled once the external connector expects at least one partner,
                 // journal or account. For example, 0/0/0 leaves it disabled and 0/3/0 enables it.
-                bool externalFinished = sboEntry.subExternalConnector.iExpectedPartners > 0 || sboEntry.subExternalConnector.iExpectedJournals > 0 || sboEntry.subExternalConnector.iExpectedAccounts > 0;
-                oForm.Items.Item("next").Enabled = externalFinished;
+                bool bCountsExpected = sboEntry.subExternalConnector.iExpectedPartners > 0 || sboEntry.subExternalConnector.iExpectedJournals > 0 || sboEntry.subExternalConnector.iExpectedAccounts > 0;
+                oForm.Items.Item("next").Enabled = bCountsExpected;
             }
             else
             {

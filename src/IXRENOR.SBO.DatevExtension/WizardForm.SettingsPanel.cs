@@ -87,7 +87,7 @@ namespace IXRENOR.SBO.DatevExtension
 			if (oValue is null || string.IsNullOrEmpty(oValue.ToString())) return;
 			// Type.Name gives CLR names such as "Int32", "String", "Decimal", "DateTime" and
 			// "Boolean", lowercased here. A type matching no case writes nothing.
-			switch (oType.Name.ToString().ToLower())
+			switch (oType.Name.ToLower())
 			{
 				case "int":
 				case "int16":
@@ -159,7 +159,7 @@ namespace IXRENOR.SBO.DatevExtension
 		{
 			// The journal-type checkboxes show only on step 3, for runs that export journal
 			// entries but not all types.
-			bool bSales = CurrentDatevRun is not null && !CurrentDatevRun.AllJournalEntries && iCurrentStep.Equals(3);
+			bool bByType = CurrentDatevRun is not null && !CurrentDatevRun.AllJournalEntries && iCurrentStep.Equals(3);
 			bool bByJournal = CurrentDatevRun is not null && CurrentDatevRun.JournalEntries && iCurrentStep.Equals(3);
 			try
 			{
@@ -182,10 +182,10 @@ namespace IXRENOR.SBO.DatevExtension
 				oItem2.Top = iTop;
 				iTop += iHeight;
 				oItem2 = oForm.Items.Item("3cbsales");
-				oItem2.Visible = bSales && bByJournal;
+				oItem2.Visible = bByType && bByJournal;
 				// Hidden checkboxes are moved to Top -400, off the visible form, so they leave no
 				// gap.
-				if (!bSales || !bByJournal)
+				if (!bByType || !bByJournal)
 					oItem2.Top = -400;
 				else
 					oItem2.Top = iTop;
@@ -194,35 +194,35 @@ namespace IXRENOR.SBO.DatevExtension
 				oItem2.Height = iHeight;
 				// iTop advances only for a checkbox that is actually shown, so the date block
 				// closes up under the last visible row.
-				if (bSales)
+				if (bByType)
 				{
 					if (bByJournal)
 						iTop += iHeight;
 				}
 				oItem2 = oForm.Items.Item("3cbpurch");
-				oItem2.Visible = bSales && bByJournal;
-				if (!bSales || !bByJournal)
+				oItem2.Visible = bByType && bByJournal;
+				if (!bByType || !bByJournal)
 					oItem2.Top = -400;
 				else
 					oItem2.Top = iTop;
 				oItem2.Width = iWidth;
 				oItem2.Left = iLeft + 10;
 				oItem2.Height = iHeight;
-				if (bSales)
+				if (bByType)
 				{
 					if (bByJournal)
 						iTop += iHeight;
 				}
 				oItem2 = oForm.Items.Item("3cbmanual");
-				oItem2.Visible = bSales && bByJournal;
-				if (!bSales || !bByJournal)
+				oItem2.Visible = bByType && bByJournal;
+				if (!bByType || !bByJournal)
 					oItem2.Top = -400;
 				else
 					oItem2.Top = iTop;
 				oItem2.Width = iWidth;
 				oItem2.Left = iLeft + 10;
 				oItem2.Height = iHeight;
-				if (bSales)
+				if (bByType)
 				{
 					if (bByJournal)
 						iTop += iHeight;

@@ -26,19 +26,19 @@ namespace IXRENOR.SBO.DatevExtension
                     // back from later steps does not ask again.
                     if (oForm.PaneLevel == 1)
                     {
-                        int iPointer = 0;
-                        var oRsCheckSys = (Recordset)((dynamic)sboRef.SBO_Company).GetBusinessObject(BoObjectTypes.BoRecordset);
+                        int iSumDec = 0;
+                        var oRsCheckSys = (Recordset)sboRef.SBO_Company.GetBusinessObject(BoObjectTypes.BoRecordset);
                         // SumDec in OADM is the number of decimals the system keeps for amounts;
-                        // with no row the pointer stays 0 and no warning appears.
+                        // with no row it stays 0 and no warning appears.
                         oRsCheckSys.DoQuery("SELECT \"SumDec\" FROM \"OADM\"");
                         if (oRsCheckSys.RecordCount > 0)
                         {
-                            iPointer = Convert.ToInt32(oRsCheckSys.Fields.Item(0).Value);
+                            iSumDec = Convert.ToInt32(oRsCheckSys.Fields.Item(0).Value);
                         }
 
                         // Example: SumDec 4 gives a warning, since the export carries only two
                         // decimals and values would be rounded; SumDec 2 passes silently.
-                        if (Convert.ToInt32(iPointer) > 2)
+                        if (iSumDec > 2)
                         {
                             int iAnswer = sboRef.SBO_Application.MessageBox(string.Format("Vorsicht: Sie verwenden nicht DATEV konforme Einstellungen!\nDas System verwendet mehr als zwei Dezimalstellen für Beträge. (Administration > Systeminitialisierung > Allgemeine Einstellungen > Anzeige)\n\nDie Werte können nur gerundet mit zwei Dezimalstellen an DATEV übergeben werden.\n\nTrotzdem fortfahren?"), 2, sboEntry.GetTranslationValue("Ja"), sboEntry.GetTranslationValue("Nein"));
                             // Button 2 is "Nein": the wizard form is closed and nothing after this
@@ -443,8 +443,7 @@ namespace IXRENOR.SBO.DatevExtension
         {
             Grid oGrid = (Grid)oForm.Items.Item("1table").Specific;
             SelectedRows oSelected = oGrid.Rows.SelectedRows;
-            DatevRun oRun = DatevRuns.FirstOrDefault(j => j.FrontEndTableRow.Equals(oGrid.GetDataTableRowIndex(oSelected.Item(0, BoOrderType.ot_RowOrder))));
-            return oRun;
+            return DatevRuns.FirstOrDefault(j => j.FrontEndTableRow.Equals(oGrid.GetDataTableRowIndex(oSelected.Item(0, BoOrderType.ot_RowOrder))));
         }
     }
 }

@@ -164,8 +164,8 @@ namespace IXRENOR.SBO.DatevExtension
                             { 
                                 // The form is fetched inside the task rather than before it,
                                 // unlike most other handlers.
-                                SAPbouiCOM.Form by = sboRef.SBO_Application.Forms.Item(FormUID); 
-                                LoadSavedTable(by);
+                                SAPbouiCOM.Form oForm = sboRef.SBO_Application.Forms.Item(FormUID); 
+                                LoadSavedTable(oForm);
                             });
                             break;
                         case "3chedit":
