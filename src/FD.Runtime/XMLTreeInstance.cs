@@ -115,7 +115,7 @@ namespace FD.Runtime
                 {
                     prev = e;
                     ProvideDataEventHandler val = (ProvideDataEventHandler)
-                        Delegate.Combine((Delegate)prev, (Delegate)value);
+                        Delegate.Combine(prev, value);
 
                     e = System.Threading.Interlocked.CompareExchange<ProvideDataEventHandler>(ref dataRequiredHandler, val, prev);
 
@@ -131,7 +131,7 @@ namespace FD.Runtime
                 {
                     prev = e;
                     ProvideDataEventHandler val = (ProvideDataEventHandler)
-                        Delegate.Remove((Delegate)prev, (Delegate)value);
+                        Delegate.Remove(prev, value);
 
                     e = System.Threading.Interlocked.CompareExchange<ProvideDataEventHandler>(ref dataRequiredHandler, val, prev);
 
@@ -390,8 +390,8 @@ namespace FD.Runtime
                 if (!File.Exists(reportFile))
                 {
                     //Workround for failing to open non-latin named report file in 32bit.
-                    var asciFileBytes = System.Text.Encoding.GetEncoding("Windows-1252").GetBytes(reportFile);
-                    string realFilePath = System.Text.Encoding.UTF8.GetString(asciFileBytes);
+                    var ansiFileBytes = System.Text.Encoding.GetEncoding("Windows-1252").GetBytes(reportFile);
+                    string realFilePath = System.Text.Encoding.UTF8.GetString(ansiFileBytes);
                     if (File.Exists(realFilePath))
                     {
                         File.Move(realFilePath, reportFile);
@@ -412,11 +412,11 @@ namespace FD.Runtime
                         // Heavy-data mode starts as soon as the mapping property is present, even
                         // if it lists no mappings.
                         bHeavyData = true;
-                        XmlDocument txmlDoc = new XmlDocument();
-                        txmlDoc.LoadXml(p.InnerText);                        
-                        XmlNamespaceManager nsmgr = new XmlNamespaceManager(txmlDoc.NameTable);
+                        XmlDocument mappingsDoc = new XmlDocument();
+                        mappingsDoc.LoadXml(p.InnerText);                        
+                        XmlNamespaceManager nsmgr = new XmlNamespaceManager(mappingsDoc.NameTable);
                         nsmgr.AddNamespace("pl", "urn:SAPBusinessOne:schemas:formatdefinition");
-                        XmlNodeList nodeList = txmlDoc.SelectNodes(string.Format("//pl:{0}", "PlaceHolderList.Mapping"), nsmgr);
+                        XmlNodeList nodeList = mappingsDoc.SelectNodes(string.Format("//pl:{0}", "PlaceHolderList.Mapping"), nsmgr);
                         foreach (XmlNode node in nodeList)
                         {
                             var mappingPath = string.Format("{0}\\{1}", this.Name, node.Attributes["NodePath"].InnerText);
@@ -727,11 +727,11 @@ namespace FD.Runtime
 
                     try
                     {
-                        bool ret;
+                        bool inputStreamReturned;
 
                         // Every XML file is preprocessed the same way as the main input before it
                         // is copied.
-                        xmlStream = PreProcess(fs, out ret);
+                        xmlStream = PreProcess(fs, out inputStreamReturned);
                         using (System.IO.StreamReader reader = new System.IO.StreamReader(xmlStream))
                         {
                             string tempRootPath = string.Format("{0}\\SAP Business One\\FormatDefinition2\\ResultData\\{1}",
@@ -771,16 +771,16 @@ namespace FD.Runtime
                             // result-data folder.
                             string tempFilePathNew = string.Format("{0}_Pre_{1}_{2}.xml", System.IO.Path.Combine(tempRootPath, placeHolderId), tempPageIndex, tempTreeIndex);
 
-                            using (System.IO.FileStream input = System.IO.File.Create(tempFilePathNew))
+                            using (System.IO.FileStream output = System.IO.File.Create(tempFilePathNew))
                             {
-                                using (System.IO.StreamWriter writer = new System.IO.StreamWriter(input))
+                                using (System.IO.StreamWriter writer = new System.IO.StreamWriter(output))
                                 {
                                     char[] charBuffer = new char[256];
-                                    int count = reader.Read(charBuffer, 0, 256);
+                                    int count = reader.Read(charBuffer, 0, charBuffer.Length);
                                     while (count > 0)
                                     {
                                         writer.Write(charBuffer, 0, count);
-                                        count = reader.Read(charBuffer, 0, 256);
+                                        count = reader.Read(charBuffer, 0, charBuffer.Length);
                                     }
                                 }
                             }
@@ -961,11 +961,11 @@ namespace FD.Runtime
                                             if (doc.SelectNodes(xPathExp).Count > 0)
                                             {
                                                 XmlNode nameNode = nodeIsMandatory.ParentNode.SelectSingleNode("Name");
-                                                XmlNode featureCodeNode_referenceID = nodeIsMandatory.ParentNode.SelectSingleNode("ReferenceID");
+                                                XmlNode referenceIdNode = nodeIsMandatory.ParentNode.SelectSingleNode("ReferenceID");
                                                 string name = string.Empty;
-                                                if (featureCodeNode_referenceID != null)
+                                                if (referenceIdNode != null)
                                                 {
-                                                    name = string.Format("{0} - {1}", nameNode.InnerText, featureCodeNode_referenceID.InnerText);
+                                                    name = string.Format("{0} - {1}", nameNode.InnerText, referenceIdNode.InnerText);
                                                 }
                                                 else
                                                 {
@@ -973,7 +973,7 @@ namespace FD.Runtime
                                                 }
                                                 // A missing mandatory field is reported only when it
                                                 // has a ReferenceID, and then only as a Warning.
-                                                if (featureCodeNode_referenceID != null)
+                                                if (referenceIdNode != null)
                                                 {
                                                     result.Add(new ValidateMessage(string.Format("\"{0}\" not exist.", name), (int)ValidateMessageSeverity.Warning, this.Id));
                                                 }
@@ -1034,10 +1034,10 @@ namespace FD.Runtime
 
             foreach (XmlNode ndMsg in nodeList)
             {
-                XmlNodeList l3 = ndMsg.ChildNodes;
+                XmlNodeList childNodes = ndMsg.ChildNodes;
                 String strContent = null;
                 String strData = null;
-                foreach (XmlNode nd in l3)
+                foreach (XmlNode nd in childNodes)
                 {
                     if (nd.Name == "Content")
                         strContent = nd.InnerText;
@@ -1219,10 +1219,9 @@ namespace FD.Runtime
                 XmlDocument documentToValidate = new XmlDocument(); 
                 documentToValidate.PreserveWhitespace = true;
                 documentToValidate.Load(XmlContent);
-                bool bValidate = ruleValidator.Validate(documentToValidate);
                 // Messages are parsed only when validation fails. GetMessage can still return true
                 // if every message is below Error severity.
-                if (!bValidate)
+                if (!ruleValidator.Validate(documentToValidate))
                     bPassed &= GetMessage(ruleValidator.Result, ref msgList);
                 documentToValidate = null;
             }
@@ -1298,9 +1297,9 @@ namespace FD.Runtime
                             // The 5 skips "_Pre_", so "U1_Pre_0_2" gives "0_2". An
                             // entry without "_Pre" makes Substring throw.
                             int nIndex = tempFileName.LastIndexOf("_Pre");
-                            string tempPath = tempFileName.Substring(0, nIndex);
+                            string tempUid = tempFileName.Substring(0, nIndex);
                             string tempIndex = tempFileName.Substring(nIndex + 5);
-                            if (tempPath == phUID)
+                            if (tempUid == phUID)
                             {
                                 string tempFilePath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(xmlFile), string.Format("{0}_Interim_{1}.xml", phUID, tempIndex));
                                 using (StringReader rXslt = new StringReader(contents.Current.InnerXml))
@@ -1479,14 +1478,14 @@ namespace FD.Runtime
                     }
                     else
                     {
-                        MemoryStream o = new MemoryStream();
+                        MemoryStream converted = new MemoryStream();
                         RuntimeDiagnotor.OutputStringToTempFolder(xmlDoc.OuterXml, "PrepProcessByRegex", this.Name);
-                        xmlDoc.Save(o);
-                        o.Seek(0, SeekOrigin.Begin);
+                        xmlDoc.Save(converted);
+                        converted.Seek(0, SeekOrigin.Begin);
 
                         inputStream.Close();
                         inputStream = null;
-                        return o;
+                        return converted;
                     }
                 }
             }
@@ -1502,7 +1501,6 @@ namespace FD.Runtime
             inputStreamReturned = false;
             string preProcessorContent = GetPropertyByName("preprocess.content");
 
-            string tempFolder = RuntimeDiagnotor.TempStorage;
 
             if (preProcessorContent != null)
             {
@@ -1637,13 +1635,13 @@ namespace FD.Runtime
                             {
                                 String tempFileName = System.IO.Path.GetFileNameWithoutExtension(tempFile);
                                 int nIndex = tempFileName.LastIndexOf("_Post");
-                                string tempPath = tempFileName.Substring(0, nIndex);
+                                string tempUid = tempFileName.Substring(0, nIndex);
                                 // The 6 skips "_Post_", so "U1_Post_3_0" gives the key "3_0". The
                                 // part before the last "_" is the occurrence number, here 3.
                                 string tempKey = tempFileName.Substring(nIndex + 6);
                                 nIndex = tempKey.LastIndexOf("_");
                                 int tempOccurrence = int.Parse(tempKey.Substring(0, nIndex));
-                                if (tempPath == phUID && tempOccurrence == dicOccurrence[phUID])
+                                if (tempUid == phUID && tempOccurrence == dicOccurrence[phUID])
                                 {
                                     using (XmlReader readerFile = XmlReader.Create(tempFile))
                                     {
@@ -1713,9 +1711,9 @@ namespace FD.Runtime
                             // "U1_Interim_0_2" gives the index "0_2". A list entry without
                             // "_Interim" makes LastIndexOf return -1 and Substring throw.
                             int nIndex = tempFileName.LastIndexOf("_Interim");
-                            string tempPath = tempFileName.Substring(0, nIndex);
+                            string tempUid = tempFileName.Substring(0, nIndex);
                             string tempIndex = tempFileName.Substring(nIndex + 9);
-                            if (tempPath == phUID)
+                            if (tempUid == phUID)
                             {
                                 using (StringReader rXslt = new StringReader(contents.Current.InnerXml))
                                 {
@@ -1792,20 +1790,19 @@ namespace FD.Runtime
             Stream postProcessedStream = null;
             bool bPostProcessedStreamCreated = false;
 
-            string tempFolder = RuntimeDiagnotor.TempStorage;
 
             if (strProcessor != null)
             {
                 RuntimeDiagnotor.OutputStringToTempFolder(strProcessor, "XmlTreeInstance_PostProcess_Rule", this.Name, "xsl");
                 RuntimeDiagnotor.OutputStreamToTempFolder(rawOutputStream, "XmlTreeInstance_PostProcess_Input", this.Name);
-                XsltArgumentList xml = new XsltArgumentList();
-                xml.AddExtensionObject("urn:SAPBusinessOne:formatdefinition:extension", new FD.Runtime.Formula.ExtFunctions());
+                XsltArgumentList args = new XsltArgumentList();
+                args.AddExtensionObject("urn:SAPBusinessOne:formatdefinition:extension", new FD.Runtime.Formula.ExtFunctions());
                 using (StringReader rPP = new StringReader(strProcessor))
                 {
                     XsltHelper.BuildHelper(rPP)
                         .SetInput(rawOutputStream)
                         .SetOutputToStream(useTempFile)
-                        .DoTransform(xml)
+                        .DoTransform(args)
                         .GetOutput(out postProcessedStream)
                         .Close();
                     bPostProcessedStreamCreated = true;
