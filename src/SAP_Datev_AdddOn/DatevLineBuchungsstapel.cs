@@ -300,13 +300,13 @@ namespace SAP_Datev_AdddOn
                 // There are at most 28 segments. Only segment 0 is created up front; later ones
                 // are created when the previous one would pass 209 characters.
                 List<string>[] billedDocNumbersSegmented = new List<string>[28];
-                int firstDimension = 0;
+                int segment = 0;
 
                 billedDocNumbersSegmented[0] = new List<string>();
 
                 for (int i = 0; i < JEntry.DocEntries.Count; i++)
                 {
-                    string documentList = String.Join("", (List<string>)billedDocNumbersSegmented[firstDimension]);
+                    string documentList = String.Join("", billedDocNumbersSegmented[segment]);
                     int newLength = documentList.Length + JEntry.DocEntries[i].Length;
 
                     // The check adds the raw number length to the joined segment, and the length
@@ -314,26 +314,26 @@ namespace SAP_Datev_AdddOn
                     // starts the next segment.
                     if (newLength > 209) // 210 column total sum = 30 * 7 Spaltenteile
                     {
-                        firstDimension++;
+                        segment++;
 
                         // Once all 28 segments are used, a warning records how many numbers fit
                         // (i), and the rest are dropped.
-                        if (firstDimension == billedDocNumbersSegmented.Count())
+                        if (segment == billedDocNumbersSegmented.Count())
                         {
                             JEntry.AddStatus(new DatevMainException("ReceiptNumbers", new DatevReceiptNumbersException($"Es können nur {i} Belegnummern von {JEntry.DocEntries.Count} übergeben werden.")), InformationLevel.Warning);
                             break;
                         }
 
-                        billedDocNumbersSegmented[firstDimension] = new List<string>();
-                        billedDocNumbersSegmented[firstDimension].Add(JEntry.DocEntries[i] + ";");
+                        billedDocNumbersSegmented[segment] = new List<string>();
+                        billedDocNumbersSegmented[segment].Add(JEntry.DocEntries[i] + ";");
                     } else
                     {
-                        billedDocNumbersSegmented[firstDimension].Add(JEntry.DocEntries[i] + ";");
+                        billedDocNumbersSegmented[segment].Add(JEntry.DocEntries[i] + ";");
                     }
                 }
 
-                int SpalteFaktoKeyGeschaeft = 21;
-                int SpalteKategorieGeschaeft = 22;
+                int SpalteArt = 21;
+                int SpalteInhalt = 22;
 
                 // Each filled segment goes into a pair of columns: the label "Belegnummern" in the
                 // first and the joined numbers in the second. Filling stops at the first segment
@@ -342,19 +342,19 @@ namespace SAP_Datev_AdddOn
                 {
                     if (billedDocNumbersSegmented[i] != null && billedDocNumbersSegmented[i].Count > 0)
                     {
-                        SetValue("Belegnummern", SpalteFaktoKeyGeschaeft);
-                        SetValue(String.Join("", (List<string>)billedDocNumbersSegmented[i]), SpalteKategorieGeschaeft);
+                        SetValue("Belegnummern", SpalteArt);
+                        SetValue(String.Join("", billedDocNumbersSegmented[i]), SpalteInhalt);
 
-                        SpalteFaktoKeyGeschaeft += 2;
-                        SpalteKategorieGeschaeft += 2;
+                        SpalteArt += 2;
+                        SpalteInhalt += 2;
 
                         // After the eighth segment (i == 7) the pair has already moved on to
                         // 37/38, which hold ProfitCode and Project from SetContraValues. The pair
                         // therefore jumps to 48/49. Segments 8 to 27 then fill 48/49 up to 86/87.
                         if (i == 7) //* 27. 
                         {
-                            SpalteFaktoKeyGeschaeft = 48;
-                            SpalteKategorieGeschaeft = 49;
+                            SpalteArt = 48;
+                            SpalteInhalt = 49;
                         }
                     }
                     else

@@ -169,20 +169,20 @@ namespace SAP_Datev_AdddOn
                 List<JournalLineTax> TaxLines = new List<JournalLineTax>();
 
                 // if SQL and at least 1 default tax, search to non default taxes first in SQL-Statement.
-                string DocEntryQuery = string.Empty;
+                string TaxLinesQuery = string.Empty;
 
                 if (_COMP.DbServerType == BoDataServerTypes.dst_HANADB)
                 {
-                    DocEntryQuery = Properties.Resources.HANA_BS_EntryLinesTAX1;
+                    TaxLinesQuery = Properties.Resources.HANA_BS_EntryLinesTAX1;
                 }
                 else
                 {
-                    DocEntryQuery = Properties.Resources.SQL_BS_EntryLinesTAX1;
+                    TaxLinesQuery = Properties.Resources.SQL_BS_EntryLinesTAX1;
                 }
 
                 // Tax lines are read for all TransIDs at once and split by TransId per header
                 // afterwards. TransIDs is formatted directly into the query text.
-                SAPbobsCOM.Recordset rs_Tax = LoadSQLData(DocEntryQuery, new object[] { TransIDs });
+                SAPbobsCOM.Recordset rs_Tax = LoadSQLData(TaxLinesQuery, new object[] { TransIDs });
 
                 if (rs_Tax.RecordCount > 0)
                 {
@@ -204,11 +204,11 @@ namespace SAP_Datev_AdddOn
                 string EntriesQuery = string.Empty;
                 // The query's date column is chosen by the export setting: posting date (RefDate)
                 // when Buchungsdatum is selected, otherwise document date (TaxDate).
-                string strTaxDateField = "TaxDate";
+                string strDateField = "TaxDate";
 
                 if (_GUI.ExportDatumstyp == ExportDateType.Buchungsdatum)
                 {
-                    strTaxDateField = "RefDate";
+                    strDateField = "RefDate";
                 }
 
                 if (_COMP.DbServerType == BoDataServerTypes.dst_HANADB)
@@ -222,7 +222,7 @@ namespace SAP_Datev_AdddOn
                 
                 // The placeholder order must match the query resource: dimension column, TransIDs,
                 // date column.
-                SAPbobsCOM.Recordset rs = LoadSQLData(EntriesQuery, new object[] { ExDimension, TransIDs, strTaxDateField });
+                SAPbobsCOM.Recordset rs = LoadSQLData(EntriesQuery, new object[] { ExDimension, TransIDs, strDateField });
 
                 if (rs.RecordCount > 0)
                 {
@@ -371,7 +371,7 @@ namespace SAP_Datev_AdddOn
                         // is.
                         EntriesQuery = Properties.Resources.SQL_BS_Entries_DocEntries_ZL_BL;
                         // This recordset is released when the result of LoadSQLData replaces it.
-                        SAPbobsCOM.Recordset rs2 = (SAPbobsCOM.Recordset)_COMP.GetBusinessObject(BoObjectTypes.BoRecordset);
+                        SAPbobsCOM.Recordset rsDocuments = (SAPbobsCOM.Recordset)_COMP.GetBusinessObject(BoObjectTypes.BoRecordset);
 
                         switch (Header.TransType)
                         {
@@ -379,27 +379,27 @@ namespace SAP_Datev_AdddOn
                                 // Incoming payments (24) look up "RCT" documents and outgoing
                                 // payments (46) look up "VPM" documents, keyed on the header's
                                 // CreatedBy.
-                                new Functions().ReleaseCOM(ref rs2);
-                                rs2 = LoadSQLData(EntriesQuery, new object[] { "RCT", Header.CreatedBy });
+                                new Functions().ReleaseCOM(ref rsDocuments);
+                                rsDocuments = LoadSQLData(EntriesQuery, new object[] { "RCT", Header.CreatedBy });
                                 break;
                             case "46":
-                                new Functions().ReleaseCOM(ref rs2);
-                                rs2 = LoadSQLData(EntriesQuery, new object[] { "VPM", Header.CreatedBy });
+                                new Functions().ReleaseCOM(ref rsDocuments);
+                                rsDocuments = LoadSQLData(EntriesQuery, new object[] { "VPM", Header.CreatedBy });
                                 break;
                         }
 
                         // LoadSQLData returns null when it fails, and this line would then throw,
                         // which sends the error to ProgramError for the whole batch.
-                        if (rs2.RecordCount > 0)
+                        if (rsDocuments.RecordCount > 0)
                         {
-                            rs2.MoveFirst();
-                            while (!rs2.EoF)
+                            rsDocuments.MoveFirst();
+                            while (!rsDocuments.EoF)
                             {
-                                Header.DocEntries.Add(Convert.ToString(rs2.Fields.Item("OriginDocNum").Value));
-                                rs2.MoveNext();
+                                Header.DocEntries.Add(Convert.ToString(rsDocuments.Fields.Item("OriginDocNum").Value));
+                                rsDocuments.MoveNext();
                             }
                         }
-                        new Functions().ReleaseCOM(ref rs2);
+                        new Functions().ReleaseCOM(ref rsDocuments);
                     }
 
                     #endregion

@@ -121,7 +121,7 @@ namespace SAP_Datev_AdddOn
             StackFrame stackFrame = stackTrace.GetFrame(frame);
             MethodBase methodBase = stackFrame.GetMethod();
 
-            return (methodBase.Name.ToString());
+            return methodBase.Name;
         }
 
     }
