@@ -215,7 +215,7 @@ namespace SAPbouiCOM
 
         // ---- the actions behind the events ----
 
-        internal void Select(ItemClass it, ValidValue valid) => Act(Event(BoEventTypes.et_COMBO_SELECT, it.UniqueID), () => WriteByCode(it, valid.Value));
+        internal void Select(ItemClass it, ValidValue valid) => Act(Event(BoEventTypes.et_COMBO_SELECT, it.UniqueID), () => WriteAndMarkChanged(it, valid.Value));
 
         /// <summary>The user's click needs the item shown and enabled, the code's (Item.Click) enabled only.</summary>
         internal void Click(ItemClass it, int row, string colUid, bool byUser)
@@ -236,7 +236,7 @@ namespace SAPbouiCOM
                     break;
                 case BoFormItemTypes.it_CHECK_BOX:
                     var box = (ChoiceClass)it.Spec;
-                    Act(Event(BoEventTypes.et_ITEM_PRESSED, uid), () => WriteByCode(it, box.Checked ? box.ValOff : box.ValOn));
+                    Act(Event(BoEventTypes.et_ITEM_PRESSED, uid), () => WriteAndMarkChanged(it, box.Checked ? box.ValOff : box.ValOn));
                     break;
                 case BoFormItemTypes.it_OPTION_BUTTON:
                 case BoFormItemTypes.it_FOLDER:
@@ -270,7 +270,7 @@ namespace SAPbouiCOM
                 {
                     ItemList.Where(o => o.Type == it.Type && o.BindAlias == null).ToList().ForEach(o => o.OwnValue = "");
                 }
-                WriteByCode(it, ((ChoiceClass)it.Spec).ValOn);
+                WriteAndMarkChanged(it, ((ChoiceClass)it.Spec).ValOn);
                 if (it.AutoPane > 0)
                 {
                     _pane = it.AutoPane;
@@ -383,7 +383,7 @@ namespace SAPbouiCOM
             }
             if (changed)
             {
-                Touched(it);
+                MarkChanged(it);
             }
             App.RaiseItem(e.Clone(false, true));
         }
@@ -440,16 +440,16 @@ namespace SAPbouiCOM
         }
 
         /// <summary>Writes a value through the item as the user or the code does; see the class comment for the form mode.</summary>
-        internal bool WriteByCode(ItemClass it, string value)
+        internal bool WriteAndMarkChanged(ItemClass it, string value)
         {
             if (Write(it, value))
             {
-                Touched(it);
+                MarkChanged(it);
             }
             return true;
         }
 
-        private void Touched(ItemClass it)
+        private void MarkChanged(ItemClass it)
         {
             lock (Sync)
             {

@@ -70,34 +70,34 @@ namespace SAPbouiCOM
         internal static List<FormClass> Load(Application app, string xml)
         {
             var forms = new List<FormClass>();
-            foreach (XElement f in All(XDocument.Parse(xml).Root, "form"))
+            foreach (XElement f in Named(XDocument.Parse(xml).Root, "form"))
             {
-                var form = new FormClass(app, A(f, "uid"), A(f, "FormType", A(f, "uid")), A(f, "ObjectType", ""))
+                var form = new FormClass(app, Attr(f, "uid"), Attr(f, "FormType", Attr(f, "uid")), Attr(f, "ObjectType", ""))
                 {
-                    Title = A(f, "title", ""), Width = N(f, "width"), Height = N(f, "height"), PaneLevel = N(f, "pane", 1)
+                    Title = Attr(f, "title", ""), Width = IntAttr(f, "width"), Height = IntAttr(f, "height"), PaneLevel = IntAttr(f, "pane", 1)
                 };
-                foreach (XElement ds in All(f, "dbdatasources").SelectMany(e => All(e, "datasource")))
+                foreach (XElement ds in Named(f, "dbdatasources").SelectMany(e => Named(e, "datasource")))
                 {
-                    form.DbSources.Add(new DBDataSourceClass(form, A(ds, "tablename")));
+                    form.DbSources.Add(new DBDataSourceClass(form, Attr(ds, "tablename")));
                 }
-                foreach (XElement ds in All(f, "userdatasources").SelectMany(e => All(e, "datasource")))
+                foreach (XElement ds in Named(f, "userdatasources").SelectMany(e => Named(e, "datasource")))
                 {
-                    string type = A(ds, "type", "");
-                    form.UserSources.Add(new UserDataSourceClass(form.Sync, A(ds, "uid"), type == "10" || type.Equals("dt_DATE", StringComparison.OrdinalIgnoreCase)));
+                    string type = Attr(ds, "type", "");
+                    form.UserSources.Add(new UserDataSourceClass(form.Sync, Attr(ds, "uid"), type == "10" || type.Equals("dt_DATE", StringComparison.OrdinalIgnoreCase)));
                 }
-                foreach (XElement dt in All(f, "DataTable"))
+                foreach (XElement dt in Named(f, "DataTable"))
                 {
-                    var table = (DataTableClass)((DataSourcesClass)form.DataSources).Add(A(dt, "Uid"));
-                    foreach (XElement c in All(dt, "Column"))
+                    var table = (DataTableClass)((DataSourcesClass)form.DataSources).Add(Attr(dt, "Uid"));
+                    foreach (XElement c in Named(dt, "Column"))
                     {
-                        ((DataColumnsClass)table.Columns).Add(A(c, "Uid"), Enum<BoFieldsType>(A(c, "Type", "1")));
+                        ((DataColumnsClass)table.Columns).Add(Attr(c, "Uid"), ParseEnum<BoFieldsType>(Attr(c, "Type", "1")));
                     }
                 }
-                foreach (XElement cfl in All(f, "ChooseFromList"))
+                foreach (XElement cfl in Named(f, "ChooseFromList"))
                 {
-                    form.ChooseFromLists[A(cfl, "UniqueID")] = A(cfl, "ObjectType");
+                    form.ChooseFromLists[Attr(cfl, "UniqueID")] = Attr(cfl, "ObjectType");
                 }
-                foreach (XElement i in All(f, "item"))
+                foreach (XElement i in Named(f, "item"))
                 {
                     form.ItemList.Add(Item(form, i));
                 }
@@ -109,19 +109,19 @@ namespace SAPbouiCOM
 
         private static ItemClass Item(FormClass form, XElement i)
         {
-            string uid = A(i, "uid");
-            var type = (BoFormItemTypes)N(i, "type");
-            XElement sp = All(i, "specific").FirstOrDefault() ?? new XElement("specific");
+            string uid = Attr(i, "uid");
+            var type = (BoFormItemTypes)IntAttr(i, "type");
+            XElement sp = Named(i, "specific").FirstOrDefault() ?? new XElement("specific");
             var it = new ItemClass(form, uid, type)
             {
-                Left = N(i, "left"), Top = N(i, "top"), Width = N(i, "width"), Height = N(i, "height"), From = N(i, "from_pane"), To = N(i, "to_pane"),
-                Visible = A(i, "visible", "1") != "0", Enabled = A(i, "enabled", "1") != "0", AffectsFormMode = A(i, "AffectsFormMode", A(sp, "AffectsFormMode", "1")) != "0"
+                Left = IntAttr(i, "left"), Top = IntAttr(i, "top"), Width = IntAttr(i, "width"), Height = IntAttr(i, "height"), FromPane = IntAttr(i, "from_pane"), ToPane = IntAttr(i, "to_pane"),
+                Visible = Attr(i, "visible", "1") != "0", Enabled = Attr(i, "enabled", "1") != "0", AffectsFormMode = Attr(i, "AffectsFormMode", Attr(sp, "AffectsFormMode", "1")) != "0"
             };
-            XElement bind = All(sp, "databind").FirstOrDefault();
-            if (bind != null && A(bind, "databound", "0") == "1")
+            XElement bind = Named(sp, "databind").FirstOrDefault();
+            if (bind != null && Attr(bind, "databound", "0") == "1")
             {
-                it.BindTable = A(bind, "table", "");
-                it.BindAlias = A(bind, "alias");
+                it.BindTable = Attr(bind, "table", "");
+                it.BindAlias = Attr(bind, "alias");
                 form.ValueOf(it); // the bound source must exist
             }
             switch (type)
@@ -134,14 +134,14 @@ namespace SAPbouiCOM
                 case BoFormItemTypes.it_OPTION_BUTTON:
                 case BoFormItemTypes.it_FOLDER:
                     bool box = type == BoFormItemTypes.it_CHECK_BOX;
-                    it.Spec = new ChoiceClass { ValOn = A(sp, "val_on", box ? "Y" : uid), ValOff = A(sp, "val_off", box ? "N" : "") };
-                    it.AutoPane = A(sp, "AutoPaneSelection", "0") == "1" ? N(sp, "pane") : 0;
+                    it.Spec = new ChoiceClass { ValOn = Attr(sp, "val_on", box ? "Y" : uid), ValOff = Attr(sp, "val_off", box ? "N" : "") };
+                    it.AutoPane = Attr(sp, "AutoPaneSelection", "0") == "1" ? IntAttr(sp, "pane") : 0;
                     break;
                 case BoFormItemTypes.it_COMBO_BOX:
                     var values = new ValidValuesClass(form.App, form.Sync);
-                    foreach (XElement v in All(sp, "ValidValue"))
+                    foreach (XElement v in Named(sp, "ValidValue"))
                     {
-                        values.Add(A(v, "value"), A(v, "description", ""));
+                        values.Add(Attr(v, "value"), Attr(v, "description", ""));
                     }
                     it.Spec = new ComboBoxClass { Values = values };
                     break;
@@ -155,36 +155,36 @@ namespace SAPbouiCOM
                     it.Spec = new CaptionClass();
                     break;
             }
-            ((SpecificBase)it.Spec).It = it;
+            ((SpecificBase)it.Spec).Owner = it;
             switch (it.Spec)
             {
                 case CaptionClass c:
-                    c.Caption = A(sp, "caption", "");
+                    c.Caption = Attr(sp, "caption", "");
                     break;
                 case PictureBoxClass p:
-                    p.Picture = A(sp, "picture", "");
+                    p.Picture = Attr(sp, "picture", "");
                     break;
                 case GridClass g:
-                    g.DataTable = A(sp, "DataTable", "") == "" ? null : form.DataSources.DataTables.Item(A(sp, "DataTable"));
-                    g.CollapseLevel = N(sp, "CollapseLevel");
-                    g.SelectionMode = Enum<BoMatrixSelect>(A(sp, "SelectionMode", "1"));
+                    g.DataTable = Attr(sp, "DataTable", "") == "" ? null : form.DataSources.DataTables.Item(Attr(sp, "DataTable"));
+                    g.CollapseLevel = IntAttr(sp, "CollapseLevel");
+                    g.SelectionMode = ParseEnum<BoMatrixSelect>(Attr(sp, "SelectionMode", "1"));
                     break;
             }
             return it;
         }
 
-        private static IEnumerable<XElement> All(XElement e, string name) =>
+        private static IEnumerable<XElement> Named(XElement e, string name) =>
             e.Descendants().Where(d => string.Equals(d.Name.LocalName, name, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>An attribute (name ignoring case); without a fallback a missing one is an error of the form XML.</summary>
-        private static string A(XElement e, string name, string fallback = null)
+        private static string Attr(XElement e, string name, string fallback = null)
         {
             string value = e.Attributes().FirstOrDefault(a => string.Equals(a.Name.LocalName, name, StringComparison.OrdinalIgnoreCase))?.Value ?? fallback;
             return value ?? throw new FormatException(string.Format("Form XML: <{0}> lacks the attribute {1}", e.Name.LocalName, name));
         }
 
-        private static int N(XElement e, string name, int fallback = 0) => int.Parse(A(e, name, fallback.ToString()));
+        private static int IntAttr(XElement e, string name, int fallback = 0) => int.Parse(Attr(e, name, fallback.ToString()));
 
-        private static T Enum<T>(string text) where T : struct => (T)System.Enum.Parse(typeof(T), text, true);
+        private static T ParseEnum<T>(string text) where T : struct => (T)System.Enum.Parse(typeof(T), text, true);
     }
 }

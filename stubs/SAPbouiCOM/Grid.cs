@@ -28,7 +28,7 @@ namespace SAPbouiCOM
             Rows = new GridRowsClass(this);
         }
 
-        internal object Sync => It.Form.Sync;
+        internal object Sync => Owner.Form.Sync;
         public GridColumns Columns { get; }
         public GridRows Rows { get; }
 
@@ -214,7 +214,7 @@ namespace SAPbouiCOM
         {
             _grid = grid;
             UniqueID = _caption = uid;
-            ValidValues = new ValidValuesClass(grid.It.Form.App, grid.Sync);
+            ValidValues = new ValidValuesClass(grid.Owner.Form.App, grid.Sync);
         }
 
         public string UniqueID { get; }

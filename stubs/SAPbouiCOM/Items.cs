@@ -16,7 +16,7 @@ namespace SAPbouiCOM
         internal string BindTable, BindAlias, OwnValue = "";
         internal int AutoPane;
         internal object Spec;
-        internal int From, To;
+        internal int FromPane, ToPane;
         private int _left, _top, _width, _height;
         private bool _visible = true, _enabled = true, _affects = true;
 
@@ -45,7 +45,7 @@ namespace SAPbouiCOM
                 lock (Form.Sync)
                 {
                     int pane = Form.PaneLevel;
-                    return _visible && ((From == 0 && To == 0) || (pane >= From && pane <= To));
+                    return _visible && ((FromPane == 0 && ToPane == 0) || (pane >= FromPane && pane <= ToPane));
                 }
             }
         }
@@ -106,21 +106,21 @@ namespace SAPbouiCOM
 
     public abstract class SpecificBase
     {
-        internal ItemClass It;
-        internal string Val => It.Form.ValueOf(It);
+        internal ItemClass Owner;
+        internal string OwnerValue => Owner.Form.ValueOf(Owner);
     }
 
     /// <summary>Edit and extended edit; String gives and takes the value (written as by the user, no events).</summary>
     public class EditTextClass : SpecificBase, EditText
     {
-        public string String { get => Val; set => It.Form.WriteByCode(It, value); }
+        public string String { get => OwnerValue; set => Owner.Form.WriteAndMarkChanged(Owner, value); }
     }
 
     /// <summary>Static text, button, rectangle, linked button and any other item type: a caption only.</summary>
     public class CaptionClass : SpecificBase, StaticText, Button
     {
         private string _caption = "";
-        public string Caption { get { lock (It.Form.Sync) return _caption; } set { lock (It.Form.Sync) _caption = value ?? ""; } }
+        public string Caption { get { lock (Owner.Form.Sync) return _caption; } set { lock (Owner.Form.Sync) _caption = value ?? ""; } }
     }
 
     /// <summary>Check box, option button and folder: checked / selected while the value is ValOn.</summary>
@@ -128,14 +128,14 @@ namespace SAPbouiCOM
     {
         public string ValOn { get; set; }
         public string ValOff { get; set; }
-        public bool Checked { get => Val == ValOn; set => It.Form.WriteByCode(It, value ? ValOn : ValOff); }
-        public void Select() => It.Form.Choose(It);
+        public bool Checked { get => OwnerValue == ValOn; set => Owner.Form.WriteAndMarkChanged(Owner, value ? ValOn : ValOff); }
+        public void Select() => Owner.Form.Choose(Owner);
     }
 
     public class PictureBoxClass : SpecificBase, PictureBox
     {
         private string _picture = "";
-        public string Picture { get { lock (It.Form.Sync) return _picture; } set { lock (It.Form.Sync) _picture = value ?? ""; } }
+        public string Picture { get { lock (Owner.Form.Sync) return _picture; } set { lock (Owner.Form.Sync) _picture = value ?? ""; } }
     }
 
     public class ComboBoxClass : SpecificBase, ComboBox
@@ -144,7 +144,7 @@ namespace SAPbouiCOM
         private BoExpandType _expand = BoExpandType.et_ValueOnly;
 
         public ValidValues ValidValues => Values;
-        public BoExpandType ExpandType { get { lock (It.Form.Sync) return _expand; } set { lock (It.Form.Sync) _expand = value; } }
+        public BoExpandType ExpandType { get { lock (Owner.Form.Sync) return _expand; } set { lock (Owner.Form.Sync) _expand = value; } }
     }
 
     public class ValidValueClass : ValidValue
